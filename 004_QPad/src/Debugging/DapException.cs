@@ -6,4 +6,6 @@ namespace QPad.Debugging;
 public sealed class DapException : System.Exception
 {
     public string Command { get; }
+
+    public DapException(string command, string message) : base(message) => Command = command;
 }

@@ -1,0 +1,8 @@
+namespace QPad.Data;
+
+public enum DatabaseProvider
+{
+    SqlServer,
+    Sqlite,
+    PostgreSql,
+}
