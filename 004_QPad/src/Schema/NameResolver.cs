@@ -36,13 +36,14 @@ public sealed class NameResolver
         return result;
     }
 
-    /// <summary>The reference on the dependent (named after its key column without "Id", else after the
+    /// <summary>The reference on the dependent (named after its key column without "Id" or "ID", else after the
     /// principal) and the collection on the principal (the dependents, plural).</summary>
     public (string Reference, string Collection) ResolveRelation(string dependentClass, string principalClass,
         IReadOnlyList<string> foreignKeyColumns, Dictionary<string, UniqueNames> naming)
     {
         var column = foreignKeyColumns.Count == 1 ? Pascal(foreignKeyColumns[0], "") : "";
-        var reference = column.Length > 2 && column.EndsWith("Id", StringComparison.Ordinal) ? column[..^2] : principalClass;
+        var reference = column.Length > 2 && (column.EndsWith("Id", StringComparison.Ordinal) || column.EndsWith("ID", StringComparison.Ordinal))
+            ? column[..^2] : principalClass;
         return (naming[dependentClass].Add(reference), naming[principalClass].Add(Plural(dependentClass)));
     }
 
@@ -62,7 +63,10 @@ public sealed class NameResolver
         if (name.EndsWith("ies", StringComparison.Ordinal) && name.Length > 3) return name[..^3] + "y";
         if (name.EndsWith("sses", StringComparison.Ordinal) || name.EndsWith("xes", StringComparison.Ordinal)
             || name.EndsWith("ches", StringComparison.Ordinal) || name.EndsWith("shes", StringComparison.Ordinal)) return name[..^2];
-        if (name.EndsWith('s') && !name.EndsWith("ss", StringComparison.Ordinal) && name.Length > 1) return name[..^1];
+        // "Statuses" and "Bonuses" drop "es"; "Houses" and "Causes" only the "s".
+        if (name.Length > 4 && name.EndsWith("uses", StringComparison.Ordinal) && !"aeiou".Contains(char.ToLowerInvariant(name[^5]))) return name[..^2];
+        if (name.EndsWith('s') && !name.EndsWith("ss", StringComparison.Ordinal) && !name.EndsWith("us", StringComparison.Ordinal)
+            && !name.EndsWith("is", StringComparison.Ordinal) && name.Length > 1) return name[..^1];
         return name;
     }
 
