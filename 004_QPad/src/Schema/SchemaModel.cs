@@ -1,3 +1,6 @@
+using System.Text.Json.Serialization;
+using QPad.Data;
+
 namespace QPad.Schema;
 
 public enum DbObjectKind
@@ -21,6 +24,7 @@ public sealed record DbColumn(string Name, string SqlType, string ClrType, strin
 public sealed record DbRelation(string Property, string TargetSchema, string TargetTable, IReadOnlyList<string> Columns,
     IReadOnlyList<string> TargetColumns)
 {
+    [JsonConstructor]
     public DbRelation(string property, string targetSchema, string targetTable, IReadOnlyList<string> columns,
         IReadOnlyList<string> targetColumns, bool inverse)
         : this(property, targetSchema, targetTable, columns, targetColumns) => Inverse = inverse;
@@ -37,4 +41,6 @@ public sealed record DbObject(string Schema, string Name, DbObjectKind Kind, str
 public sealed record SchemaSnapshot(Guid ConnectionId, string Hash, DateTimeOffset BuiltAt, IReadOnlyList<DbObject> Objects)
 {
     public string ContextClassName { get; init; } = "";
+
+    public DatabaseProvider Provider { get; init; }
 }

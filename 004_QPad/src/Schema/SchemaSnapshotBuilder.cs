@@ -138,7 +138,8 @@ public sealed class SchemaSnapshotBuilder
         // The build time is stored but never hashed.
         return new SchemaSnapshot(connectionId, hash, time.GetLocalNow(), objects)
         {
-            ContextClassName = contextClass
+            ContextClassName = contextClass,
+            Provider = provider,
         };
     }
 
