@@ -1,0 +1,219 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Text;
+using System.Text.Json;
+
+namespace QPad.Debugging;
+
+/// <summary>
+/// Debugs one run: starts the debug adapter, has it launch the runner and speaks the Debug Adapter Protocol with it
+/// over its stdio. The window's lines are the user's; the adapter sees lines of the source file the script compiles as.
+/// </summary>
+public sealed class DebugSession : IAsyncDisposable
+{
+    private readonly string adapterPath;
+    private readonly ConcurrentDictionary<int, TaskCompletionSource<JsonElement>> pending = new();
+    private readonly TaskCompletionSource<int> exit = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    private readonly StringBuilder output = new();
+    private IReadOnlyList<int> breakpoints;
+    private Process? adapter;
+    private Action<string> onLine = _ => { };
+    private int seq, threadId, exitCode;
+    private string code = "", sourcePath = "";
+    private ScriptSource? source;
+
+    public DebugSession(string adapterPath, IReadOnlyList<int> breakpoints) => (this.adapterPath, this.breakpoints) = (adapterPath, breakpoints);
+
+    public event Action<DebugStop>? Stopped;
+
+    public event Action? Finished;
+
+    public bool IsStopped { get; private set; }
+
+    /// <summary>Called by ScriptRunner before RunAsync: the user's code, the source it compiles as and where that source is written.</summary>
+    public void UseScript(string code, ScriptSource source, string sourcePath) => (this.code, this.source, this.sourcePath) = (code, source, sourcePath);
+
+    /// <summary>Has the adapter launch the runner, sets the breakpoints, lets the runner go and returns its exit code.</summary>
+    public async Task<int> RunAsync(ProcessStartInfo runner, Action<string> onLine, CancellationToken ct)
+    {
+        this.onLine = onLine;
+        adapter = Process.Start(new ProcessStartInfo(adapterPath) { RedirectStandardInput = true, RedirectStandardOutput = true })!;
+        _ = ReadMessagesAsync(adapter.StandardOutput.BaseStream);
+        runner.Environment["QPAD_WAIT_FOR_DEBUGGER"] = "1";
+        await RequestAsync("initialize", new { clientID = "qpad", adapterID = "coreclr", linesStartAt1 = true, columnsStartAt1 = true, pathFormat = "path" });
+        await RequestAsync("launch", new { program = runner.FileName, args = runner.ArgumentList, cwd = runner.WorkingDirectory, env = runner.Environment });
+        await SendBreakpointsAsync();
+        await RequestAsync("configurationDone", new { });
+        using var cancel = ct.Register(() => _ = RequestAsync("terminate", new { }));
+        // The runner waits for "go" on its stdin; the adapter started it, so the adapter passes it on.
+        await RequestAsync("input", new { text = "go" });
+        return await exit.Task;
+    }
+
+    public async Task SetBreakpointsAsync(IReadOnlyList<int> lines)
+    {
+        breakpoints = lines;
+        if (adapter is not null) await SendBreakpointsAsync();
+    }
+
+    public Task ContinueAsync()
+    {
+        IsStopped = false;
+        return RequestAsync("continue", new { threadId });
+    }
+
+    public async Task<IReadOnlyList<DebugVariable>> GetLocalsAsync(int frameId)
+    {
+        JsonElement body = await RequestAsync("scopes", new { frameId });
+        var locals = new List<DebugVariable>();
+        foreach (JsonElement scope in body.GetProperty("scopes").EnumerateArray())
+            locals.AddRange(await GetChildrenAsync(scope.GetProperty("variablesReference").GetInt32()));
+        return locals;
+    }
+
+    public async Task<IReadOnlyList<DebugVariable>> GetChildrenAsync(int reference)
+    {
+        JsonElement body = await RequestAsync("variables", new { variablesReference = reference });
+        return body.GetProperty("variables").EnumerateArray().Select(v => Variable(v.GetProperty("name").GetString()!, v, "value")).ToList();
+    }
+
+    /// <summary>The value of an expression in a frame, or null where the adapter cannot evaluate it.</summary>
+    public async Task<DebugVariable?> EvaluateAsync(string expression, int frameId)
+    {
+        try
+        {
+            return Variable(expression, await RequestAsync("evaluate", new { expression, frameId, context = "hover" }), "result");
+        }
+        catch (DapException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>The identifier at an offset with the member chain before it (<c>a.b</c> on the b of <c>a.b.c</c>), or null off an identifier.</summary>
+    public static string? ExpressionAt(string text, int offset)
+    {
+        if (offset >= text.Length || !IsIdentifierChar(text[offset])) return null;
+        int start = offset, end = offset;
+        while (end < text.Length && IsIdentifierChar(text[end])) end++;
+        while (start > 0 && (IsIdentifierChar(text[start - 1]) || text[start - 1] == '.' && start > 1 && IsIdentifierChar(text[start - 2])))
+            start--;
+        // A chain that starts with a digit is a number such as 1.5.
+        return char.IsDigit(text[start]) ? null : text[start..end];
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        if (adapter is null) return;
+        if (!adapter.HasExited)
+        {
+            try
+            {
+                await RequestAsync("disconnect", new { terminateDebuggee = true }).WaitAsync(TimeSpan.FromSeconds(5));
+            }
+            catch (Exception ex) when (ex is DapException or IOException or TimeoutException)
+            {
+            }
+            if (!adapter.WaitForExit(2000)) adapter.Kill(entireProcessTree: true);
+        }
+        adapter.Dispose();
+    }
+
+    private Task SendBreakpointsAsync() => RequestAsync("setBreakpoints", new
+    {
+        source = new { path = sourcePath },
+        breakpoints = breakpoints.Select(line => new { line = LineOf(source!.Text, source.ToSource(StartOf(code, line))) }).ToArray(),
+    });
+
+    private Task<JsonElement> RequestAsync(string command, object arguments)
+    {
+        int id = Interlocked.Increment(ref seq);
+        var response = new TaskCompletionSource<JsonElement>(TaskCreationOptions.RunContinuationsAsynchronously);
+        pending[id] = response;
+        DapWire.Write(adapter!.StandardInput.BaseStream, new { seq = id, type = "request", command, arguments });
+        return response.Task;
+    }
+
+    private async Task ReadMessagesAsync(Stream stream)
+    {
+        while (await DapWire.ReadAsync(stream) is { } message)
+        {
+            JsonElement body = message.TryGetProperty("body", out var b) ? b : default;
+            if (message.GetProperty("type").GetString() == "event")
+                OnEvent(new DapEvent(message.GetProperty("event").GetString()!, body));
+            else if (pending.TryRemove(message.GetProperty("request_seq").GetInt32(), out var request))
+            {
+                if (message.GetProperty("success").GetBoolean()) request.SetResult(body);
+                else request.SetException(new DapException(message.GetProperty("command").GetString()!, message.GetProperty("message").GetString()!));
+            }
+        }
+        var ended = new IOException("The debug adapter has ended.");
+        foreach (var request in pending.Values) request.TrySetException(ended);
+        exit.TrySetException(ended);
+    }
+
+    private void OnEvent(DapEvent e)
+    {
+        switch (e.Name)
+        {
+            case "output" when e.Body.TryGetProperty("category", out var category) && category.GetString() == "stdout":
+                // Output may arrive in pieces; only whole lines go on.
+                output.Append(e.Body.GetProperty("output").GetString());
+                string text = output.ToString();
+                int end = text.LastIndexOf('\n');
+                if (end < 0) break;
+                foreach (string line in text[..end].Split('\n')) onLine(line.TrimEnd('\r'));
+                output.Remove(0, end + 1);
+                break;
+            case "stopped":
+                IsStopped = true;
+                _ = ReportStopAsync(e.Body);
+                break;
+            case "continued":
+                IsStopped = false;
+                break;
+            case "exited":
+                exitCode = e.Body.GetProperty("exitCode").GetInt32();
+                break;
+            case "terminated":
+                IsStopped = false;
+                Finished?.Invoke();
+                exit.TrySetResult(exitCode);
+                break;
+        }
+    }
+
+    private async Task ReportStopAsync(JsonElement stopped)
+    {
+        threadId = stopped.GetProperty("threadId").GetInt32();
+        JsonElement trace = await RequestAsync("stackTrace", new { threadId });
+        var frames = trace.GetProperty("stackFrames").EnumerateArray().Select(frame => new DebugFrame(
+            frame.GetProperty("id").GetInt32(),
+            frame.GetProperty("name").GetString()!,
+            frame.TryGetProperty("source", out var s) && string.Equals(s.GetProperty("path").GetString(), sourcePath, StringComparison.OrdinalIgnoreCase)
+                ? UserLine(frame.GetProperty("line").GetInt32())
+                : null)).ToList();
+        Stopped?.Invoke(new DebugStop(threadId, stopped.GetProperty("reason").GetString()!, frames,
+            stopped.TryGetProperty("text", out var text) ? text.GetString() : null));
+    }
+
+    /// <summary>The user's line of a source line, or null where the source line is not the user's text.</summary>
+    private int? UserLine(int sourceLine) => source!.ToUser(StartOf(source.Text, sourceLine)) is int offset ? LineOf(code, offset) : null;
+
+    private static int StartOf(string text, int line)
+    {
+        int offset = 0;
+        for (int i = 1; i < line; i++) offset = text.IndexOf('\n', offset) + 1;
+        return offset;
+    }
+
+    private static int LineOf(string text, int offset) => text.AsSpan(0, offset).Count('\n') + 1;
+
+    private static DebugVariable Variable(string name, JsonElement value, string valueName) => new(
+        name,
+        value.GetProperty(valueName).GetString()!,
+        value.TryGetProperty("type", out var type) ? type.GetString()! : "",
+        value.GetProperty("variablesReference").GetInt32());
+
+    private static bool IsIdentifierChar(char c) => char.IsLetterOrDigit(c) || c == '_';
+}
