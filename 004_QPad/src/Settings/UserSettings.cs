@@ -27,6 +27,9 @@ public sealed record UserSettings
 
     /// <summary>The id of the editor's colour theme; null for the default one.</summary>
     public string? EditorTheme { get; init; }
+
+    /// <summary>The debug adapter's program; without one a run goes on without the debugger.</summary>
+    public string? DebugAdapterPath { get; init; }
 }
 
 /// <summary>The window's place and its panes; Left and Top are null until the window was first placed.</summary>
