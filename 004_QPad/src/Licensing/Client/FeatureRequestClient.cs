@@ -1,0 +1,27 @@
+using System.Net.Http.Json;
+
+namespace QPad.Licensing.Client;
+
+/// <summary>Sends feature requests to the vendor, with the e-mail of the licence.</summary>
+public sealed class FeatureRequestClient(LicenseService license, LicenseEnvironment environment)
+{
+    /// <summary>Sends the request; what <see cref="FeatureRequestLimits"/> refuses is never sent.</summary>
+    public async Task<FeatureRequestOutcome> SubmitAsync(string text, CancellationToken ct)
+    {
+        var normalized = FeatureRequestLimits.Normalize(text);
+        if (normalized is null)
+            return new(false, $"A request needs {FeatureRequestLimits.MinLength} to {FeatureRequestLimits.MaxLength} characters and no control characters.");
+        try
+        {
+            using var response = await VendorHttp.Client.PostAsJsonAsync(new Uri(environment.VendorAddress, "api/feature-requests"),
+                new { email = license.Current?.Email, text = normalized, environment.AppVersion }, ct);
+            return response.IsSuccessStatusCode
+                ? new(true, "Thank you! Your request was sent.")
+                : new(false, await VendorHttp.MessageAsync(response, ct));
+        }
+        catch (Exception ex) when (VendorHttp.Unreachable(ex, ct))
+        {
+            return new(false, "The request could not be sent: " + ex.Message);
+        }
+    }
+}
