@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using QPad.Assistant;
 using QPad.Data;
 
 namespace QPad.Settings;
@@ -9,6 +10,8 @@ public interface ISettingsService
     UserSettings Current { get; }
 
     IReadOnlyList<NuGetSource> NuGetSources { get; }
+
+    AssistantConfig? Assistant { get; }
 
     /// <summary>Changes the settings and saves them.</summary>
     void Update(Func<UserSettings, UserSettings> change);
@@ -50,6 +53,8 @@ public sealed class SettingsService : ISettingsService
     public UserSettings Current { get; private set; }
 
     public IReadOnlyList<NuGetSource> NuGetSources => Current.NuGetSources;
+
+    public AssistantConfig? Assistant => Current.Assistant;
 
     public event EventHandler? Changed;
 

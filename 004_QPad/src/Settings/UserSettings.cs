@@ -1,3 +1,4 @@
+using QPad.Assistant;
 using QPad.Data;
 
 namespace QPad.Settings;
@@ -14,6 +15,8 @@ public sealed record UserSettings
     public IReadOnlyList<ConnectionSettings> Connections { get; init; } = [];
 
     public IReadOnlyList<NuGetSource> NuGetSources { get; init; } = [new("nuget.org", NuGetSource.NuGetOrgUrl)];
+
+    public AssistantConfig? Assistant { get; init; }
 
     public string QueriesFolder { get; init; } = "";
 
