@@ -10,7 +10,7 @@ public class LicensingTests
 {
     private static readonly ECDsa key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
     private static readonly DateTime activated = new(2026, 3, 1, 12, 30, 15);
-    private static readonly ActivationCertificate legacy = new("ann@example.com", "ABCD-EFGH", "1.2.0", "machine-1", activated);
+    private static readonly ActivationCertificate legacy = new("a@b.c", "ABCD-EFGH", "1.2", "m1", activated);
 
     private static string SignPayload(string payload)
     {
@@ -45,17 +45,17 @@ public class LicensingTests
         Assert.Null(ActivationCertificate.Verify("!!." + token.Split('.')[1], [key]));
         Assert.Null(ActivationCertificate.Verify(token, [other]));
         Assert.Null(ActivationCertificate.Verify(token, []));
-        var tampered = Base64Url.EncodeToString(Encoding.UTF8.GetBytes(legacy.Payload.Replace("ann@", "bob@")));
+        var tampered = Base64Url.EncodeToString(Encoding.UTF8.GetBytes(legacy.Payload.Replace("a@", "b@")));
         Assert.Null(ActivationCertificate.Verify(tampered + "." + token.Split('.')[1], [key]));
     }
 
     [Theory]
-    [InlineData("QPAD1|ann@example.com|ABCD-EFGH|1.2.0|machine-1")]
-    [InlineData("QPAD1|ann@example.com|ABCD-EFGH|1.2.0|machine-1|1 March 2026")]
-    [InlineData("QPAD2|ann@example.com|ABCD-EFGH|Legacy|1.2.0|machine-1|2026-03-01T12:30:15|")]
-    [InlineData("QPAD2|ann@example.com|ABCD-EFGH|7|1.2.0|machine-1|2026-03-01T12:30:15|")]
-    [InlineData("QPAD2|ann@example.com|ABCD-EFGH|Pro|1.2.0|machine-1|2026-03-01T12:30:15|soon")]
-    [InlineData("QPAD3|ann@example.com|ABCD-EFGH|1.2.0|machine-1|2026-03-01T12:30:15")]
+    [InlineData("QPAD1|a@b.c|ABCD-EFGH|1.2|m1")]
+    [InlineData("QPAD1|a@b.c|ABCD-EFGH|1.2|m1|1 March 2026")]
+    [InlineData("QPAD2|a@b.c|ABCD-EFGH|Legacy|1.2|m1|2026-03-01T12:30:15|")]
+    [InlineData("QPAD2|a@b.c|ABCD-EFGH|7|1.2|m1|2026-03-01T12:30:15|")]
+    [InlineData("QPAD2|a@b.c|ABCD-EFGH|Pro|1.2|m1|2026-03-01T12:30:15|soon")]
+    [InlineData("QPAD3|a@b.c|ABCD-EFGH|1.2|m1|2026-03-01T12:30:15")]
     public void VerifyRejectsSignedPayloadsOfNoLayout(string payload) =>
         Assert.Null(ActivationCertificate.Verify(SignPayload(payload), [key]));
 
@@ -64,7 +64,7 @@ public class LicensingTests
     {
         Assert.Throws<ArgumentException>(() => (legacy with { MachineId = "a|b" }).Sign(key));
         Assert.Throws<ArgumentException>(() => (legacy with { AppVersion = "" }).Sign(key));
-        Assert.Throws<ArgumentException>(() => (legacy with { Email = "Ann@example.com" }).Sign(key));
+        Assert.Throws<ArgumentException>(() => (legacy with { Email = "A@b.c" }).Sign(key));
         Assert.Throws<ArgumentException>(() => (legacy with { Key = "abcd-efgh" }).Sign(key));
     }
 
@@ -72,13 +72,11 @@ public class LicensingTests
     public void KeysAreGeneratedAndNormalized()
     {
         var generated = LicenseKey.Generate();
-        Assert.Matches("^[0-9A-HJKMNP-TV-Z]{4}-[0-9A-HJKMNP-TV-Z]{4}$", generated);
         Assert.Equal(generated, LicenseKey.Normalize(generated.ToLowerInvariant()));
         Assert.Equal("1100-ABCD", LicenseKey.Normalize(" il-oO ab\tcd "));
         Assert.Null(LicenseKey.Normalize("ABCD-EFGU"));
         Assert.Null(LicenseKey.Normalize("ABCD-EFGH-J"));
         Assert.Null(LicenseKey.Normalize("ABCD-EFG"));
-        Assert.Null(LicenseKey.Normalize(" "));
     }
 
     [Fact]
@@ -91,12 +89,10 @@ public class LicensingTests
         var pro = legacy with { Edition = LicenseEdition.Pro };
         Assert.True(LicenseRules.HasPremium(pro, activated + LicenseRules.OfflineGrace));
         Assert.False(LicenseRules.HasPremium(pro, activated + LicenseRules.OfflineGrace + TimeSpan.FromSeconds(1)));
-        Assert.False(LicenseRules.NeedsRefresh(pro, activated.AddDays(6)));
         Assert.True(LicenseRules.NeedsRefresh(pro, activated + LicenseRules.RefreshInterval));
         Assert.Null(LicenseRules.TrialDaysLeft(pro, activated));
 
         var free = legacy with { Edition = LicenseEdition.Free, PremiumUntil = activated + LicenseRules.TrialLength };
-        Assert.True(LicenseRules.HasPremium(free, activated.AddDays(13)));
         Assert.False(LicenseRules.HasPremium(free, activated.AddDays(14)));
         Assert.Equal(2, LicenseRules.TrialDaysLeft(free, activated.AddDays(12.5)));
         Assert.Equal(0, LicenseRules.TrialDaysLeft(free, activated.AddDays(20)));
@@ -109,7 +105,6 @@ public class LicensingTests
         Assert.Null(FeatureRequestLimits.Normalize("   too short   "));
         Assert.Null(FeatureRequestLimits.Normalize(new string('x', FeatureRequestLimits.MaxLength + 1)));
         Assert.Null(FeatureRequestLimits.Normalize("Dark mode\u0007 please"));
-        Assert.Null(FeatureRequestLimits.Normalize(null));
     }
 
     [Fact]

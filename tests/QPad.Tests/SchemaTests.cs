@@ -14,7 +14,6 @@ public class SchemaTests
         INSERT INTO customers (name) VALUES ('Ann'), ('Bob');
         """;
 
-    /// <summary>A new SQLite file under a fresh folder, with the given SQL run on it.</summary>
     internal static string CreateDatabase(string sql)
     {
         var path = Path.Combine(Directory.CreateTempSubdirectory("qpad").FullName, "shop.db");
@@ -26,38 +25,29 @@ public class SchemaTests
     {
         using var connection = new SqliteConnection($"Data Source={path};Pooling=False");
         connection.Open();
-        using var command = new SqliteCommand(sql, connection);
-        command.ExecuteNonQuery();
+        new SqliteCommand(sql, connection).ExecuteNonQuery();
     }
 
     private static SchemaSnapshot Build(RawSchema raw) =>
         new SchemaSnapshotBuilder(new NameResolver(), new TypeMapper(), TimeProvider.System)
             .Build(Guid.NewGuid(), DatabaseProvider.Sqlite, "/data/shop.db", raw);
 
+    private static IEnumerable<string> Describe(DbObject o) =>
+        o.Columns.Select(c => $"{c.PropertyName} {c.ClrType}{(c.IsPrimaryKey ? " key" : "")}{(c.IsIdentity ? " identity" : "")}{(c.IsForeignKey ? " fk" : "")}")
+            .Concat(o.Relations.Select(r => $"{r.Property}: {r.TargetTable} {r.Inverse} {r.CanBeNull} {string.Join(",", r.Columns)}={string.Join(",", r.TargetColumns)}"));
+
     [Fact]
     public async Task SqliteFileBuildsIntoANamedTypedRelatedSnapshot()
     {
-        var path = CreateDatabase(ShopSql);
-        var raw = await new SqliteSchemaReader().ReadAsync($"Data Source={path};Pooling=False");
+        var raw = await new SqliteSchemaReader().ReadAsync($"Data Source={CreateDatabase(ShopSql)};Pooling=False");
         var snapshot = Build(raw);
 
         Assert.Equal("ShopDb", snapshot.ContextClassName);
-        Assert.Equal(["big_orders", "customers", "orders"], snapshot.Objects.Select(o => o.Name));
-        var view = snapshot.Objects[0];
-        Assert.Equal((DbObjectKind.View, "BigOrder", "BigOrders"), (view.Kind, view.ClassName, view.ContextPropertyName));
-        var customer = snapshot.Objects[1];
-        Assert.Equal(["Id long key identity", "Name string", "Note string?"],
-            customer.Columns.Select(c => $"{c.PropertyName} {c.ClrType}{(c.IsPrimaryKey ? " key" : "")}{(c.IsIdentity ? " identity" : "")}"));
-        var order = snapshot.Objects[2];
-        Assert.True(order.Columns.Single(c => c.Name == "customer_id").IsForeignKey);
-        Assert.Equal("decimal?", order.Columns.Single(c => c.Name == "total").ClrType);
-
-        var reference = Assert.Single(order.Relations);
-        Assert.Equal(("Customer", "customers", false, false), (reference.Property, reference.TargetTable, reference.Inverse, reference.CanBeNull));
-        Assert.Equal(["customer_id", "id"], [.. reference.Columns, .. reference.TargetColumns]);
-        var collection = Assert.Single(customer.Relations);
-        Assert.Equal(("Orders", "orders", true), (collection.Property, collection.TargetTable, collection.Inverse));
-        Assert.Equal(["id", "customer_id"], [.. collection.Columns, .. collection.TargetColumns]);
+        Assert.Equal(["View big_orders BigOrder BigOrders", "Table customers Customer Customers", "Table orders Order Orders"],
+            snapshot.Objects.Select(o => $"{o.Kind} {o.Name} {o.ClassName} {o.ContextPropertyName}"));
+        Assert.Equal(["Id long key identity", "Name string", "Note string?", "Orders: orders True False id=customer_id"], Describe(snapshot.Objects[1]));
+        Assert.Equal(["Id long key identity", "CustomerId long fk", "Total decimal?", "Customer: customers False False customer_id=id"],
+            Describe(snapshot.Objects[2]));
 
         // Another connection, another time and the catalog in another order: the same hash.
         var shuffled = new RawSchema([.. raw.Objects.Reverse()], [.. raw.ForeignKeys.Reverse()]);
@@ -81,11 +71,9 @@ public class SchemaTests
             ("dbo", "Query", ["Id"]),
         ], DatabaseProvider.SqlServer);
 
-        var orders = objects[("dbo", "Orders")];
-        Assert.Equal(("Order", "Orders"), (orders.ClassName, orders.ContextPropertyName));
-        Assert.Equal(["OrderId", "OrderId1", "Order1"], orders.ColumnProperties.Values);
-        Assert.Equal(["Sales_Order Sales_Orders", "OrderStatus OrderStatuses", "Status Statuses", "Warehouse Warehouses", "Query1 Queries"],
-            objects.Values.Skip(1).Select(o => $"{o.ClassName} {o.ContextPropertyName}"));
+        Assert.Equal(["OrderId", "OrderId1", "Order1"], objects[("dbo", "Orders")].ColumnProperties.Values);
+        Assert.Equal(["Order Orders", "Sales_Order Sales_Orders", "OrderStatus OrderStatuses", "Status Statuses", "Warehouse Warehouses", "Query1 Queries"],
+            objects.Values.Select(o => $"{o.ClassName} {o.ContextPropertyName}"));
     }
 
     [Fact]
