@@ -92,7 +92,7 @@ public sealed class ScriptSource
         return segment.SourceStart + Math.Min(userOffset - segment.UserStart, segment.Length);
     }
 
-    private static int HeaderEnd(string code)
+    internal static int HeaderEnd(string code)
     {
         var root = (CompilationUnitSyntax)CSharpSyntaxTree.ParseText(code).GetRoot();
         return root.Usings.Count == 0 ? 0 : root.Usings[^1].Span.End;

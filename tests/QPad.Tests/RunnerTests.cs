@@ -1,0 +1,141 @@
+using System.Diagnostics;
+using System.Reflection;
+using System.Text.Json;
+using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.CSharp;
+using QPad.EfCore;
+using QPad.Export;
+using Xunit;
+
+namespace QPad.Tests;
+
+public class RunnerTests
+{
+    const string Script = """
+        using System;
+        using System.Threading.Tasks;
+        using QPad;
+        public static class Query
+        {
+            public static async Task Run()
+            {
+                await Task.Yield();
+                Console.Write("hello ");
+                Console.WriteLine("world");
+                42.Dump("answer");
+                new[] { new { Name = "a", Size = 1 } }.Dump();
+                if (Environment.GetEnvironmentVariable("FAIL") == "1") throw new InvalidOperationException("boom");
+            }
+        }
+        """;
+
+    [Fact]
+    public void RunnerReportsOutputDumpsAndTablesAsJsonLines()
+    {
+        var (exit, lines) = RunRunner(Compile(Script), ("QPAD_ENTRY", "Query|Run"));
+
+        Assert.Equal(0, exit);
+        Assert.Equal(["out", "dump", "table"], lines.Select(l => l.GetProperty("type").GetString()));
+        Assert.Equal("hello world", lines[0].GetProperty("text").GetString());
+        Assert.Equal("answer", lines[1].GetProperty("title").GetString());
+        Assert.Equal("<pre>42</pre>", lines[1].GetProperty("text").GetString());
+        var table = ExportTable.FromJson(lines[2].GetProperty("text").GetString()!)!;
+        Assert.Equal(["Name", "Size"], table.Columns);
+        Assert.Equal(new ExportCell("Int32", "1"), table.Rows[0][1]);
+    }
+
+    [Fact]
+    public void RunnerReportsTheScriptsExceptionAndExitsWithOne()
+    {
+        var (exit, lines) = RunRunner(Compile(Script), ("QPAD_ENTRY", "Query|Run"), ("FAIL", "1"));
+
+        Assert.Equal(1, exit);
+        var last = lines[^1];
+        Assert.Equal("exception", last.GetProperty("type").GetString());
+        Assert.Equal("System.InvalidOperationException", last.GetProperty("title").GetString());
+        Assert.Equal("boom", last.GetProperty("text").GetString());
+    }
+
+    [Fact]
+    public void RunnerExitsWithTwoWithoutAnAssemblyAndWithOneWithoutAnEntry()
+    {
+        Assert.Equal(2, RunRunner(null).Exit);
+        var (exit, lines) = RunRunner(Compile(Script), ("QPAD_ENTRY", "Query|Missing"));
+        Assert.Equal(1, exit);
+        Assert.Contains("no entry point", lines[^1].GetProperty("text").GetString());
+    }
+
+    [Fact]
+    public void ScriptDbLogsTheSqlItExecutes()
+    {
+        var logged = new List<string>();
+        SqlLog.Output = logged.Add;
+        using (var db = new ScriptDb(LinqToDB.ProviderName.SQLiteMS, "Data Source=:memory:"))
+            LinqToDB.Data.DataContextExtensions.Execute<long>(db, "SELECT 41 + 1");
+        SqlLog.Output = null;
+
+        Assert.Contains(logged, sql => sql.Contains("SELECT 41 + 1"));
+    }
+
+    [Fact]
+    public void CaptureSqlLogsEfCoreCommandsUntilDisposed()
+    {
+        var logged = new List<string>();
+        SqlLog.Output = logged.Add;
+        using var listener = new DiagnosticListener("Microsoft.EntityFrameworkCore");
+        var command = new Microsoft.Data.Sqlite.SqliteCommand("SELECT 1");
+        using (EfRunnerSupport.CaptureSql())
+            listener.Write("Microsoft.EntityFrameworkCore.Database.Command.CommandExecuting", new { Command = command });
+        listener.Write("Microsoft.EntityFrameworkCore.Database.Command.CommandExecuting", new { Command = command });
+        SqlLog.Output = null;
+
+        Assert.Equal(["SELECT 1"], logged);
+    }
+
+    [Fact]
+    public void ResolverFindsAssembliesInTheOutputFolderAndNativesForThisPlatform()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        string rid = (OperatingSystem.IsWindows() ? "win-" : OperatingSystem.IsMacOS() ? "osx-" : "linux-")
+            + System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture.ToString().ToLowerInvariant();
+        Directory.CreateDirectory(Path.Combine(folder, "runtimes", rid, "native"));
+        File.WriteAllText(Path.Combine(folder, "runtimes", rid, "native", "libdemo.so"), "");
+        File.WriteAllText(Path.Combine(folder, "Shop.Data.dll"), "");
+        File.WriteAllText(Path.Combine(folder, "Shop.deps.json"), $$"""
+            { "targets": { ".NETCoreApp,Version=v10.0": { "Demo/1.0.0": {
+                "runtime": { "lib/net10.0/Shop.Data.dll": {} },
+                "runtimeTargets": { "runtimes/{{rid}}/native/libdemo.so": { "rid": "{{rid}}", "assetType": "native" } } } } },
+              "libraries": { "Demo/1.0.0": { "type": "package", "path": "demo/1.0.0" } } }
+            """);
+
+        var resolver = new EfRunnerSupport.Resolver(Path.Combine(folder, "Shop.dll"));
+
+        Assert.Equal(Path.Combine(folder, "Shop.Data.dll"), resolver.ResolveAssembly(new AssemblyName("Shop.Data")));
+        Assert.Equal(Path.Combine(folder, "runtimes", rid, "native", "libdemo.so"), resolver.ResolveUnmanaged("demo"));
+        Assert.Null(resolver.ResolveAssembly(new AssemblyName("Other")));
+    }
+
+    static string Compile(string source)
+    {
+        var references = ((string)AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES")!).Split(Path.PathSeparator)
+            .Select(path => MetadataReference.CreateFromFile(path));
+        var compilation = CSharpCompilation.Create("script", [CSharpSyntaxTree.ParseText(source)], references,
+            new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary));
+        string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "script.dll");
+        Assert.True(compilation.Emit(path).Success);
+        return path;
+    }
+
+    static (int Exit, List<JsonElement> Lines) RunRunner(string? assembly, params (string Name, string Value)[] environment)
+    {
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true };
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "QPad.Runner.dll"));
+        if (assembly != null) start.ArgumentList.Add(assembly);
+        foreach (var (name, value) in environment) start.Environment[name] = value;
+        using var process = Process.Start(start)!;
+        var lines = process.StandardOutput.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries)
+            .Select(line => JsonDocument.Parse(line).RootElement).ToList();
+        process.WaitForExit();
+        return (process.ExitCode, lines);
+    }
+}
