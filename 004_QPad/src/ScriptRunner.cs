@@ -38,7 +38,7 @@ public sealed class ScriptRunner
         var references = new List<string>(assemblies);
         if (database?.Context is { } context) references.Add(context.Path);
         string? file = debug is null ? null : Path.Combine(Path.GetTempPath(), "QPad", "query_" + Guid.NewGuid().ToString("N") + ".dll");
-        var (compile, image) = await Task.Run(() => Compile(code, kind, database, references, file), ct);
+        var (compile, image, script) = await Task.Run(() => Compile(code, kind, database, references, file), ct);
         if (!compile.Success) return new RunResult(compile, false, clock.Elapsed);
 
         var start = new ProcessStartInfo
@@ -65,13 +65,14 @@ public sealed class ScriptRunner
         {
             start.Environment["QPAD_SCRIPT_FILE"] = file;
             start.Environment["QPAD_WAIT_FOR_DEBUGGER"] = "1";
+            if (script is not null) debug.UseScript(code, script, Path.ChangeExtension(file!, ".cs"));
             exitCode = await debug.RunAsync(start, line => onMessage(ResultMessage.Parse(line)), ct);
         }
         return new RunResult(compile, exitCode == 0, clock.Elapsed);
     }
 
-    /// <summary>Compiles the script; with a file, writes the assembly and its pdb there for the debugger.</summary>
-    static (CompileResult, byte[]?) Compile(string code, ScriptKind kind, ScriptDatabase? database, List<string> references, string? file)
+    /// <summary>Compiles the script; with a file, writes the assembly, its pdb and its source there for the debugger.</summary>
+    static (CompileResult, byte[]?, ScriptSource?) Compile(string code, ScriptKind kind, ScriptDatabase? database, List<string> references, string? file)
     {
         ScriptSource? script = kind == ScriptKind.Sql ? null : ScriptSource.Build(code, kind, database);
         var tree = CSharpSyntaxTree.ParseText(script?.Text ?? SqlProgram(code, database), new CSharpParseOptions(LanguageVersion.Latest),
@@ -98,14 +99,15 @@ public sealed class ScriptRunner
             diagnostics.Add(new CompileDiagnostic(offset, d.Location.SourceSpan.Length, before.Count(c => c == '\n') + 1,
                 offset - before.LastIndexOf('\n'), d.Id, d.GetMessage(), error));
         }
-        if (!emitted.Success) return (new CompileResult(false, diagnostics), null);
+        if (!emitted.Success) return (new CompileResult(false, diagnostics), null, script);
         if (file is not null)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(file)!);
             File.WriteAllBytes(file, image.ToArray());
             File.WriteAllBytes(Path.ChangeExtension(file, ".pdb"), pdb.ToArray());
+            File.WriteAllText(Path.ChangeExtension(file, ".cs"), tree.ToString());
         }
-        return (new CompileResult(true, diagnostics), image.ToArray());
+        return (new CompileResult(true, diagnostics), image.ToArray(), script);
     }
 
     /// <summary>The program a SQL tab runs as: the script handed to SqlScript with the tab's connection.</summary>

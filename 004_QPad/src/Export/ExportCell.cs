@@ -15,5 +15,6 @@ public sealed record ExportCell([property: JsonPropertyName("t")] string? Type,
     public static readonly ExportCell Empty = new(null, null);
 
     /// <summary>The formatted display text for this cell.</summary>
+    [JsonIgnore]
     public string Text => Value ?? "";
 }
