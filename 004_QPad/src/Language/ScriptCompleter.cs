@@ -1,0 +1,59 @@
+using Microsoft.CodeAnalysis.Completion;
+using QPad.Data;
+using QPad.Schema;
+
+namespace QPad;
+
+/// <summary>Completion for a tab: Roslyn's for C# kinds, SqlCompleter's for SQL.</summary>
+public static class ScriptCompleter
+{
+    private static readonly Dictionary<string, ClassificationKind> TagKinds = new()
+    {
+        ["Keyword"] = ClassificationKind.Keyword,
+        ["Class"] = ClassificationKind.Type,
+        ["Structure"] = ClassificationKind.Type,
+        ["Interface"] = ClassificationKind.Type,
+        ["Enum"] = ClassificationKind.Type,
+        ["Delegate"] = ClassificationKind.Type,
+        ["TypeParameter"] = ClassificationKind.Type,
+        ["Method"] = ClassificationKind.Method,
+        ["ExtensionMethod"] = ClassificationKind.Method,
+        ["Property"] = ClassificationKind.Property,
+        ["Event"] = ClassificationKind.Property,
+        ["Field"] = ClassificationKind.Field,
+        ["Constant"] = ClassificationKind.Field,
+        ["EnumMember"] = ClassificationKind.Field,
+        ["Local"] = ClassificationKind.Local,
+        ["RangeVariable"] = ClassificationKind.Local,
+        ["Parameter"] = ClassificationKind.Parameter,
+        ["Namespace"] = ClassificationKind.Namespace,
+    };
+
+    /// <summary>
+    /// The completions at offset in the user's text, or null where there are none. trigger is the character just
+    /// typed (null for an explicit request); a character that does not start completion there gives null. For C#
+    /// the list holds the tab's assembly references; for SQL it holds the names of the database's tables.
+    /// </summary>
+    public static async Task<CompletionResult?> GetAsync(string text, ScriptKind kind, int offset, List<string> references, ScriptDatabase? database, char? trigger, CancellationToken ct)
+    {
+        if (kind == ScriptKind.Sql)
+        {
+            var tables = references.Select(name => new DbObject("", name, DbObjectKind.Table, name, name, [], [])).ToList();
+            return SqlCompleter.Get(text, offset, tables, database?.Provider ?? DatabaseProvider.SqlServer, trigger);
+        }
+        if (ScriptWorkspace.Open(text, kind, references, database) is not { } script) return null;
+        var document = script.Document;
+        var service = CompletionService.GetService(document)!;
+        int position = script.Source.ToSource(offset);
+        var completionTrigger = trigger is { } c ? CompletionTrigger.CreateInsertionTrigger(c) : CompletionTrigger.Invoke;
+        if (trigger.HasValue && !service.ShouldTriggerCompletion(await document.GetTextAsync(ct), position, completionTrigger)) return null;
+        var list = await service.GetCompletionsAsync(document, position, completionTrigger, cancellationToken: ct);
+        if (list.ItemsList.Count == 0 || script.Source.ToUser(list.Span.Start) is not { } start) return null;
+        var items = list.ItemsList.Select(item => new CompletionEntry(
+            item.DisplayTextPrefix + item.DisplayText + item.DisplayTextSuffix,
+            item.Properties.TryGetValue("InsertionText", out var insertion) ? insertion : item.DisplayText,
+            item.Tags.Select(tag => TagKinds.GetValueOrDefault(tag)).FirstOrDefault(k => k != ClassificationKind.Plain),
+            async () => (await service.GetDescriptionAsync(document, item))?.Text ?? "")).ToList();
+        return new CompletionResult(start, items, list.SuggestionModeItem is not null);
+    }
+}
