@@ -1,0 +1,30 @@
+using System.Diagnostics;
+using QPad.Debugging;
+using Xunit;
+
+namespace QPad.Tests;
+
+public class DebuggerTests
+{
+    private static readonly string Adapter = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "DebugAdapter.exe" : "DebugAdapter");
+
+    [Fact]
+    public async Task AFailedRequestRaisesDapException()
+    {
+        await using var session = new DebugSession(Adapter, []);
+        var runner = new ProcessStartInfo(Path.Combine(Directory.CreateTempSubdirectory().FullName, "missing"));
+        var error = await Assert.ThrowsAsync<DapException>(() => session.RunAsync(runner, _ => { }, CancellationToken.None));
+        Assert.Equal("launch", error.Command);
+    }
+
+    [Fact]
+    public void ExpressionAtTakesTheMemberChainUpToTheIdentifier()
+    {
+        const string text = "var total = order.Lines.Count + 1.5;";
+        Assert.Equal("order.Lines", DebugSession.ExpressionAt(text, text.IndexOf("Lines") + 2));
+        Assert.Equal("order", DebugSession.ExpressionAt(text, text.IndexOf("order")));
+        Assert.Null(DebugSession.ExpressionAt(text, text.IndexOf('+')));
+        Assert.Null(DebugSession.ExpressionAt(text, text.IndexOf('5')));
+        Assert.Null(DebugSession.ExpressionAt(text, text.Length));
+    }
+}
