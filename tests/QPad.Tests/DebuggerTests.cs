@@ -9,6 +9,28 @@ public class DebuggerTests
     private static readonly string Adapter = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "DebugAdapter.exe" : "DebugAdapter");
 
     [Fact]
+    public async Task RunStopsAtTheBreakpointAndContinuesToTheEnd()
+    {
+        await using var session = new DebugSession(Adapter, [2]);
+        var stopped = new TaskCompletionSource<DebugStop>();
+        var finished = false;
+        session.Stopped += stopped.SetResult;
+        session.Finished += () => finished = true;
+        var messages = new List<ResultMessage>();
+        Task<RunResult> run = new ScriptRunner().RunAsync("Console.WriteLine(\"before\");\nConsole.WriteLine(\"after\");",
+            ScriptKind.CSharpStatements, messages.Add, CancellationToken.None, [], null, session);
+
+        DebugStop stop = await stopped.Task.WaitAsync(TimeSpan.FromSeconds(60));
+        Assert.Equal(2, stop.Current!.Line);
+        Assert.True(session.IsStopped);
+        Assert.Empty(messages);
+        await session.ContinueAsync();
+        Assert.True((await run.WaitAsync(TimeSpan.FromSeconds(60))).Completed);
+        Assert.True(finished);
+        Assert.Equal(["before", "after"], messages.Select(message => message.Text));
+    }
+
+    [Fact]
     public async Task AFailedRequestRaisesDapException()
     {
         await using var session = new DebugSession(Adapter, []);

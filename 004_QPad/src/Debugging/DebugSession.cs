@@ -39,7 +39,6 @@ public sealed class DebugSession : IAsyncDisposable
         this.onLine = onLine;
         adapter = Process.Start(new ProcessStartInfo(adapterPath) { RedirectStandardInput = true, RedirectStandardOutput = true })!;
         _ = ReadMessagesAsync(adapter.StandardOutput.BaseStream);
-        runner.Environment["QPAD_WAIT_FOR_DEBUGGER"] = "1";
         await RequestAsync("initialize", new { clientID = "qpad", adapterID = "coreclr", linesStartAt1 = true, columnsStartAt1 = true, pathFormat = "path" });
         await RequestAsync("launch", new { program = runner.FileName, args = runner.ArgumentList, cwd = runner.WorkingDirectory, env = runner.Environment });
         await SendBreakpointsAsync();
