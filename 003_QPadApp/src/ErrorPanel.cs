@@ -4,7 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
-using QPad.Window;
+using QPad.Themes;
 
 namespace QPad.App;
 

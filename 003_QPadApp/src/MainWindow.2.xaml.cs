@@ -28,15 +28,13 @@ using ICSharpCode.AvalonEdit.Highlighting;
 using Microsoft.Web.WebView2.Core;
 using QPad.App.Debugging;
 using QPad.App.SchemaTree;
-using QPad.Engine.Completions;
-using QPad.Engine.Nuget;
 using QPad.Licensing.Client;
 using QPad.Themes;
 using QPad.Updates;
 namespace QPad.App;
 public partial class MainWindow : Window
 {
-public MainWindow(ISettingsService settings, ISchemaService schemas, ContextAssemblyProvider contexts, INuGetSearchService search, IErrorReporter errors, IEnumerable<ISchemaReader> readers, ILogger<MainWindow> logger, LicenseService license, UpdateChecker updates, FeatureRequestClient featureRequests, EfConnectionService efContexts)
+public MainWindow(ISettingsService settings, ISchemaService schemas, ContextAssemblyProvider contexts, INuGetSearchService search, IErrorReporter errors, IEnumerable<ISchemaReader> readers, ILogger<MainWindow> logger, LicenseService license, UpdateChecker updates, FeatureRequestClient featureRequests, EfConnectionService efContexts, ScriptRunner runner)
 {
 this.efContexts = efContexts;
 Settings = settings;
@@ -46,14 +44,15 @@ this.updates = updates;
 this.errors = errors;
 this.search = search;
 resolver = new NuGetResolver(settings.NuGetSources, null);
-settings.NuGetSourcesChanged += NuGetSourcesChanged;
+settings.NuGetSourcesChanged += Settings_Changed;
 this.schemas = schemas;
 this.contexts = contexts;
 schemaReaders = [.. readers];
 this.logger = logger;
+_runner = runner;
 InitializeComponent();
 InitializePanels();
-license.Changed += LicenseChanged;
+license.Changed += OnExternalStateChanged;
 UpdateLicenseState();
 InputBindings.Add(new KeyBinding(ApplicationCommands.Close, Key.W, ModifierKeys.Control));
 InputBindings.Add(new KeyBinding(ApplicationCommands.New, Key.T, ModifierKeys.Control));
@@ -61,29 +60,31 @@ PreviewKeyDown += TabShortcuts_PreviewKeyDown;
 closingTabs = true;
 EditorTabs.Items.Add(NewTabItem);
 analysisTimer = new DispatcherTimer(DispatcherPriority.Background) { Interval = TimeSpan.FromMilliseconds(150) };
-analysisTimer.Tick += AnalysisTimer_Tick;
+analysisTimer.Tick += AnalyzeTimer_Tick;
 packagesTimer = new DispatcherTimer(DispatcherPriority.Background) { Interval = TimeSpan.FromMilliseconds(500) };
 packagesTimer.Tick += PackagesTimer_Tick;
 saveTimer = new DispatcherTimer(DispatcherPriority.Background) { Interval = TimeSpan.FromSeconds(1) };
-saveTimer.Tick += SaveTimer_Tick;
+saveTimer.Tick += AutoSaveTimer_Tick;
 ApplyWindowSettings();
 LoadConnections();
-InitializeResultsView();
+InitializeResultView();
 ThemeManager.Changed += ApplyTheme;
-Closed += WindowClosed;
+Closed += DetachThemeHandler;
+Closed += DisposeQueriesWatcher;
+Closing += OnClosing;
 RestoreTabs();
 if (!AllTabs.Any()) AddTab("Enumerable.Range(1, 5)\n    .Select(x => new { x, Square = x * x })\n    .Dump(\"Squares\");\n", ScriptKind.CSharpStatements, null, false);
 closingTabs = false;
-SizeChanged += WindowSizeChanged;
+SizeChanged += MainWindow_SizeChanged;
 LocationChanged += WindowLocationChanged;
-StateChanged += WindowStateChanged;
+StateChanged += WindowLocationChanged;
 // closingTabs stays true while the "+" item is added and tabs are restored, so selecting that item
 // during startup does not spawn an extra empty tab; it is cleared only after at least one real tab
 // exists.
 Loaded += WindowLoaded;
 }
-private EditorTab? Current => (EditorTabs?.SelectedItem as TabItem)?.Tag as EditorTab;
-private IEnumerable<EditorTab> AllTabs => EditorTabs.Items.OfType<TabItem>().Select(t => t.Tag).OfType<EditorTab>();
+private QueryTab? Current => (EditorTabs?.SelectedItem as TabItem)?.Tag as QueryTab;
+private IEnumerable<QueryTab> AllTabs => EditorTabs.Items.OfType<TabItem>().Select(t => t.Tag).OfType<QueryTab>();
 private void RestoreTabs()
 {
 foreach (var restored in Settings.Current.Tabs)
@@ -127,7 +128,7 @@ saveTimer.Start();
 private void SaveSettings()
 {
 var tabs = AllTabs.ToList();
-var tabSettings = tabs.Select(t => new TabSettings(t.Editor.Text, t.Kind, t.FilePath, t.Dirty, t.Packages.Length == 0 ? null : t.Packages.ToArray(), t.Assemblies.Length == 0 ? null : t.Assemblies.ToArray(), t.ConnectionId, t.Breakpoints.Lines.Count == 0 ? null : t.Breakpoints.Lines.ToArray(), t.CustomTitle)).ToList();
+var tabSettings = tabs.Select(t => new TabSettings(t.Kind, t.Editor.Text, t.FilePath, t.Dirty, t.Packages.Length == 0 ? null : t.Packages.ToArray(), t.Assemblies.Length == 0 ? null : t.Assemblies.ToArray(), t.ConnectionId, t.CustomTitle, t.Breakpoints.Lines.Count == 0 ? null : t.Breakpoints.Lines.ToArray())).ToList();
 // IndexOf gives -1 when the current tab is not in the list; Max turns that into the first tab.
 var activeTab = Current is { } active ? Math.Max(0, tabs.IndexOf(active)) : 0;
 Settings.Update(current => current with
@@ -186,8 +187,10 @@ Settings.Update(current => current with { Window = new WindowSettings(bounds.Lef
 private void SplitterDragCompleted(object sender, DragCompletedEventArgs e) => SaveWindowSettings();
 private async void OnClosing(object? _, CancelEventArgs e)
 {
+if (_shuttingDown) return;
 SaveWindowSettings();
 SaveSettings();
+_healthTimer.Stop();
 foreach (var tab in AllTabs)
 {
 if (tab.AssistantCts is not null)
@@ -202,27 +205,28 @@ await tab.Cts.CancelAsync();
 // token cannot hold the window open indefinitely.
 tab.CompletableTask = Task.WhenAny(tab.CompletableTask, Task.Delay(500));
 // Closing is cancelled while awaits are pending; the window is closed again once every tab's task
-// settles, and that second pass finds no Cts left, so it goes through.
+// settles, and that second pass is let through by _shuttingDown.
 e.Cancel = true;
 }
 if (e.Cancel && AllTabs.Select(tab => tab.CompletableTask).ToArray() is { Length: > 0 } tabs)
 {
 await Task.WhenAll(tabs);
+_shuttingDown = true;
 Close();
 return;
 }
 }
-private EditorTab AddTab(string code, ScriptKind kind, string? path, bool dirty, ImmutableArray<PackageRef> packages = default, ImmutableArray<string> assemblies = default, Guid? connectionId = null, string? title = null)
+private QueryTab AddTab(string code, ScriptKind kind, string? path, bool dirty, ImmutableArray<PackageRef> packages = default, ImmutableArray<string> assemblies = default, Guid? connectionId = null, string? title = null)
 {
 var editor = new TextEditor { FontFamily = new FontFamily("Consolas"), FontSize = 14, ShowLineNumbers = true, SyntaxHighlighting = HighlightingFor(kind), HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Text = code };
 ApplyEditorTheme(editor);
 var label = new TextBlock { VerticalAlignment = VerticalAlignment.Center, ToolTip = "Double-click to rename" };
 var renameBox = new TextBox { MinWidth = 80, Visibility = Visibility.Collapsed, VerticalAlignment = VerticalAlignment.Center };
 var closeButton = new Button { Content = "×", Margin = new Thickness(8, 0, 0, 0), Padding = new Thickness(4, 0, 4, 0), BorderThickness = new Thickness(0), Background = Brushes.Transparent, Focusable = false };
-EditorTab? created = null;
-// The navigation callback reads created lazily because the EditorTab does not exist yet; it is
+QueryTab? created = null;
+// The navigation callback reads created lazily because the QueryTab does not exist yet; it is
 // assigned before any error can be shown.
-var errorPanel = new ErrorPanel((line, column) => Navigation.Navigate(created!.Editor, line, column), RequestAssistance);
+var errorPanel = new ErrorPanel((line, column) => GoTo(created!, line, column), OpenReport);
 DockPanel.SetDock(errorPanel, Dock.Top);
 var tab = new TabItem
 {
@@ -238,7 +242,7 @@ var breakpointMargin = new BreakpointMargin(breakpoints);
 editor.TextArea.LeftMargins.Insert(0, breakpointMargin);
 var debugLines = new DebugLineRenderer(breakpoints);
 editor.TextArea.TextView.BackgroundRenderers.Add(debugLines);
-var item = new EditorTab
+var item = new QueryTab
 {
 Item = tab,
 Editor = editor,
@@ -261,7 +265,7 @@ CustomTitle = string.IsNullOrWhiteSpace(title) ? null : title,
 };
 tab.Tag = item;
 created = item;
-breakpoints.Changed += (_, _) => SaveSettings();
+breakpoints.Changed += (_, _) => { SaveSettings(); if (item.Debug is { } session) _ = SetBreakpointsOnDebuggerAsync(session, breakpoints.Lines); };
 label.MouseLeftButtonDown += (_, e) =>
 {
 if (e.ClickCount == 2) BeginRename(item, label, renameBox);
@@ -278,17 +282,19 @@ tab.PreviewMouseUp += (_, e) =>
 {
 if (e.ChangedButton == MouseButton.Middle && HasAncestor(tab, e.OriginalSource as DependencyObject)) CloseTab(item);
 };
-quickFixMargin.Activated += (_, _) => item.Editor.Focus();
+quickFixMargin.Activated += (_, _) => { item.Editor.Focus(); _ = ShowQuickFixesAsync(item); };
 editor.TextArea.Caret.PositionChanged += (_, _) => UpdateCaretPosition();
 editor.TextChanged += EditorTextChanged;
 editor.TextArea.TextEntering += TextEntering;
 editor.TextArea.TextEntered += TextEntered;
-editor.PreviewKeyDown += EditorPreviewKeyDown;
+var forwarder = new EditorEventForwarder(this, item);
+editor.PreviewKeyDown += forwarder.OnKeyDown;
 editor.TextArea.PreviewDragEnter += AllowEditorFileDrop;
 editor.TextArea.PreviewDragOver += AllowEditorFileDrop;
-editor.TextArea.PreviewDrop += DropInEditor;
-editor.MouseHover += ShowHover;
-editor.MouseHoverStopped += OnHoverStopped;
+editor.TextArea.PreviewDrop += forwarder.OnDrop;
+editor.MouseHover += forwarder.OnMouseHover;
+editor.MouseHoverStopped += forwarder.OnMouseHoverStopped;
+editor.GotFocus += forwarder.OnGotFocus;
 closeButton.Click += (_, _) => CloseTab(item);
 Refresh(item);
 // New tabs go just before the "+" item, which always stays last.
@@ -304,7 +310,7 @@ private static bool HasAncestor(TabItem root, DependencyObject? source)
 for (var current = source; current != null && current != root; current = VisualTreeHelper.GetParent(current)) if (current == root.Content) return false;
 return source != null;
 }
-private static void BeginRename(EditorTab tab, TextBlock label, TextBox box)
+private static void BeginRename(QueryTab tab, TextBlock label, TextBox box)
 {
 box.Text = tab.BaseTitle;
 label.Visibility = Visibility.Collapsed;
@@ -312,7 +318,7 @@ box.Visibility = Visibility.Visible;
 box.Focus();
 box.SelectAll();
 }
-private void EndRename(EditorTab tab, TextBlock label, TextBox box, bool commit)
+private void EndRename(QueryTab tab, TextBlock label, TextBox box, bool commit)
 {
 if (box.Visibility != Visibility.Visible) return;
 box.Visibility = Visibility.Collapsed;
@@ -342,13 +348,13 @@ next.Editor.Focus();
 e.Handled = true;
 }
 }
-private void Refresh(EditorTab tab)
+private void Refresh(QueryTab tab)
 {
 tab.Header.Text = tab.Title;
 tab.Header.ToolTip = tab.FilePath;
 ScheduleSave();
 }
-private bool CloseTab(EditorTab tab)
+private bool CloseTab(QueryTab tab)
 {
 // A tab with a running query cannot be closed; its cancellation source would be left running.
 if (tab.Cts is not null) { MessageBox.Show(this, "Stop the running query before closing its tab.", "QPad"); return false; }
@@ -391,13 +397,13 @@ if (Current is not { } tab) return;
 loadingScriptKind = true;
 ScriptKindBox.SelectedIndex = (int)tab.Kind;
 loadingScriptKind = false;
-CaretPosition.Text = tab.Status;
+StatusText.Text = tab.Status;
 UpdateConnection();
-ClearHover();
+HideQuickInfo();
 ShowTabOutput(tab);
-var connection = TabConnection(tab);
+var connection = ResolveConnection(tab);
 if (connection != null) SelectConnection(connection);
-UpdateRunState(true);
+RefreshToolbar(true);
 tab.Editor.Focus();
 SchedulePackages();
 }
@@ -408,17 +414,17 @@ var kind = (ScriptKind)ScriptKindBox.SelectedIndex;
 if (kind == tab.Kind) return;
 // Only C# statement or expression text is converted when switching to a program; T-SQL is kept as
 // is, and a null conversion also leaves the text untouched.
-if (kind == ScriptKind.CSharpProgram && tab.Kind != ScriptKind.TSqlScript && ScriptConverter.ToProgram(tab.Editor.Text, tab.Kind) is { } converted) tab.Editor.Document.Replace(0, tab.Editor.Document.TextLength, converted);
+if (kind == ScriptKind.CSharpProgram && tab.Kind != ScriptKind.Sql && ScriptConverter.ToProgram(tab.Editor.Text, tab.Kind) is { } converted) tab.Editor.Document.Replace(0, tab.Editor.Document.TextLength, converted);
 tab.Kind = kind;
 tab.Editor.SyntaxHighlighting = HighlightingFor(kind);
-currentCompletionWindow?.Close();
-currentOverloadWindow?.Close();
+completionWindow?.Close();
+insightWindow?.Close();
 tab.Dirty = true;
 Refresh(tab);
 SchedulePackages();
 }
 private static IHighlightingDefinition HighlightingFor(ScriptKind kind)
-=> HighlightingManager.Instance.GetDefinition(kind == ScriptKind.TSqlScript ? "TSQL" : "C#");
+=> HighlightingManager.Instance.GetDefinition(kind == ScriptKind.Sql ? "TSQL" : "C#");
 private void References_Click(object sender, RoutedEventArgs e)
 {
 if (Current is not { } tab) return;
@@ -440,6 +446,7 @@ ApplyEditorTheme(tab.Editor);
 tab.ErrorBox.ApplyTheme();
 }
 ApplyResultsTheme();
+Settings.Update(s => s with { Theme = ThemeManager.Setting, EditorTheme = ThemeManager.EditorTheme.Id });
 }
 private static void ApplyEditorTheme(TextEditor editor)
 {

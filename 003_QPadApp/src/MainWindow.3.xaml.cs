@@ -25,16 +25,16 @@ public partial class MainWindow : Window
     private static readonly Brush AccentBrush = new SolidColorBrush(Color.FromRgb(0x4F, 0x4F, 0xE0));
     private static readonly TimeSpan AutoSaveDelay = TimeSpan.FromSeconds(4);
 
-    private bool? ShowLicenseDialog() => new LicenseDialog(nr) { Owner = this }.ShowDialog();
+    private bool? ShowLicenseDialog() => new LicenseDialog(license) { Owner = this }.ShowDialog();
 
     private void ShowFeatureRequest()
     {
         // Without a current certificate no email is known, so the feature request dialog is not
         // shown at all.
-        var certificate = nr.Current;
+        var certificate = license.Current;
         if (certificate is not null)
         {
-            new FeatureRequestDialog(ns, certificate.Email) { Owner = this }.ShowDialog();
+            new FeatureRequestDialog(featureRequests, certificate.Email) { Owner = this }.ShowDialog();
         }
     }
 
@@ -44,11 +44,11 @@ public partial class MainWindow : Window
     /// </summary>
     private void QueriesReloadTimer_Tick(object? sender, EventArgs e)
     {
-        mo.Stop();
-        ReloadQueries();
+        queriesReloadTimer.Stop();
+        RefreshQueryTree();
     }
 
-    private void DisposeQueriesWatcher(object? sender, EventArgs e) => mn?.Dispose();
+    private void DisposeQueriesWatcher(object? sender, EventArgs e) => queriesWatcher?.Dispose();
 
     /// <summary>
     /// File system events arrive on a worker thread; marshalling to the dispatcher lets the reload
@@ -81,39 +81,39 @@ public partial class MainWindow : Window
     private bool? ShowAboutDialog() => new AboutDialog(QPad.Licensing.Client.LicenseEnvironment.Default.AppVersion) { Owner = this }.ShowDialog();
 
     /// <summary>
-    /// One-shot debounce: completion hints are computed only for the sheet current when the timer
+    /// One-shot debounce: the quick-fix bulb is updated only for the sheet current when the timer
     /// fires, at its present caret.
     /// </summary>
     private void CompletionTimer_Tick(object? sender, EventArgs e)
     {
-        mw.Stop();
+        marginTimer.Stop();
         var sheet = Current;
         if (sheet != null)
         {
-            HintCompletion(sheet, sheet.Editor.CaretOffset);
+            _ = UpdateFixBulbAsync(sheet, sheet.Editor.CaretOffset);
         }
     }
 
     /// <summary>
-    /// The grid page receives one JSON object with a boolean patch flag and the html; with patch
-    /// true the page is expected to update in place rather than replace.
+    /// The grid page receives one JSON object with a boolean reset flag and the html; with reset
+    /// true the page clears what it shows before appending the html.
     /// </summary>
-    internal static void PostGrid(CoreWebView2 web, bool patch, string html)
-        => web.PostWebMessageAsJson(JsonSerializer.Serialize(new { patch, html }));
+    internal static void PostGrid(CoreWebView2 web, bool reset, string? html)
+        => web.PostWebMessageAsJson(JsonSerializer.Serialize(new { reset, html }));
 
     /// <summary>
     /// Package sources may have changed, so a new resolver is built from the current settings and
-    /// the cached entries in ly are dropped.
+    /// the cached entries in _packageCache are dropped.
     /// </summary>
     private void Settings_Changed(object? sender, EventArgs e)
     {
-        nu = new NuGetResolver(ni.NuGetSources, null);
-        ly.Clear();
+        resolver = new NuGetResolver(Settings.NuGetSources, null);
+        _packageCache.Clear();
     }
 
-    private void OnExternalStateChanged(object? sender, EventArgs e) => Dispatcher.Invoke(RefreshState);
+    private void OnExternalStateChanged(object? sender, EventArgs e) => Dispatcher.Invoke(UpdateLicenseState);
 
-    private void OnResultsChanged(object? sender, EventArgs e) => RenderGrid(false);
+    private void OnResultsChanged(object? sender, EventArgs e) => UpdateResultsView(false);
 
     /// <summary>
     /// Analysis runs for whichever sheet is current at tick time; with no sheet the tick only stops
@@ -121,21 +121,21 @@ public partial class MainWindow : Window
     /// </summary>
     private void AnalyzeTimer_Tick(object? sender, EventArgs e)
     {
-        nw.Stop();
+        analysisTimer.Stop();
         var sheet = Current;
         if (sheet != null)
         {
-            Analyze(sheet);
+            _ = AnalyzeAsync(sheet);
         }
     }
 
     private void AutoSaveTimer_Tick(object? sender, EventArgs e)
     {
-        nx.Stop();
-        AutoSave();
+        saveTimer.Stop();
+        SaveSettings();
     }
 
-    private void DetachThemeHandler(object? sender, EventArgs e) => ThemeManager.Changed -= OnThemeChanged;
+    private void DetachThemeHandler(object? sender, EventArgs e) => ThemeManager.Changed -= ApplyTheme;
 
     /// <summary>
     /// Tab header text measurement depends on available width, which changes with the window size
@@ -149,32 +149,32 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// A navigation marks the grid page fresh, so the success flag is kept and a render is forced
-    /// in patch mode once the page can accept messages.
+    /// with a reset once the page can accept messages.
     /// </summary>
     private void Grid_NavigationCompleted(object? sender, CoreWebView2NavigationCompletedEventArgs e)
     {
-        mz = e.IsSuccess;
-        RenderGrid(true);
+        resultsPageReady = e.IsSuccess;
+        UpdateResultsView(true);
     }
 
-    private sealed partial class bm
+    private sealed partial class QueryTab
     {
         public required TabItem Item { get; init; }
         public required TextEditor Editor { get; init; }
         public required TextBlock Header { get; init; }
         public int Number { get; init; }
-        public ScriptKind Kind { get => pz; set => pz = value; }
+        public ScriptKind Kind { get => kind; set => kind = value; }
         public string? FilePath { get; set; }
         public string? CustomTitle { get; set; }
-        public ImmutableArray<PackageRef> Packages { get => qb; set => qb = value; }
-        public ImmutableArray<string> Assemblies { get => qc; set => qc = value; }
+        public ImmutableArray<PackageRef> Packages { get => packages; set => packages = value; }
+        public ImmutableArray<string> Assemblies { get => assemblies; set => assemblies = value; }
         public System.Guid? ConnectionId { get; set; }
         public bool Dirty { get; set; }
-        public ResultLog Output => qf;
-        public StringBuilder Sql => qg;
-        public string? Status { get => B; set => B = value; }
+        public ResultLog Output => log;
+        public StringBuilder Sql => output;
+        public string? Status { get => statusText; set => statusText = value; }
         public CancellationTokenSource? Cts { get; set; }
-        public string? RunCode { get => b; set => b = value; }
+        public string? RunCode { get => statusDetail; set => statusDetail = value; }
         public required DiagnosticMarkers Markers { get; init; }
         public required SemanticColorizer Colors { get; init; }
         public required ErrorPanel ErrorBox { get; init; }
@@ -187,9 +187,10 @@ public partial class MainWindow : Window
         public DebugSession? Debug { get; set; }
         public DebugStop? Stop { get; set; }
         public DebugFrame? Frame { get; set; }
-        public List<AssistantTurn> AssistantHistory => qu;
-        public StackPanel AssistantTranscript => qv;
+        public List<AssistantTurn> AssistantHistory => assistantTurns;
+        public StackPanel AssistantTranscript => assistantPanel;
         public CancellationTokenSource? AssistantCts { get; set; }
+        public Task CompletableTask { get; set; } = Task.CompletedTask;
         /// <summary>The tab's title before the dirty marker.</summary>
         public string BaseTitle => CustomTitle ?? (FilePath is { } path ? Path.GetFileNameWithoutExtension(path) : $"Query {Number}");
         /// <summary>

@@ -44,7 +44,7 @@ public partial class MainWindow : Window
 		"(```csharp or ```sql), complete enough to replace the query or paste in. Keep explanations short. Do not invent\r\n" +
 		"tables or columns: use the schema you are given, and say so when something the user asks for is not in it.";
 
-	private sealed partial class p
+	private sealed partial class EditorEventForwarder(MainWindow window, QueryTab tab)
 	{
 		internal void OnKeyDown(object? sender, KeyEventArgs source)
 		{
@@ -53,49 +53,49 @@ public partial class MainWindow : Window
 			if (source.Key == Key.Space && Keyboard.Modifiers == ModifierKeys.Control)
 			{
 				source.Handled = true;
-				_ = ud.ShowCompletionAsync(ue, null, false);
+				_ = window.ShowCompletionAsync(tab, null, false);
 			}
 			else if (source.Key == Key.Space && Keyboard.Modifiers == (ModifierKeys.Control | ModifierKeys.Shift))
 			{
 				source.Handled = true;
-				_ = ud.ShowSignatureHelpAsync(ue, true);
+				_ = window.ShowParameterInfoAsync(tab, true);
 			}
 			else if ((source.Key == Key.Decimal || source.Key == Key.OemPeriod) && Keyboard.Modifiers == ModifierKeys.Control)
 			{
 				source.Handled = true;
-				ud.HideQuickInfo();
-				ud.completionWindow?.Close();
-				_ = ud.ShowCodeActionsAsync(ue);
+				window.HideQuickInfo();
+				window.completionWindow?.Close();
+				_ = window.ShowCodeActionsAsync(tab);
 			}
 		}
 
 		internal void OnDrop(object sender, DragEventArgs source)
 		{
-			ud.OnEditorDrop(ue, source);
+			window.OnEditorDrop(tab, source);
 		}
 
 		internal void OnMouseHover(object sender, MouseEventArgs source)
 		{
-			_ = ud.ShowQuickInfoAsync(ue, source);
+			_ = window.ShowHoverAsync(tab, source);
 		}
 
 		internal void OnMouseHoverStopped(object sender, MouseEventArgs source)
 		{
-			ud.HideQuickInfo();
+			window.HideQuickInfo();
 		}
 
 		internal void OnGotFocus(object sender, RoutedEventArgs source)
 		{
-			ud.ActivateDocument(ue);
+			window.ActivateDocument(tab);
 		}
 	}
 
-	private void ReplaceWithAssistantCode(TabDocument document, string code)
+	private void ReplaceWithAssistantCode(QueryTab document, string code)
 	{
 		UseAssistantCode(document, code, false);
 	}
 
-	private void InsertAssistantCode(TabDocument document, string code)
+	private void InsertAssistantCode(QueryTab document, string code)
 	{
 		UseAssistantCode(document, code, true);
 	}
@@ -103,7 +103,7 @@ public partial class MainWindow : Window
 	private void CopyAssistantCode(string code)
 	{
 		Clipboard.SetText(code);
-		statusText.Text = "Copied the code to the clipboard.";
+		StatusText.Text = "Copied the code to the clipboard.";
 	}
 
 	private static RoutedEventHandler ToRoutedHandler(Action action)
@@ -135,16 +135,16 @@ public partial class MainWindow : Window
 		ConnectionNode? node = FindConnectionNode(e.ConnectionId);
 		if (node != null)
 		{
-			_ = RefreshConnectionAsync(node, true);
+			_ = LoadSchemaAsync(node, true);
 		}
 		// A rebuilt project reloads the context only for the current tab when it uses that
 		// connection; other tabs pick it up when shown.
 		if (Current?.ConnectionId == e.ConnectionId)
 		{
-			ConnectionSettings? settings = GetConnectionSettings(Current);
+			ConnectionSettings? settings = ResolveConnection(Current);
 			if (settings != null)
 			{
-				_ = ReloadContextAsync(settings);
+				_ = PrepareScriptContextAsync(settings);
 			}
 		}
 	}
@@ -154,7 +154,7 @@ public partial class MainWindow : Window
 		return node.Id == id;
 	}
 
-	private static bool UsesConnection(TabDocument document, ConnectionSettings settings)
+	private static bool UsesConnection(QueryTab document, ConnectionSettings settings)
 	{
 		return document.ConnectionId == settings.Id;
 	}
@@ -172,7 +172,7 @@ public partial class MainWindow : Window
 
 	private void UseConnectionInCurrentTab(ConnectionNode node)
 	{
-		TabDocument? document = Current;
+		QueryTab? document = Current;
 		if (document != null)
 		{
 			SetDocumentConnection(document, node.Id);
@@ -181,7 +181,7 @@ public partial class MainWindow : Window
 
 	private void RefreshConnectionNode(ConnectionNode node)
 	{
-		_ = RefreshConnectionAsync(node, true);
+		_ = LoadSchemaAsync(node, true);
 	}
 
 	private void EditConnectionNode(ConnectionNode node)
@@ -199,16 +199,16 @@ public partial class MainWindow : Window
 		return efContexts.GetContext(settings);
 	}
 
-	private void OnDebugStop(TabDocument document, DebugSession session, DebugStop stop)
+	private void OnDebugStop(QueryTab document, DebugSession session, DebugStop stop)
 	{
 		// Debugger callbacks may come from another thread, so the UI work is marshalled to the
 		// dispatcher.
 		Dispatcher.InvokeAsync(() => ShowDebugStop(document, session, stop));
 	}
 
-	private void OnDebugSessionFinished(TabDocument document, DebugSession session)
+	private void OnDebugSessionFinished(QueryTab document, DebugSession session)
 	{
-		Dispatcher.InvokeAsync(() => EndDebugSession(document, session));
+		Dispatcher.InvokeAsync(() => EndDebugView(document));
 	}
 
 	private static VariableNode CreateVariableNode(DebugSession session, DebugVariable variable)
@@ -223,7 +223,7 @@ public partial class MainWindow : Window
 		if (completionWindow == window)
 		{
 			completionWindow = null;
-			completionTarget = null;
+			activeCompletionResult = null;
 		}
 	}
 
@@ -252,7 +252,7 @@ public partial class MainWindow : Window
 		return ScriptInsight.GetQuickInfoAsync(documentText, kind, index, knownTables, database, default(CancellationToken));
 	}
 
-	private async Task AnalyzeAsync(TabDocument document)
+	private async Task AnalyzeAsync(QueryTab document)
 	{
 		// Each call cancels the analysis still running for this document, so only the most recent
 		// edit's results are applied.
@@ -270,7 +270,7 @@ public partial class MainWindow : Window
 		}
 		try
 		{
-			(List<string> knownTables, ScriptDatabase scriptDatabase) = await GetCompletionTablesAsync(document);
+			(List<string> knownTables, ScriptDatabase scriptDatabase) = await ResolveReferencesAsync(document);
 			// Classification starts here and is awaited only after the diagnostics are applied, so
 			// both run at once and the error markers are not held back by colouring.
 			Task<IReadOnlyList<ClassifiedRange>> colors = Task.Run(() => ScriptClassifier.ClassifyAsync(text, kind, knownTables, scriptDatabase, cancellationTokenSource.Token), cancellationTokenSource.Token);
@@ -301,14 +301,14 @@ public partial class MainWindow : Window
 		}
 	}
 
-	private async Task GetAssistantAnswerAsync(TabDocument document, string question)
+	private async Task GetAssistantAnswerAsync(QueryTab document, string question)
 	{
 		if (!license.HasPremium)
 		{
 			AssistantMessage(document, "The AI assistant is a Pro feature: Pro, Educational or the Free trial. Click the license link at the top right.", ForegroundBrush);
 			return;
 		}
-		AssistantConfig? assistantConfig = settingsStore.Assistant;
+		AssistantConfig? assistantConfig = Settings.Assistant;
 		// Settings are offered only when the configuration is missing or incomplete; cancelling
 		// the dialog ends the request silently.
 		if ((assistantConfig == null || !assistantConfig.IsComplete) && !ShowAssistantSettings())
@@ -317,7 +317,7 @@ public partial class MainWindow : Window
 		}
 		// The settings dialog may have changed or still not completed the configuration, so the
 		// stored value is read again and checked.
-		assistantConfig = settingsStore.Assistant;
+		assistantConfig = Settings.Assistant;
 		if (assistantConfig == null || !assistantConfig.IsComplete)
 		{
 			AssistantMessage(document, "Set up the assistant with a provider and your API key first (AI assistant settings…).", ForegroundBrush);
@@ -409,7 +409,7 @@ public partial class MainWindow : Window
 	{
 		// The skipped version is passed in so the checker returns null for it and no dialog
 		// appears.
-		AvailableUpdate? update = await updateChecker.CheckAsync(settingsStore.Current.SkippedUpdateVersion, default(CancellationToken));
+		AvailableUpdate? update = await updates.CheckAsync(Settings.Current.SkippedUpdateVersion, default(CancellationToken));
 		if (update == null)
 		{
 			return;
@@ -423,7 +423,7 @@ public partial class MainWindow : Window
 		// next check.
 		if (dialog.Choice == UpdateChoice.Skip)
 		{
-			settingsStore.Update((UserSettings settings) => SkipUpdate(settings, update));
+			Settings.Update((UserSettings settings) => SkipUpdate(settings, update));
 		}
 	}
 }

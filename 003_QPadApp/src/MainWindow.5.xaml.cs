@@ -13,7 +13,6 @@ using QPad.Context;
 using QPad.Data;
 using QPad.Debugging;
 using QPad.EfCore;
-using QPad.Engine;
 using QPad.Schema;
 using QPad.Settings;
 
@@ -22,7 +21,7 @@ namespace QPad.App;
 public partial class MainWindow : Window
 {
     /// <summary>Collects the code fixes, missing names and known package suggestions at a position in a tab's script.</summary>
-    private async Task<QuickFixSet> GetQuickFixesAsync(string text, int position, ScriptTab tab)
+    private async Task<QuickFixSet> GetQuickFixesAsync(string text, int position, QueryTab tab)
     {
         ScriptKind kind = tab.Kind;
         // SQL scripts get no code fixes, so an empty set is returned without resolving references.
@@ -38,7 +37,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Runs a debugger command on the tab's session, if any; protocol and I/O failures are only logged.</summary>
-    private async Task RunDebuggerAsync(ScriptTab tab, Func<DebugSession, Task> action)
+    private async Task RunDebuggerAsync(QueryTab tab, Func<DebugSession, Task> action)
     {
         if (tab.Debug is not { } session) return;
         try
@@ -47,30 +46,30 @@ public partial class MainWindow : Window
         }
         catch (Exception ex) when (ex is DapException or IOException or InvalidOperationException)
         {
-            _logger.LogInformation("Debugger step failed: {Message}", ex.Message);
+            logger.LogInformation("Debugger step failed: {Message}", ex.Message);
         }
     }
 
     /// <summary>The assemblies a tab's script references, plus the cached database context of its connection.</summary>
-    private async Task<(List<string> References, ScriptDatabase? Database)> ResolveReferencesAsync(ScriptTab tab)
+    private async Task<(List<string> References, ScriptDatabase? Database)> ResolveReferencesAsync(QueryTab tab)
     {
         // Assembly paths whose files no longer exist are skipped.
         var references = tab.Assemblies.Where(File.Exists).ToList();
         references.AddRange(await ResolvePackagesAsync(tab.Packages, CancellationToken.None));
 
         ScriptDatabase? database = null;
-        ConnectionSettings? connection = ConnectionFor(tab);
+        ConnectionSettings? connection = ResolveConnection(tab);
         if (connection is not null)
         {
             if (connection.EfCore is not null)
             {
-                EfScriptContext? efContext = _efContexts.TryGetCached(connection.Id);
+                EfScriptContext? efContext = efContexts.TryGetCached(connection.Id);
                 // Quick fixes use only an EF Core context that is already cached and pass an empty
                 // connection string; nothing is loaded here, and with no cached context the script
                 // is analyzed with no database.
                 if (efContext is not null) database = ScriptDatabase.ForEfCore("", efContext);
             }
-            else if (_contextAssemblies.TryGetCached(connection.Id) is { } context)
+            else if (contexts.TryGetCached(connection.Id) is { } context)
             {
                 database = new ScriptDatabase(connection.BuildConnectionString(), connection.Provider, context, null);
             }
@@ -79,13 +78,13 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Formats a C# tab's document; SQL is left untouched.</summary>
-    private async Task FormatDocumentAsync(ScriptTab tab)
+    private async Task FormatDocumentAsync(QueryTab tab)
     {
         string text = tab.Editor.Text;
         ScriptKind kind = tab.Kind;
         if (kind == ScriptKind.Sql)
         {
-            ShowStatus(tab, "Format Document is for C#; SQL is left as you wrote it.");
+            SetStatus(tab, "Format Document is for C#; SQL is left as you wrote it.");
             return;
         }
 
@@ -96,8 +95,8 @@ public partial class MainWindow : Window
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
-            _logger.LogWarning(ex, "Formatting failed");
-            ShowStatus(tab, "Formatting failed: " + ex.Message);
+            logger.LogWarning(ex, "Formatting failed");
+            SetStatus(tab, "Formatting failed: " + ex.Message);
             return;
         }
 
@@ -113,24 +112,24 @@ public partial class MainWindow : Window
     {
         if (connection.EfCore is not null)
         {
-            EfScriptContext efContext = await Task.Run(() => _efContexts.Load(connection), cancellation);
+            EfScriptContext efContext = await Task.Run(() => efContexts.Load(connection), cancellation);
             return ScriptDatabase.ForEfCore(connection.BuildScriptConnectionString(), efContext);
         }
 
-        ContextAssembly context = await _contextAssemblies.GetAsync(connection.Id, cancellation);
+        ContextAssembly context = await contexts.GetAsync(connection.Id, cancellation);
         return new ScriptDatabase(connection.BuildConnectionString(), connection.Provider, context, null);
     }
 
     /// <summary>Installs a suggested NuGet package into a tab and adds its namespace import.</summary>
-    private async Task InstallPackageAsync(ScriptTab tab, PackageSuggestion suggestion)
+    private async Task InstallPackageAsync(QueryTab tab, PackageSuggestion suggestion)
     {
-        ShowStatus(tab, "Installing " + suggestion.PackageId + "…");
+        SetStatus(tab, "Installing " + suggestion.PackageId + "…");
         try
         {
             string? sourceUrl = suggestion.SourceUrl;
             NuGetResolver resolver = sourceUrl is not null
-                ? new NuGetResolver(_settings.NuGetSources.OrderBy(s => s.Url == sourceUrl ? 0 : 1).ToList(), null)
-                : _nuget;
+                ? new NuGetResolver(Settings.NuGetSources.OrderBy(s => s.Url == sourceUrl ? 0 : 1).ToList(), null)
+                : resolver;
             // An explicit version wins; otherwise the latest version is looked up with false
             // passed for the second argument, and a package found in no source becomes an
             // InvalidOperationException, so it is reported by the catch below like any other
@@ -148,8 +147,8 @@ public partial class MainWindow : Window
             // up last.
             tab.Packages = [.. tab.Packages.Where(p => !string.Equals(p.Id, suggestion.PackageId, StringComparison.OrdinalIgnoreCase)), reference];
             tab.Dirty = true;
-            UpdateTabHeader(tab);
-            SaveSession();
+            Refresh(tab);
+            SaveSettings();
 
             if (suggestion.Namespace is { } ns)
             {
@@ -160,16 +159,16 @@ public partial class MainWindow : Window
             // The package panel shows only the current tab, so it is refreshed only when the
             // installed tab is the one on screen.
             if (ReferenceEquals(tab, Current)) RefreshPackagePanel();
-            ShowStatus(tab, $"Added NuGet package {suggestion.PackageId} {version}.");
+            SetStatus(tab, $"Added NuGet package {suggestion.PackageId} {version}.");
         }
         catch (Exception ex) when (ex is InvalidOperationException or HttpRequestException or FatalProtocolException)
         {
-            ShowStatus(tab, "Could not install " + suggestion.PackageId + ": " + ex.Message);
+            SetStatus(tab, "Could not install " + suggestion.PackageId + ": " + ex.Message);
         }
     }
 
     /// <summary>Shows the locals of a debug frame, unless the tab has moved on to another frame meanwhile.</summary>
-    private async Task LoadLocalsAsync(ScriptTab tab, DebugFrame frame)
+    private async Task LoadLocalsAsync(QueryTab tab, DebugFrame frame)
     {
         DebugSession? session = tab.Debug;
         if (session is null) return;
@@ -179,7 +178,7 @@ public partial class MainWindow : Window
             // The locals request can finish after the user selected another frame; showing them
             // then would put stale variables under the new frame.
             if (tab.Frame != frame) return;
-            LocalsTree.ItemsSource = locals.Select(v => new VariableNode(session, v)).ToList();
+            LocalsTree.ItemsSource = locals.Select(v => CreateVariableNode(session, v)).ToList();
         }
         catch (Exception ex) when (ex is DapException or IOException or InvalidOperationException)
         {
@@ -195,13 +194,13 @@ public partial class MainWindow : Window
         try
         {
             SchemaSnapshot snapshot = refresh
-                ? await _schemaService.RefreshAsync(node.Id)
-                : await _schemaService.GetAsync(node.Id);
+                ? await schemas.RefreshAsync(node.Id)
+                : await schemas.GetAsync(node.Id);
             node.SetSnapshot(snapshot);
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
-            _logger.LogInformation("Schema for {ConnectionId} not available: {Message}", node.Id, ex.Message);
+            logger.LogInformation("Schema for {ConnectionId} not available: {Message}", node.Id, ex.Message);
         }
     }
 }

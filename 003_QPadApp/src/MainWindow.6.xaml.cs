@@ -9,28 +9,25 @@ using ICSharpCode.AvalonEdit.Search;
 using Microsoft.Extensions.Logging;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
-using QPad.Components.Completion;
 using QPad.Context;
 using QPad.Data;
 using QPad.Debugging;
 using QPad.EfCore;
-using QPad.Engine;
-using QPad.Results;
 
 namespace QPad.App;
 
 public partial class MainWindow : Window
 {
-    private async Task<IReadOnlyList<PackageSuggestion>> FindPackageSuggestionsAsync(ScriptTab tab, QuickFixSet fixes)
+    private async Task<IReadOnlyList<PackageSuggestion>> FindPackageSuggestionsAsync(QueryTab tab, QuickFixSet fixes)
     {
         // When no search is needed, or the search times out, only the packages already known to
         // the fix set are offered.
         if (!PackageFinder.NeedsSearch(fixes.MissingNames)) return fixes.KnownPackages;
-        statusText.Text = "Searching NuGet for a package…";
+        StatusText.Text = "Searching NuGet for a package…";
         using CancellationTokenSource cts = new(PackageSearchTimeout);
         try
         {
-            return await PackageFinder.FindAsync(_nuGetClient, _settings.NuGetSources, fixes.MissingNames,
+            return await PackageFinder.FindAsync(search, Settings.NuGetSources, fixes.MissingNames,
                 tab.Packages, cts.Token);
         }
         catch (OperationCanceledException)
@@ -47,19 +44,19 @@ public partial class MainWindow : Window
             {
                 // The EF context is loaded on a worker thread, keeping the UI thread free while it
                 // loads.
-                await Task.Run(() => LoadEfContext(connection));
+                await Task.Run(() => GetEfContext(connection));
             }
             else
             {
-                await _contextCache.GetAsync(connection.Id);
+                await contexts.GetAsync(connection.Id);
             }
             // OnContextReady runs only when loading succeeds; a failure is logged at information
             // level and the run itself reports any later problem.
-            OnContextReady();
+            RefreshCurrentContext();
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
-            _logger.LogInformation("Script context for {ConnectionId} not available: {Message}", connection.Id, ex.Message);
+            logger.LogInformation("Script context for {ConnectionId} not available: {Message}", connection.Id, ex.Message);
         }
     }
 
@@ -67,15 +64,15 @@ public partial class MainWindow : Window
     {
         try
         {
-            await _license.RefreshIfDueAsync();
+            await license.RefreshIfDueAsync();
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
-            _logger.LogWarning(ex, "The license could not be refreshed");
+            logger.LogWarning(ex, "The license could not be refreshed");
         }
         // Runs whether or not the refresh failed, so the UI always shows the current license
         // state.
-        UpdateLicenseUi();
+        UpdateLicenseState();
     }
 
     private async Task<IReadOnlyList<string>> ResolvePackagesAsync(ImmutableArray<PackageRef> packages, CancellationToken ct)
@@ -86,7 +83,7 @@ public partial class MainWindow : Window
         // different order resolve again under a separate key.
         string key = string.Join("|", packages.Select(p => p.ToString()));
         if (_packageCache.TryGetValue(key, out IReadOnlyList<string>? cached)) return cached;
-        IReadOnlyList<string> resolved = await _packageResolver.ResolveAsync(packages, ct);
+        IReadOnlyList<string> resolved = await resolver.ResolveAsync(packages, ct);
         _packageCache[key] = resolved;
         return resolved;
     }
@@ -95,17 +92,17 @@ public partial class MainWindow : Window
     /// Only one run per tab at a time: a non-null Cts marks a run in progress, and the finally
     /// block clears it, so a second request while running is ignored.
     /// </summary>
-    private async Task RunTabAsync(ScriptTab tab)
+    private async Task RunTabAsync(QueryTab tab)
     {
         if (tab.Cts != null) return;
-        if (!_license.HasPremium)
+        if (!license.HasPremium)
         {
             string? blocked;
             // Without premium, C# and F# tabs are blocked only when their connection uses an EF
             // Core DbContext; SQL tabs are always blocked.
             if (tab.Kind != ScriptKind.Sql)
             {
-                ConnectionSettings? connection = ConnectionOf(tab);
+                ConnectionSettings? connection = ResolveConnection(tab);
                 blocked = connection?.EfCore != null
                     ? "Queries through your own EF Core DbContext are a Pro feature: Pro, Educational or the Free trial. Click the license link at the top right."
                     : null;
@@ -127,7 +124,7 @@ public partial class MainWindow : Window
         // preparation sees the run as in progress.
         tab.Cts = cts = new CancellationTokenSource();
         string code;
-        tab.RunCode = code = CodeToRun(tab);
+        tab.RunCode = code = GetRunCode(tab);
         tab.Output.Clear();
         tab.Sql.Clear();
         tab.ErrorBox.Clear();
@@ -149,15 +146,15 @@ public partial class MainWindow : Window
                 ScriptDatabase? database = null;
                 if (tab.ConnectionId.HasValue)
                 {
-                    ConnectionSettings connection = ConnectionOf(tab)
+                    ConnectionSettings connection = ResolveConnection(tab)
                         ?? throw new InvalidOperationException("The connection this query uses no longer exists.");
                     SetStatus(tab, "Preparing the data context of " + connection.Name + "…");
-                    database = await OpenDatabaseAsync(connection, cts.Token);
+                    database = await LoadDatabaseAsync(connection, cts.Token);
                 }
 
                 tab.Debug = StartDebugSession(tab, out string? debugNote);
                 SetStatus(tab, tab.Debug == null ? "Running…" : "Running with the debugger…");
-                RunResult result = await _runner.RunAsync(code, tab.Kind, message => OnResultMessage(tab, message),
+                RunResult result = await _runner.RunAsync(code, tab.Kind, message => HandleMessage(tab, message),
                     cts.Token, assemblies, database, tab.Debug);
                 if (!result.Compile.Success)
                 {
@@ -182,7 +179,7 @@ public partial class MainWindow : Window
             }
             catch (Exception ex)
             {
-                ShowRunError(tab, new RunError(RunErrorKind.Runtime, ex.Message, null, null, null, null, null),
+                Fail(tab, new RunError(RunErrorKind.Runtime, ex.Message, null, null, null, null, null),
                     ex.GetType().FullName, ex.ToString());
                 SetStatus(tab, "Error");
             }
@@ -211,7 +208,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async Task ShowQuickFixesAsync(ScriptTab tab)
+    private async Task ShowQuickFixesAsync(QueryTab tab)
     {
         if (_quickFixMenu != null && _quickFixMenu.IsOpen) return;
         QuickFixSet? fixes = tab.BulbFixes;
@@ -228,21 +225,21 @@ public partial class MainWindow : Window
             Rect? bulb = tab.FixMargin.BulbRect;
             if (!bulb.HasValue) return;
             // Puts back the tab status that the NuGet search message replaced.
-            statusText.Text = tab.Status;
+            StatusText.Text = tab.Status;
             if (fixes.Fixes.Count == 0 && packages.Count == 0)
             {
-                statusText.Text = "No quick fixes for this line.";
-                ClearBulb(tab);
+                StatusText.Text = "No quick fixes for this line.";
+                InvalidateFixes(tab);
                 return;
             }
-            ShowQuickFixMenu(tab, fixes, packages, tab.FixMargin, bulb.Value.BottomLeft);
+            ShowBulbMenu(tab, fixes, packages, tab.FixMargin, bulb.Value.BottomLeft);
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
-            _logger.LogWarning(ex, "Quick fixes failed");
+            logger.LogWarning(ex, "Quick fixes failed");
             if (tab == Current)
             {
-                statusText.Text = "Quick fixes unavailable: " + ex.Message;
+                StatusText.Text = "Quick fixes unavailable: " + ex.Message;
             }
         }
     }

@@ -17,15 +17,13 @@ using ICSharpCode.AvalonEdit.Rendering;
 using ICSharpCode.AvalonEdit.Search;
 using QPad.Data;
 using QPad.Debugging;
-using QPad.Repl;
-using QPad.Registry;
 using QPad.Schema;
 
 namespace QPad.App;
 
 public partial class MainWindow : Window
 {
-    async Task ShowCompletionAsync(Doc doc, char? trigger, bool auto)
+    async Task ShowCompletionAsync(QueryTab doc, char? trigger, bool auto)
     {
         if (!RunWatch(!trigger.HasValue && !auto)) return;
         // Each request takes a new version; any await below may let a later request supersede it.
@@ -39,15 +37,15 @@ public partial class MainWindow : Window
             CompletionResult? result;
             if (scriptKind == ScriptKind.Sql)
             {
-                var connection = ResolveScriptConnection(doc);
-                var schema = connection is null ? null : this.schemaRegistry.TryGetCached(connection.Id);
+                var connection = ResolveConnection(doc);
+                var schema = connection is null ? null : schemas.TryGetCached(connection.Id);
                 result = SqlCompleter.Get(code, caretBeforeRequest, schema,
-                    connection?.Provider ?? DatabaseProvider.Kdb, trigger);
+                    connection?.Provider ?? DatabaseProvider.SqlServer, trigger);
             }
             else
             {
-                var (extraMembers, _) = await ScriptDatabaseForCompletionAsync(doc);
-                result = await Task.Run(() => SymbolCompleter.Get(code, caretBeforeRequest, extraMembers, trigger));
+                var (references, database) = await ResolveReferencesAsync(doc);
+                result = await Task.Run(() => RequestCompletionAsync(code, scriptKind, caretBeforeRequest, references, database, trigger));
             }
             TextEditor editor = doc.Editor;
             // Drop the result if a newer request started, the tab changed, the caret moved before
@@ -112,7 +110,7 @@ public partial class MainWindow : Window
     /// Returns true when the hover belongs to the debugger, even if no value is shown, so the
     /// caller skips help and diagnostics.
     /// </summary>
-    async Task<bool> IsStoppedOnAsync(Doc? doc, int offset)
+    async Task<bool> IsStoppedOnAsync(QueryTab? doc, int offset)
     {
         var debug = doc?.Debug;
         if (debug is null || !debug.IsStopped) return false;
@@ -137,7 +135,7 @@ public partial class MainWindow : Window
         return true;
     }
 
-    async Task ShowHoverAsync(Doc doc, MouseEventArgs e)
+    async Task ShowHoverAsync(QueryTab doc, MouseEventArgs e)
     {
         int version = ++hoverVersion;
         TextViewPosition? position = doc.Editor.GetPositionFromPoint(e.GetPosition(doc.Editor));
@@ -164,8 +162,8 @@ public partial class MainWindow : Window
         try
         {
             string code = doc.Editor.Text;
-            var (extraMembers, _) = await ScriptDatabaseForCompletionAsync(doc);
-            QuickInfo? q = await Task.Run(() => QuickInfoProvider.Get(code, offset, extraMembers));
+            var (references, database) = await ResolveReferencesAsync(doc);
+            QuickInfo? q = await Task.Run(() => RequestQuickInfoAsync(code, doc.Kind, offset, references, database));
             if (hoverVersion != version || !ReferenceEquals(doc, Current)) return;
             if (q is null && diagnostics.Count == 0) return;
 
@@ -176,22 +174,22 @@ public partial class MainWindow : Window
         }
     }
 
-    async Task ShowQuickFixesAsync(Doc doc)
+    async Task ShowCodeActionsAsync(QueryTab doc)
     {
         if (!RunWatch(true)) return;
 
-        int version = ++quickFixVersion;
+        int version = ++_quickFixVersion;
         string code = doc.Editor.Text;
         StatusText.Text = "Looking for fixes…";
         try
         {
-            QuickFixSet set = await ComputeQuickFixesAsync(doc, code, doc.Editor.CaretOffset);
-            if (version != quickFixVersion) return;
+            QuickFixSet set = await GetQuickFixesAsync(code, doc.Editor.CaretOffset, doc);
+            if (version != _quickFixVersion) return;
 
-            var suggestions = await PackageManagerIdentifierFixesAsync(doc, set);
+            var suggestions = await FindPackageSuggestionsAsync(doc, set);
             // The second await can also be overtaken, and fixes computed for other text would
             // apply at wrong offsets.
-            if (version != quickFixVersion || !ReferenceEquals(doc, Current) || doc.Editor.Text != code) return;
+            if (version != _quickFixVersion || !ReferenceEquals(doc, Current) || doc.Editor.Text != code) return;
             if (set.Fixes.Count == 0 && suggestions.Count == 0)
             {
                 StatusText.Text = "No quick fixes for the code at the cursor.";
@@ -202,16 +200,16 @@ public partial class MainWindow : Window
             // The popup goes below the caret line, in view coordinates relative to the current
             // scroll.
             Point p = v.GetVisualPosition(doc.Editor.TextArea.Caret.Position, VisualYPosition.LineBottom) - v.ScrollOffset;
-            ShowQuickFixPopup(doc, set, suggestions, v, new Point(p.X, p.Y));
+            ShowBulbMenu(doc, set, suggestions, v, new Point(p.X, p.Y));
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
-            log.LogWarning(ex, "Quick fixes failed");
+            logger.LogWarning(ex, "Quick fixes failed");
             if (ReferenceEquals(doc, Current)) StatusText.Text = "Quick fixes unavailable: " + ex.Message;
         }
     }
 
-    async Task ShowParameterInfoAsync(Doc doc, bool explicitRequest)
+    async Task ShowParameterInfoAsync(QueryTab doc, bool explicitRequest)
     {
         if (doc.Kind == ScriptKind.Sql || !RunWatch(explicitRequest)) return;
 
@@ -220,25 +218,25 @@ public partial class MainWindow : Window
         int caret = doc.Editor.CaretOffset;
         try
         {
-            var (extraMembers, _) = await ScriptDatabaseForCompletionAsync(doc);
-            SignatureHelp? help = await Task.Run(() => SignatureHelpProvider.Get(code, caret, extraMembers));
+            var (references, database) = await ResolveReferencesAsync(doc);
+            SignatureHelp? help = await Task.Run(() => RequestSignatureHelpAsync(code, doc.Kind, caret, references, database));
             if (version != parameterInfoVersion || !ReferenceEquals(doc, Current)) return;
             if (help is null)
             {
-                paramWindow?.Close();
+                insightWindow?.Close();
                 return;
             }
-            if (paramWindow is null)
+            if (insightWindow is null)
             {
                 var window = new OverloadInsightWindow(doc.Editor.TextArea);
                 Size(window, 720, 320);
                 // Same guard as for the completion popup: only forget the window that is closing.
-                window.Closed += (_, _) => { if (ReferenceEquals(paramWindow, window)) paramWindow = null; };
-                paramWindow = window;
+                window.Closed += (_, _) => { if (ReferenceEquals(insightWindow, window)) insightWindow = null; };
+                insightWindow = window;
                 window.Provider = new OverloadProvider(help);
                 window.Show();
             }
-            else paramWindow.Provider = new OverloadProvider(help);
+            else insightWindow.Provider = new OverloadProvider(help);
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
@@ -247,14 +245,14 @@ public partial class MainWindow : Window
         }
     }
 
-    async Task UpdateFixBulbAsync(Doc doc, int offset)
+    async Task UpdateFixBulbAsync(QueryTab doc, int offset)
     {
         int version = ++bulbVersion;
         var editorText = doc.Editor.Document;
         // An offset past the end can come from a caret position read before the text shrank.
-        if (!licManager.HasPremium || offset > editorText.TextLength)
+        if (!license.HasPremium || offset > editorText.TextLength)
         {
-            ClearBulb(doc);
+            InvalidateFixes(doc);
             return;
         }
 
@@ -263,7 +261,7 @@ public partial class MainWindow : Window
         DocumentLine line = editorText.GetLineByOffset(offset);
         if (!doc.Markers.Any(line.Offset, line.TotalLength))
         {
-            ClearBulb(doc);
+            InvalidateFixes(doc);
             return;
         }
 
@@ -273,17 +271,17 @@ public partial class MainWindow : Window
         string code = doc.Editor.Text;
         try
         {
-            QuickFixSet set = await ComputeQuickFixesAsync(doc, code, offset);
+            QuickFixSet set = await GetQuickFixesAsync(code, offset, doc);
             // Fixes are discarded if a newer caret move started or the text changed meanwhile.
             if (bulbVersion != version || doc.Editor.Text != code) return;
 
-            if (set.IsEmpty) { ClearBulb(doc); return; }
+            if (set.IsEmpty) { InvalidateFixes(doc); return; }
             doc.BulbFixes = set;
             doc.FixMargin.Show(line.LineNumber);
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
-            log.LogDebug(ex, "Quick fix bulb failed");
+            logger.LogDebug(ex, "Quick fix bulb failed");
         }
     }
 }

@@ -19,7 +19,7 @@ public partial class MainWindow : Window
         /// <summary>
         /// A new tab starts as C# with no packages or assemblies and an empty log, and shows Ready.
         /// </summary>
-        private ScriptKind kind = ScriptKind.CSharp;
+        private ScriptKind kind = ScriptKind.CSharpStatements;
         private ImmutableArray<PackageRef> packages = ImmutableArray<PackageRef>.Empty;
         private ImmutableArray<string> assemblies = ImmutableArray<string>.Empty;
         private readonly ResultLog log = new ResultLog();
@@ -30,25 +30,8 @@ public partial class MainWindow : Window
         private readonly StackPanel assistantPanel = new StackPanel { Margin = new Thickness(0, 0, 8, 0) };
     }
 
-    // The tabs, in order, persisted as the session's open tabs (settings).
-    private List<TabSettings> CurrentTabsSettings() =>
-        Tabs.Select(t => new TabSettings(t.Kind, t.Editor.Text, t.FilePath, t.Dirty,
-            t.Packages.AsSpan().ToArray(), t.Assemblies.AsSpan().ToArray(), t.ConnectionId, t.CustomTitle,
-            t.Breakpoints.Lines is { Count: > 0 } bps ? bps : null)).ToList();
-
-    // Save the open tabs and the selected one, as they are now.
-    private void SaveTabs()
-    {
-        // The tabs are captured before the Save call, so the lambda records the tabs and selection
-        // as they stand at this moment.
-        var tabs = CurrentTabsSettings();
-        // SelectedIndex is -1 when no tab is selected, and that value is stored as it is.
-        int active = TabList.SelectedIndex;
-        Save(s => s with { Tabs = tabs, ActiveTab = active });
-    }
-
     // The open tab for a file, if any.
-    private QueryTab? TabFor(string path) => Tabs.FirstOrDefault(t =>
+    private QueryTab? TabFor(string path) => AllTabs.FirstOrDefault(t =>
         string.Equals(t.FilePath, path, StringComparison.OrdinalIgnoreCase));
 
     // Start up, then look for updates.
@@ -57,17 +40,16 @@ public partial class MainWindow : Window
         BeginStartup();
         // The session is restored before the update check, so that check never holds up the tabs
         // coming back.
-        await RestoreSessionAsync();
-        await CheckForUpdatesAsync();
+        await CheckForUpdateAsync();
     }
 
     /// <summary>
     /// async void so it can be called as a fire-and-forget handler; an exception from
-    /// CheckForUpdatesAsync surfaces on the dispatcher rather than to a caller.
+    /// CheckForUpdateAsync surfaces on the dispatcher rather than to a caller.
     /// </summary>
     private async void CheckForUpdates()
     {
-        await CheckForUpdatesAsync();
+        await CheckForUpdateAsync();
     }
 
     // The result view: WebView2 with its own data folder, a page that renders the results it is sent
@@ -77,13 +59,13 @@ public partial class MainWindow : Window
         // CreationProperties only take effect before the core is created, so this has to come
         // before EnsureCoreWebView2Async; the separate data folder keeps the view's browser
         // profile under the app's own paths.
-        ResultView.CreationProperties = new CoreWebView2CreationProperties { UserDataFolder = AppPaths.Default.WebView2Directory };
-        await ResultView.EnsureCoreWebView2Async();
+        ResultsView.CreationProperties = new CoreWebView2CreationProperties { UserDataFolder = AppPaths.Default.WebView2Directory };
+        await ResultsView.EnsureCoreWebView2Async();
         // Handlers are attached only after the core exists, since CoreWebView2 is null until
         // EnsureCoreWebView2Async completes.
-        ResultView.CoreWebView2.WebMessageReceived += ResultView_WebMessageReceived;
-        ResultView.CoreWebView2.NavigationCompleted += ResultView_NavigationCompleted;
-        ResultViewReady();
+        ResultsView.CoreWebView2.WebMessageReceived += ResultView_WebMessageReceived;
+        ResultsView.CoreWebView2.NavigationCompleted += Grid_NavigationCompleted;
+        ApplyResultsTheme();
         // The page is inline so it needs no files. A message with reset clears the body before any
         // html in the same message is appended, so one message can replace the view. Export bars
         // are added only to tables carrying data-table, and each table is marked data-bar so later

@@ -46,7 +46,7 @@ public partial class MainWindow : Window
         // A move is allowed only when the target folder differs from the file's current folder,
         // compared case-insensitively as Windows paths are.
         if (e.Data.GetData("QPad.QueryFile") is string file
-            && FindDropFolder(e, ml) is { } folder
+            && FindDropFolder(e, queryRoots) is { } folder
             && !string.Equals(Path.GetDirectoryName(file), folder.Path, StringComparison.OrdinalIgnoreCase))
         {
             e.Effects = DragDropEffects.Move;
@@ -60,7 +60,7 @@ public partial class MainWindow : Window
     private void QueryTree_Drop(object sender, DragEventArgs e)
     {
         e.Handled = true;
-        if (e.Data.GetData("QPad.QueryFile") is not string file || FindDropFolder(e, ml) is not { } folder)
+        if (e.Data.GetData("QPad.QueryFile") is not string file || FindDropFolder(e, queryRoots) is not { } folder)
             return;
         var moved = RelocateQueryFile(() => Path.Combine(folder.Path, Path.GetFileName(file)), file);
         if (moved != null)
@@ -93,7 +93,7 @@ public partial class MainWindow : Window
             tab.FilePath = null;
             tab.CustomTitle ??= Path.GetFileNameWithoutExtension(path);
             tab.Dirty = true;
-            UpdateTabHeader(tab);
+            Refresh(tab);
         }
         RefreshQueryTree();
     }
@@ -115,17 +115,17 @@ public partial class MainWindow : Window
 
     private void OpenSample(QuerySample sample)
     {
-        var tab = SpawnTab(sample.Document.Code, sample.Document.Kind, null, false, sample.Document.Packages, default, null, sample.Name);
+        var tab = AddTab(sample.Document.Code, sample.Document.Kind, null, false, sample.Document.Packages, default, null, sample.Name);
         // A new sample counts as unmodified, so closing it does not ask to save.
         tab.Dirty = false;
-        UpdateTabHeader(tab);
+        Refresh(tab);
         if (sample.NeedsConnection && tab.ConnectionId == null)
             SetStatus(tab, "This sample needs a connection: right-click a connection and choose \"Use in active tab\".");
     }
 
     private void QueryTree_ContextMenuOpening(object sender, ContextMenuEventArgs e)
     {
-        var menu = op.ContextMenu;
+        var menu = QueryTree.ContextMenu;
         menu.Items.Clear();
 
         void Add(string header, Action action, string? gesture)
@@ -135,7 +135,7 @@ public partial class MainWindow : Window
             menu.Items.Add(item);
         }
 
-        switch (op.SelectedItem)
+        switch (QueryTree.SelectedItem)
         {
             case QueryFileNode file:
                 Add("Open", () => OpenFile(file.Path), null);
@@ -184,28 +184,28 @@ public partial class MainWindow : Window
     {
         // The notice is shown only once. Both the choice and the fact that it was shown are saved
         // together.
-        if (ni.Current.ErrorReportNoticeShown) return;
+        if (Settings.Current.ErrorReportNoticeShown) return;
         var answer = MessageBox.Show(this,
             "When QPad itself runs into an error, it sends a report to crashreports.example so the error can be fixed.\n\n" +
             "The report contains the error, the QPad and Windows versions and the query you ran. It never contains passwords, connection strings, server, database or file names. Errors in your own code are not sent.\n\n" +
             "You can change this at any time under Edit → Settings.\n\n" +
             "Send error reports?",
             "QPad – error reports", MessageBoxButton.YesNo, MessageBoxImage.Information, MessageBoxResult.Yes);
-        ni.Update(s => s with { ErrorReportNoticeShown = true, SendErrorReports = answer == MessageBoxResult.Yes });
+        Settings.Update(s => s with { ErrorReportNoticeShown = true, SendErrorReports = answer == MessageBoxResult.Yes });
     }
 
     private void OpenSettings()
     {
-        var dialog = new SettingsDialog(ThemeManager.Setting, QueriesFolder, ni.Current.SendErrorReports) { Owner = this };
+        var dialog = new SettingsDialog(ThemeManager.Setting, QueriesFolder, Settings.Current.SendErrorReports) { Owner = this };
         if (dialog.ShowDialog() != true) return;
         ThemeManager.Set(dialog.Theme);
-        if (dialog.SendErrorReports != ni.Current.SendErrorReports)
-            ni.Update(s => s with { SendErrorReports = dialog.SendErrorReports });
+        if (dialog.SendErrorReports != Settings.Current.SendErrorReports)
+            Settings.Update(s => s with { SendErrorReports = dialog.SendErrorReports });
         var folder = Path.GetFullPath(dialog.QueriesFolder);
         // Paths are fully resolved and compared case-insensitively, so an unchanged folder given
         // in another form does not reset the tree.
         if (string.Equals(folder, Path.GetFullPath(QueriesFolder), StringComparison.OrdinalIgnoreCase)) return;
-        ni.Update(s => s with { QueriesFolder = folder });
+        Settings.Update(s => s with { QueriesFolder = folder });
         ResetQueryTree();
     }
 
@@ -231,31 +231,31 @@ public partial class MainWindow : Window
 
     private void ScheduleMarginUpdate()
     {
-        if (mw == null)
+        if (marginTimer == null)
         {
-            mw = new DispatcherTimer(DispatcherPriority.Background) { Interval = TimeSpan.FromMilliseconds(250) };
-            mw.Tick += MarginTimer_Tick;
+            marginTimer = new DispatcherTimer(DispatcherPriority.Background) { Interval = TimeSpan.FromMilliseconds(250) };
+            marginTimer.Tick += CompletionTimer_Tick;
         }
         // Stopping and restarting the timer debounces updates: the margin refreshes once, 250 ms
         // after the last call.
-        mw.Stop();
-        mw.Start();
+        marginTimer.Stop();
+        marginTimer.Start();
     }
 
-    private void InvalidateFixes(BaseEditor tab)
+    private void InvalidateFixes(QueryTab tab)
     {
-        // Bumping mu only for the active tab marks any quick-fix lookup already in progress for it
+        // Bumping _quickFixVersion only for the active tab marks any quick-fix lookup already in progress for it
         // as stale.
-        if (ReferenceEquals(tab, Current)) mu++;
+        if (ReferenceEquals(tab, Current)) _quickFixVersion++;
         tab.BulbFixes = null;
         tab.FixMargin.Hide();
     }
 
-    private void ShowBulbMenu(BaseEditor tab, QuickFixSet fixes, IReadOnlyList<PackageSuggestion> packages, UIElement target, Point offset)
+    private void ShowBulbMenu(QueryTab tab, QuickFixSet fixes, IReadOnlyList<PackageSuggestion> packages, UIElement target, Point offset)
     {
         // Only one bulb menu is open at a time. Any previous one is closed first.
-        if (mv != null) mv.IsOpen = false;
-        CloseToolTips();
+        if (_quickFixMenu != null) _quickFixMenu.IsOpen = false;
+        HideQuickInfo();
         var menu = new ContextMenu { FontFamily = FontFamily, FontSize = FontSize };
         foreach (var fix in fixes.Fixes)
             menu.Items.Add(CreateFixItem(fix.Title, DescribeFix(fix), () => ApplyFix(tab, fixes.Code, fix)));
@@ -281,9 +281,9 @@ public partial class MainWindow : Window
         {
             // The reference is cleared only if it still points at this menu, so closing an old
             // menu never clears a newer one that replaced it.
-            if (ReferenceEquals(mv, menu)) mv = null;
+            if (ReferenceEquals(_quickFixMenu, menu)) _quickFixMenu = null;
         };
-        mv = menu;
+        _quickFixMenu = menu;
         menu.IsOpen = true;
     }
 
@@ -308,7 +308,7 @@ public partial class MainWindow : Window
         return text.Substring(0, 300) + "…";
     }
 
-    private void ApplyFix(BaseEditor tab, string code, CodeFix fix)
+    private void ApplyFix(QueryTab tab, string code, CodeFix fix)
     {
         // The fix offsets were computed against the code captured when the menu was built. If the
         // text changed since then, the offsets may point at the wrong spans, so the fix is refused
@@ -321,7 +321,7 @@ public partial class MainWindow : Window
         ApplyEdits(tab, fix.Edits);
     }
 
-    private static void ApplyEdits(BaseEditor tab, IReadOnlyList<CodeEdit> edits)
+    private static void ApplyEdits(QueryTab tab, IReadOnlyList<CodeEdit> edits)
     {
         var doc = tab.Editor.Document;
         // BeginUpdate and EndUpdate group all edits into one document change, so a single undo
@@ -346,21 +346,21 @@ public partial class MainWindow : Window
     {
         // The view handler can fire while the window is still loading, before these elements
         // exist.
-        if (pg == null || pi == null || pt == null || pu == null || pj == null) return;
-        var sql = pc.IsChecked == true;
-        var tree = pe.IsChecked == true;
-        var list = pf.IsChecked == true;
-        var debug = pd.IsChecked == true;
-        pg.Visibility = sql || tree || list || debug ? Visibility.Collapsed : Visibility.Visible;
-        pj.Visibility = debug ? Visibility.Visible : Visibility.Collapsed;
+        if (HtmlPane == null || SqlPane == null || TreePane == null || ListPane == null || DebugPane == null) return;
+        var sql = SqlToggle.IsChecked == true;
+        var tree = TreeToggle.IsChecked == true;
+        var list = ListToggle.IsChecked == true;
+        var debug = DebugToggle.IsChecked == true;
+        HtmlPane.Visibility = sql || tree || list || debug ? Visibility.Collapsed : Visibility.Visible;
+        DebugPane.Visibility = debug ? Visibility.Visible : Visibility.Collapsed;
         if (debug) RefreshDebugPanel();
-        pi.Visibility = sql ? Visibility.Visible : Visibility.Collapsed;
-        pt.Visibility = tree ? Visibility.Visible : Visibility.Collapsed;
-        pu.Visibility = list ? Visibility.Visible : Visibility.Collapsed;
+        SqlPane.Visibility = sql ? Visibility.Visible : Visibility.Collapsed;
+        TreePane.Visibility = tree ? Visibility.Visible : Visibility.Collapsed;
+        ListPane.Visibility = list ? Visibility.Visible : Visibility.Collapsed;
         UpdateResultsView(true);
     }
 
-    private static void GoTo(BaseEditor tab, int line, int column)
+    private static void GoTo(QueryTab tab, int line, int column)
     {
         var doc = tab.Editor.Document;
         // Line and column are clamped into the document, so an out-of-range position from a stale
@@ -375,63 +375,63 @@ public partial class MainWindow : Window
     private void UpdateResultsView(bool force = false)
     {
         var tab = Current;
-        if (pi.Visibility == Visibility.Visible)
+        if (SqlPane.Visibility == Visibility.Visible)
         {
             var sql = tab?.Sql;
             // The SQL pane is rebuilt when the tab changed or the text got shorter than what is
-            // shown. When it only grew, just the new tail is appended. For example, with nd = 100
+            // shown. When it only grew, just the new tail is appended. For example, with sqlShownLength = 100
             // and a length of 130, only the last 30 characters are added.
-            if (force || !ReferenceEquals(tab, nc) || sql == null || sql.Length < nd)
+            if (force || !ReferenceEquals(tab, sqlShownTab) || sql == null || sql.Length < sqlShownLength)
             {
-                pi.Text = sql?.ToString() ?? "";
-                pi.ScrollToEnd();
-                nc = tab;
-                nd = sql?.Length ?? 0;
+                SqlPane.Text = sql?.ToString() ?? "";
+                SqlPane.ScrollToEnd();
+                sqlShownTab = tab;
+                sqlShownLength = sql?.Length ?? 0;
             }
-            else if (sql.Length > nd)
+            else if (sql.Length > sqlShownLength)
             {
-                pi.AppendText(sql.ToString(nd, sql.Length - nd));
-                pi.ScrollToEnd();
-                nd = sql.Length;
+                SqlPane.AppendText(sql.ToString(sqlShownLength, sql.Length - sqlShownLength));
+                SqlPane.ScrollToEnd();
+                sqlShownLength = sql.Length;
             }
         }
 
-        if (!mz || ph.CoreWebView2 is not { } webView) return;
+        if (!resultsPageReady || ResultsView.CoreWebView2 is not { } webView) return;
 
         var blocks = tab?.Output.Blocks;
         // A full resend is needed when the tab changed, when forced, or when the block list shrank
-        // below the count already posted. Otherwise only blocks from index nb onward are sent.
-        var reset = force || !ReferenceEquals(tab, na) || blocks == null || blocks.Count < nb;
+        // below the count already posted. Otherwise only blocks from index postedBlocks onward are sent.
+        var reset = force || !ReferenceEquals(tab, postedTab) || blocks == null || blocks.Count < postedBlocks;
         if (reset)
         {
-            na = tab;
-            nb = 0;
+            postedTab = tab;
+            postedBlocks = 0;
         }
-        if (blocks == null || blocks.Count == nb)
+        if (blocks == null || blocks.Count == postedBlocks)
         {
             // A reset with nothing to send still posts an empty reset, so output from the previous
             // tab is cleared.
-            if (reset) PostOutput(webView, true, null);
+            if (reset) PostGrid(webView, true, null);
             return;
         }
 
         var chunk = new StringBuilder();
-        while (nb < blocks.Count)
+        while (postedBlocks < blocks.Count)
         {
             // Output is posted in chunks of about 512 KB. A block is never split, so a chunk can
             // be larger than the limit when one block alone exceeds it. Only the first post of a
             // reset carries the reset flag, which keeps later chunks from clearing what came
             // before.
-            if (chunk.Length > 0 && chunk.Length + blocks[nb].Length > 512 * 1024)
+            if (chunk.Length > 0 && chunk.Length + blocks[postedBlocks].Length > 512 * 1024)
             {
-                PostOutput(webView, reset, chunk.ToString());
+                PostGrid(webView, reset, chunk.ToString());
                 reset = false;
                 chunk.Clear();
             }
-            chunk.Append(blocks[nb]);
-            nb++;
+            chunk.Append(blocks[postedBlocks]);
+            postedBlocks++;
         }
-        PostOutput(webView, reset, chunk.ToString());
+        PostGrid(webView, reset, chunk.ToString());
     }
 
     private void Run_CanExecute(object sender, CanExecuteRoutedEventArgs e)
@@ -455,14 +455,14 @@ public partial class MainWindow : Window
         // A tab stopped at a breakpoint resumes its debug session instead of starting a new run.
         if (Current is { Debug: { IsStopped: true } } stopped)
         {
-            RunDebugCommand(stopped, session => session.ContinueAsync());
+            _ = RunDebuggerAsync(stopped, session => session.ContinueAsync());
             return;
         }
         var tab = Current;
-        if (tab != null) _ = RunTabAsync(tab);
+        if (tab != null) tab.CompletableTask = RunTabAsync(tab);
     }
 
-    private static string GetRunCode(BaseEditor tab)
+    private static string GetRunCode(QueryTab tab)
     {
         var editor = tab.Editor;
         if (tab.Kind != ScriptKind.PowerShell || editor.SelectionLength == 0 || string.IsNullOrWhiteSpace(editor.SelectedText))
@@ -475,7 +475,7 @@ public partial class MainWindow : Window
         return new string('\n', line - 1) + editor.SelectedText;
     }
 
-    private void HandleMessage(BaseEditor tab, ResultMessage message)
+    private void HandleMessage(QueryTab tab, ResultMessage message)
     {
         switch (message.Kind)
         {
@@ -500,16 +500,16 @@ public partial class MainWindow : Window
         }
     }
 
-    private void SetStatus(BaseEditor tab, string text)
+    private void SetStatus(QueryTab tab, string text)
     {
         tab.Status = text;
-        if (ReferenceEquals(tab, Current)) oh.Text = text;
+        if (ReferenceEquals(tab, Current)) StatusText.Text = text;
     }
 
     /// <summary>Shows the failure in the tab's error box with a link to the saved report.</summary>
-    private void Fail(BaseEditor tab, RunError error, string? exceptionType, string? details)
+    private void Fail(QueryTab tab, RunError error, string? exceptionType, string? details)
     {
-        var report = nq.Report(
+        var report = errors.Report(
             origin: "run", exceptionType, error.Message, details,
             Diagnostics(tab));
         // The new error is appended to the errors already shown, not put in their place.
@@ -517,13 +517,13 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Context for an error report.</summary>
-    private Dictionary<string, string?> Diagnostics(BaseEditor tab)
+    private Dictionary<string, string?> Diagnostics(QueryTab tab)
     {
         var connection = ResolveConnection(tab);
-        var assembly = tab.ConnectionId is { } id ? nl.TryGetCached(id) : null;
+        var assembly = tab.ConnectionId is { } id ? contexts.TryGetCached(id) : null;
         string? error = null;
         var state = tab.ConnectionId is { } key
-            ? nj.GetState(key, out error)
+            ? schemas.GetState(key, out error)
             : SchemaLoadState.Empty;
 
         return new()
@@ -557,7 +557,7 @@ public partial class MainWindow : Window
         var fullPath = Path.GetFullPath(path);
         // Only reports inside the report directory are shown. The full path is resolved first so
         // relative segments cannot lead outside it.
-        if (IsInside(fullPath, nq.Directory))
+        if (IsInside(fullPath, errors.Directory))
             OpenInExplorer(fullPath, select: true);
     }
 }
