@@ -1,6 +1,7 @@
 using System.Windows;
 using Microsoft.Extensions.Logging;
 using QPad.Context;
+using QPad.Data;
 using QPad.Diagnostics;
 using QPad.EfCore;
 using QPad.Licensing.Client;
@@ -24,7 +25,7 @@ public partial class App : Application
         if (EditorThemes.All.FirstOrDefault(theme => theme.Id == settings.Current.EditorTheme) is { } editorTheme)
             ThemeManager.SetEditorTheme(editorTheme);
         ISchemaReader[] readers = [new SqlServerSchemaReader(), new SqliteSchemaReader()];
-        var schemas = new SchemaService(settings, readers, paths);
+        var schemas = new SchemaService(readers, settings, paths);
         var errors = new ErrorReporter(paths.ReportsDirectory, environment, () => settings.Current.SendErrorReports);
         var license = new LicenseService(paths, environment);
         var logging = LoggerFactory.Create(builder => builder.AddDebug());
@@ -36,7 +37,7 @@ public partial class App : Application
                 "QPad", MessageBoxButton.OK, MessageBoxImage.Error);
             args.Handled = true;
         };
-        MainWindow = new MainWindow(settings, schemas, new ContextAssemblyProvider(settings, schemas, paths), new NuGetSearchService(), errors,
+        MainWindow = new MainWindow(settings, schemas, new ContextAssemblyProvider(schemas, paths), new NuGetSearchService(), errors,
             readers, logging.CreateLogger<MainWindow>(), license, new UpdateChecker(environment), new FeatureRequestClient(license, environment),
             new EfConnectionService(), new ScriptRunner());
         MainWindow.Show();

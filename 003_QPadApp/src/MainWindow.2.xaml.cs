@@ -220,6 +220,7 @@ private QueryTab AddTab(string code, ScriptKind kind, string? path, bool dirty, 
 {
 var editor = new TextEditor { FontFamily = new FontFamily("Consolas"), FontSize = 14, ShowLineNumbers = true, SyntaxHighlighting = HighlightingFor(kind), HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Text = code };
 ApplyEditorTheme(editor);
+ICSharpCode.AvalonEdit.Search.SearchPanel.Install(editor);
 var label = new TextBlock { VerticalAlignment = VerticalAlignment.Center, ToolTip = "Double-click to rename" };
 var renameBox = new TextBox { MinWidth = 80, Visibility = Visibility.Collapsed, VerticalAlignment = VerticalAlignment.Center };
 var closeButton = new Button { Content = "×", Margin = new Thickness(8, 0, 0, 0), Padding = new Thickness(4, 0, 4, 0), BorderThickness = new Thickness(0), Background = Brushes.Transparent, Focusable = false };

@@ -13,6 +13,7 @@ using Microsoft.Web.WebView2.Core;
 using QPad.App.Debugging;
 using QPad.Assistant;
 using QPad.Debugging;
+using QPad.Themes;
 
 namespace QPad.App;
 

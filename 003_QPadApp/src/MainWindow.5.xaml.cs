@@ -129,7 +129,7 @@ public partial class MainWindow : Window
             string? sourceUrl = suggestion.SourceUrl;
             NuGetResolver resolver = sourceUrl is not null
                 ? new NuGetResolver(Settings.NuGetSources.OrderBy(s => s.Url == sourceUrl ? 0 : 1).ToList(), null)
-                : resolver;
+                : this.resolver;
             // An explicit version wins; otherwise the latest version is looked up with false
             // passed for the second argument, and a package found in no source becomes an
             // InvalidOperationException, so it is reported by the catch below like any other

@@ -1,4 +1,5 @@
 using System.Collections.Immutable;
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;

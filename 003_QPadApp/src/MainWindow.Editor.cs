@@ -84,7 +84,7 @@ public partial class MainWindow
         e.Handled = true;
         foreach (var file in files)
         {
-            if (file.EndsWith(QueryDocument.Extension, StringComparison.OrdinalIgnoreCase))
+            if (file.EndsWith(QueryFileExtension, StringComparison.OrdinalIgnoreCase))
                 OpenFile(file);
             else if (file.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) && !tab.Assemblies.Contains(file))
             {

@@ -189,7 +189,9 @@ public partial class MainWindow
         if (Current is { } tab) Save(tab, e.Command == ApplicationCommands.SaveAs);
     }
 
-    private const string QueryFileFilter = "QPad queries (*" + QueryDocument.Extension + ")|*" + QueryDocument.Extension;
+    /// <summary>Saved queries are C# or SQL text with a first line that QueryDocument reads.</summary>
+    private const string QueryFileExtension = ".cs";
+    private const string QueryFileFilter = "QPad queries (*" + QueryFileExtension + ")|*" + QueryFileExtension;
 
     private void OpenFile(string path)
     {
@@ -222,7 +224,7 @@ public partial class MainWindow
         }
         try
         {
-            File.WriteAllText(path, new QueryDocument(tab.Editor.Text, tab.Kind, tab.Packages, tab.Assemblies, tab.ConnectionId).ToText());
+            File.WriteAllText(path, new QueryDocument(tab.Editor.Text, tab.Kind, tab.Packages, tab.Assemblies, tab.ConnectionId).ToFileText());
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

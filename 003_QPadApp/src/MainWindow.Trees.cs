@@ -71,7 +71,7 @@ public partial class MainWindow
         var node = new QueryFolderNode(path, isRoot) { IsExpanded = isRoot || expanded.Contains(path) };
         foreach (var folder in Directory.GetDirectories(path).Order(StringComparer.OrdinalIgnoreCase))
             node.Items.Add(FolderNode(folder, false, expanded));
-        foreach (var file in Directory.GetFiles(path, "*" + QueryDocument.Extension).Order(StringComparer.OrdinalIgnoreCase))
+        foreach (var file in Directory.GetFiles(path, "*" + QueryFileExtension).Order(StringComparer.OrdinalIgnoreCase))
             node.Items.Add(new QueryFileNode(file));
         return node;
     }
@@ -115,7 +115,7 @@ public partial class MainWindow
     private void BeginRename(TreeNode node) => node.BeginEdit(name =>
     {
         var path = PathOf(node)!;
-        var target = Path.Combine(Path.GetDirectoryName(path)!, name + (node is QueryFileNode ? QueryDocument.Extension : ""));
+        var target = Path.Combine(Path.GetDirectoryName(path)!, name + (node is QueryFileNode ? QueryFileExtension : ""));
         if (node is QueryFileNode)
         {
             if (RelocateQueryFile(() => target, path) is { } moved) RevealQueryFile(moved, false, true);

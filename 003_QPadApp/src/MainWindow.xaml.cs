@@ -10,6 +10,7 @@ using Microsoft.Web.WebView2.Core;
 using QPad.App.SchemaTree;
 using QPad.Export;
 using QPad.Schema;
+using QPad.Themes;
 
 namespace QPad.App;
 
