@@ -22,7 +22,7 @@ public sealed class ScriptRunner
     static readonly TimeSpan CancelGrace = TimeSpan.FromSeconds(2);
 
     /// <summary>The framework's assemblies, QPad and linq2db: what every script compiles against.</summary>
-    static readonly Lazy<MetadataReference[]> BaseReferences = new(() =>
+    internal static readonly Lazy<MetadataReference[]> BaseReferences = new(() =>
         ((string)AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES")!).Split(Path.PathSeparator)
             .Where(path => Path.GetDirectoryName(path) == Path.GetDirectoryName(typeof(object).Assembly.Location))
             .Append(typeof(ScriptRunner).Assembly.Location)

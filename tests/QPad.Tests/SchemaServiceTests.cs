@@ -45,4 +45,18 @@ public class SchemaServiceTests
         Assert.Equal(SchemaLoadState.Failed, schemas.GetState(broken.Id, out var error));
         Assert.Contains("not a database", error);
     }
+
+    [Fact]
+    public async Task AQueryReadsAndInsertsThroughTheGeneratedContext()
+    {
+        var context = await new ContextAssemblyProvider(CreateService(connection), paths).GetAsync(connection.Id);
+        var messages = new List<ResultMessage>();
+        var result = await new ScriptRunner().RunAsync(
+            "this.Insert(new Customer { Name = \"Cy\" });\nthis.Insert(new Order { CustomerId = 1, Total = 150 });\n"
+            + "string.Join(\",\", Customers.OrderBy(c => c.Id).Select(c => c.Name + \" \" + c.Orders.Count())).Dump();\nBigOrders.Count().Dump();",
+            ScriptKind.CSharpStatements, messages.Add, default, [], new ScriptDatabase(connection.BuildConnectionString(), connection.Provider, context, null), null);
+
+        Assert.True(result.Completed);
+        Assert.Equal(["<pre>Ann 1,Bob 0,Cy 0</pre>", "<pre>1</pre>"], messages.Where(m => m.Kind == ResultKind.Html).Select(m => m.Text));
+    }
 }

@@ -20,14 +20,14 @@ public class SettingsTests
         var sourcesChanged = 0;
         settings.NuGetSourcesChanged += (_, _) => sourcesChanged++;
         settings.Update(s => s with { Connections = [connection], NuGetSources = [.. s.NuGetSources, feed], Theme = ThemeSetting.Dark });
-        settings.Update(s => s with { Tabs = [new TabSettings(ScriptKind.Sql, "SELECT 1", Packages: [new PackageRef("Dapper", "2.1.35")])] });
+        settings.Update(s => s with { Tabs = [new TabSettings(ScriptKind.Sql, "SELECT 1", Packages: [new("Dapper", "2.1")])] });
 
         var read = new SettingsService(paths);
         Assert.Equal(connection, read.GetConnection(connection.Id));
         Assert.Equal(feed, read.NuGetSources[1]);
         Assert.Equal(ThemeSetting.Dark, read.Current.Theme);
         var tab = Assert.Single(read.Current.Tabs);
-        Assert.Equal((ScriptKind.Sql, "SELECT 1", new PackageRef("Dapper", "2.1.35")), (tab.Kind, tab.Code, Assert.Single(tab.Packages!)));
+        Assert.Equal((ScriptKind.Sql, "SELECT 1", new PackageRef("Dapper", "2.1")), (tab.Kind, tab.Code, Assert.Single(tab.Packages!)));
         Assert.Equal(1, sourcesChanged);
     }
 

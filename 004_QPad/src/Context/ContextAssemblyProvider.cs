@@ -62,13 +62,8 @@ public sealed class ContextAssemblyProvider
 
     private static void Compile(SchemaSnapshot snapshot, string path, CancellationToken cancellationToken)
     {
-        var references = ((string)AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES")!).Split(Path.PathSeparator)
-            .Where(p => Path.GetDirectoryName(p) == Path.GetDirectoryName(typeof(object).Assembly.Location))
-            .Append(typeof(ContextAssemblyProvider).Assembly.Location)
-            .Append(typeof(LinqToDB.Data.DataConnection).Assembly.Location)
-            .Select(p => MetadataReference.CreateFromFile(p));
         var compilation = CSharpCompilation.Create(Path.GetFileNameWithoutExtension(path),
-            [CSharpSyntaxTree.ParseText(Generate(snapshot), cancellationToken: cancellationToken)], references,
+            [CSharpSyntaxTree.ParseText(Generate(snapshot), cancellationToken: cancellationToken)], ScriptRunner.BaseReferences.Value,
             new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary, nullableContextOptions: NullableContextOptions.Enable));
         using var image = new MemoryStream();
         var emitted = compilation.Emit(image, cancellationToken: cancellationToken);
