@@ -1,3 +1,4 @@
+using QPad.Assistant;
 using QPad.Data;
 
 namespace QPad.Settings;
@@ -15,6 +16,8 @@ public sealed record UserSettings
 
     public IReadOnlyList<NuGetSource> NuGetSources { get; init; } = [new("nuget.org", NuGetSource.NuGetOrgUrl)];
 
+    public AssistantConfig? Assistant { get; init; }
+
     public string QueriesFolder { get; init; } = "";
 
     public bool SendErrorReports { get; init; }
@@ -27,6 +30,9 @@ public sealed record UserSettings
 
     /// <summary>The id of the editor's colour theme; null for the default one.</summary>
     public string? EditorTheme { get; init; }
+
+    /// <summary>The debug adapter's program; without one a run goes on without the debugger.</summary>
+    public string? DebugAdapterPath { get; init; }
 }
 
 /// <summary>The window's place and its panes; Left and Top are null until the window was first placed.</summary>
