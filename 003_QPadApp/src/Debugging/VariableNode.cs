@@ -12,7 +12,7 @@ public sealed class VariableNode : TreeViewItem
     readonly Func<int, Task<IReadOnlyList<DebugVariable>>> children;
     bool loaded;
 
-    public VariableNode(DebugSession session, DebugVariable variable) : this(variable, reference => session.GetChildrenAsync(reference))
+    public VariableNode(DebugSession session, DebugVariable variable) : this(variable, session.GetChildrenAsync)
     {
     }
 

@@ -11,7 +11,7 @@ public sealed record EditorPalette(string Foreground, string Background, string 
         ClassificationKind.String => String,
         ClassificationKind.Number => Number,
         ClassificationKind.Comment => Comment,
-        ClassificationKind.Method or ClassificationKind.Property => Member,
+        ClassificationKind.Method or ClassificationKind.Property or ClassificationKind.Field => Member,
         _ => Foreground,
     };
 }
@@ -40,13 +40,13 @@ public static class ThemePreview
 {
     public static IReadOnlyList<(string Text, ClassificationKind Kind)> Tokens { get; } =
     [
-        ("// Orders of the last week", ClassificationKind.Comment), ("\n", ClassificationKind.Text),
-        ("var", ClassificationKind.Keyword), (" since = ", ClassificationKind.Text), ("DateTime", ClassificationKind.Type),
-        (".", ClassificationKind.Text), ("Today", ClassificationKind.Property), (".", ClassificationKind.Text),
-        ("AddDays", ClassificationKind.Method), ("(-", ClassificationKind.Text), ("7", ClassificationKind.Number),
-        (");\n", ClassificationKind.Text),
-        ("Orders", ClassificationKind.Property), (".", ClassificationKind.Text), ("Where", ClassificationKind.Method),
-        ("(o => o.Date >= since)\n    .", ClassificationKind.Text), ("Dump", ClassificationKind.Method), ("(", ClassificationKind.Text),
-        ("\"Orders\"", ClassificationKind.String), (");", ClassificationKind.Text),
+        ("// Orders of the last week", ClassificationKind.Comment), ("\n", ClassificationKind.Plain),
+        ("var", ClassificationKind.Keyword), (" since = ", ClassificationKind.Plain), ("DateTime", ClassificationKind.Type),
+        (".", ClassificationKind.Plain), ("Today", ClassificationKind.Property), (".", ClassificationKind.Plain),
+        ("AddDays", ClassificationKind.Method), ("(-", ClassificationKind.Plain), ("7", ClassificationKind.Number),
+        (");\n", ClassificationKind.Plain),
+        ("Orders", ClassificationKind.Property), (".", ClassificationKind.Plain), ("Where", ClassificationKind.Method),
+        ("(o => o.Date >= since)\n    .", ClassificationKind.Plain), ("Dump", ClassificationKind.Method), ("(", ClassificationKind.Plain),
+        ("\"Orders\"", ClassificationKind.String), (");", ClassificationKind.Plain),
     ];
 }
