@@ -70,7 +70,7 @@ public partial class MainWindow : Window
                         window.CompletionList.CompletionData.Add(new CompletionItem(entry, result));
                     // Clear the field only if it still holds this window, so closing an older
                     // popup never drops a newer one.
-                    window.Closed += (_, _) => { if (ReferenceEquals(completionWindow, window)) completionWindow = null; };
+                    window.Closed += (_, _) => OnCompletionWindowClosed(window);
                     completionWindow = window;
                     activeCompletionResult = result;
                     window.Show();
@@ -231,7 +231,7 @@ public partial class MainWindow : Window
                 var window = new OverloadInsightWindow(doc.Editor.TextArea);
                 Size(window, 720, 320);
                 // Same guard as for the completion popup: only forget the window that is closing.
-                window.Closed += (_, _) => { if (ReferenceEquals(insightWindow, window)) insightWindow = null; };
+                window.Closed += (_, _) => OnInsightWindowClosed(window);
                 insightWindow = window;
                 window.Provider = new OverloadProvider(help);
                 window.Show();

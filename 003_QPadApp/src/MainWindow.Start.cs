@@ -124,7 +124,10 @@ public partial class MainWindow
     {
         var tabs = AllTabs.ToList();
         foreach (var tab in tabs)
+        {
+            tab.Header.TextTrimming = TextTrimming.CharacterEllipsis;
             tab.Header.MaxWidth = Math.Max(60, EditorTabs.ActualWidth / (tabs.Count + 1) - 40);
+        }
     }
 
     /// <summary>The run state of the current tab: the kind box is locked while it runs; the results are brought up to date.</summary>
