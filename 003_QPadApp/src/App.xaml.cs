@@ -21,9 +21,7 @@ public partial class App : Application
         var paths = AppPaths.Default;
         var environment = LicenseEnvironment.Default;
         var settings = new SettingsService(paths);
-        ThemeManager.Set(settings.Current.Theme);
-        if (EditorThemes.All.FirstOrDefault(theme => theme.Id == settings.Current.EditorTheme) is { } editorTheme)
-            ThemeManager.SetEditorTheme(editorTheme);
+        ThemeManager.Load(settings);
         ISchemaReader[] readers = [new SqlServerSchemaReader(), new SqliteSchemaReader()];
         var schemas = new SchemaService(readers, settings, paths);
         var errors = new ErrorReporter(paths.ReportsDirectory, environment, () => settings.Current.SendErrorReports);

@@ -447,7 +447,6 @@ ApplyEditorTheme(tab.Editor);
 tab.ErrorBox.ApplyTheme();
 }
 ApplyResultsTheme();
-Settings.Update(s => s with { Theme = ThemeManager.Setting, EditorTheme = ThemeManager.EditorTheme.Id });
 }
 private static void ApplyEditorTheme(TextEditor editor)
 {
