@@ -191,6 +191,8 @@ if (_shuttingDown) return;
 SaveWindowSettings();
 SaveSettings();
 _healthTimer.Stop();
+// The window reads Cancel when this handler returns at its first await, so it is set before any.
+e.Cancel = AllTabs.Any(tab => tab.Cts != null);
 foreach (var tab in AllTabs)
 {
 if (tab.AssistantCts is not null)
