@@ -70,6 +70,19 @@ public class NuGetTests(NuGetFeed feed) : IClassFixture<NuGetFeed>
     }
 
     [Fact]
+    public async Task AScriptRunsWithTheResolvedPackage()
+    {
+        var messages = new List<ResultMessage>();
+        var assemblies = await Resolver().ResolveAsync([new PackageRef("Greeter", "1.0.0")]);
+
+        var result = await new ScriptRunner().RunAsync("Console.WriteLine(Greeter.Greet(\"QPad\"));", ScriptKind.CSharpStatements,
+            messages.Add, CancellationToken.None, [.. assemblies], null, null);
+
+        Assert.True(result.Completed);
+        Assert.Equal("Hello, QPad", Assert.Single(messages).Text);
+    }
+
+    [Fact]
     public async Task ResolveOfAPackageNoSourceHasFails()
     {
         await Assert.ThrowsAsync<InvalidOperationException>(() => Resolver().ResolveAsync([new PackageRef("Missing", "1.0.0")]));
