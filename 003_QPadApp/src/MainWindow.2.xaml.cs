@@ -191,6 +191,8 @@ if (_shuttingDown) return;
 SaveWindowSettings();
 SaveSettings();
 _healthTimer.Stop();
+// The window reads Cancel when this handler returns at its first await, so it is set before any.
+e.Cancel = AllTabs.Any(tab => tab.Cts != null);
 foreach (var tab in AllTabs)
 {
 if (tab.AssistantCts is not null)
@@ -447,7 +449,6 @@ ApplyEditorTheme(tab.Editor);
 tab.ErrorBox.ApplyTheme();
 }
 ApplyResultsTheme();
-Settings.Update(s => s with { Theme = ThemeManager.Setting, EditorTheme = ThemeManager.EditorTheme.Id });
 }
 private static void ApplyEditorTheme(TextEditor editor)
 {
