@@ -38,7 +38,7 @@ public sealed class ScriptRunner
         var references = new List<string>(assemblies);
         if (database?.Context is { } context) references.Add(context.Path);
         string? file = debug is null ? null : Path.Combine(Path.GetTempPath(), "QPad", "query_" + Guid.NewGuid().ToString("N") + ".dll");
-        var (compile, image, script) = await Task.Run(() => Compile(code, kind, database, references, file), ct);
+        var (compile, image, script) = await Task.Run(() => Compile(code, kind, database, [.. references, .. database?.EfCore?.References ?? []], file), ct);
         if (!compile.Success) return new RunResult(compile, false, clock.Elapsed);
 
         var start = new ProcessStartInfo

@@ -57,11 +57,7 @@ internal sealed class ScriptWorkspace
             .Append(typeof(LinqToDB.Data.DataConnection).Assembly.Location)
             .Concat(references);
         if (database?.Context is { } context) paths = paths.Append(context.Path);
-        if (database?.EfCore is { } ef)
-        {
-            string efCore = Path.Combine(Path.GetDirectoryName(ef.AssemblyPath)!, "Microsoft.EntityFrameworkCore.dll");
-            paths = paths.Append(ef.AssemblyPath).Concat(File.Exists(efCore) ? [efCore] : []);
-        }
+        if (database?.EfCore is { } ef) paths = paths.Concat(ef.References);
         return paths.Distinct(StringComparer.OrdinalIgnoreCase).Select(Reference).ToList();
     }
 

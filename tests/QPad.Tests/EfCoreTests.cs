@@ -1,0 +1,86 @@
+using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.CSharp;
+using Microsoft.Data.Sqlite;
+using QPad.Data;
+using QPad.EfCore;
+using Xunit;
+
+namespace QPad.Tests;
+
+public class EfCoreTests
+{
+    const string Model = """
+        using Microsoft.EntityFrameworkCore;
+        namespace Shop;
+        public class Customer { public int Id { get; set; } public string Name { get; set; } = ""; }
+        public class ShopContext(DbContextOptions<ShopContext> options) : DbContext(options)
+        {
+            public DbSet<Customer> Customers => Set<Customer>();
+        }
+        """;
+
+    [Fact]
+    public async Task ScriptQueriesAndSavesThroughTheUsersDbContext()
+    {
+        var connection = MakeProject(EfContextCreation.Options);
+        var context = new EfConnectionService().Load(connection);
+        Assert.Equal("Customers", Assert.Single(context.DbSets).Name);
+
+        var messages = new List<ResultMessage>();
+        var result = await new ScriptRunner().RunAsync(
+            "Customers.Add(new Shop.Customer { Name = \"Bob\" });\nSaveChanges();\nCustomers.Count().Dump();",
+            ScriptKind.CSharpStatements, messages.Add, CancellationToken.None, [],
+            ScriptDatabase.ForEfCore(connection.BuildScriptConnectionString(), context), null);
+
+        Assert.True(result.Completed, string.Join("\n", messages.Select(m => m.Text + m.Detail)));
+        Assert.Contains(messages, m => m.Kind == ResultKind.Html && m.Text.Contains('2'));
+        Assert.Contains(messages, m => m.Kind == ResultKind.Sql && m.Text.Contains("INSERT", StringComparison.OrdinalIgnoreCase));
+        using var db = new SqliteConnection(connection.BuildConnectionString());
+        db.Open();
+        Assert.Equal(2L, new SqliteCommand("SELECT COUNT(*) FROM Customers", db).ExecuteScalar());
+    }
+
+    [Fact]
+    public void LoadRefusesACreationModeTheContextCannotServe()
+    {
+        var service = new EfConnectionService();
+        var error = Assert.Throws<InvalidOperationException>(() => service.Load(MakeProject(EfContextCreation.Parameterless)));
+        Assert.Contains("parameterless", error.Message);
+        Assert.Throws<InvalidOperationException>(() => service.Load(MakeProject(EfContextCreation.DesignTimeFactory)));
+    }
+
+    /// <summary>A SQLite file with one customer and, beside it, a project output folder holding the model compiled
+    /// against EF Core with the EF Core assemblies the tests run with.</summary>
+    static ConnectionSettings MakeProject(EfContextCreation creation)
+    {
+        var folder = Directory.CreateTempSubdirectory("qpad-ef").FullName;
+        var file = Path.Combine(folder, "shop.db");
+        using (var db = new SqliteConnection("Data Source=" + file))
+        {
+            db.Open();
+            new SqliteCommand("CREATE TABLE Customers (Id INTEGER PRIMARY KEY, Name TEXT NOT NULL); INSERT INTO Customers (Name) VALUES ('Ann');", db)
+                .ExecuteNonQuery();
+        }
+        var project = Directory.CreateDirectory(Path.Combine(folder, "bin")).FullName;
+        var efAssemblies = Directory.GetFiles(AppContext.BaseDirectory, "*.dll").Where(f => Path.GetFileName(f) is var name
+            && (name.StartsWith("Microsoft.EntityFrameworkCore") || name.StartsWith("Microsoft.Extensions") || name.StartsWith("Microsoft.Data.Sqlite")
+                || name.StartsWith("SQLitePCLRaw"))).ToList();
+        efAssemblies.ForEach(f => File.Copy(f, Path.Combine(project, Path.GetFileName(f))));
+        var runtimes = Path.Combine(AppContext.BaseDirectory, "runtimes");
+        foreach (var native in Directory.GetFiles(runtimes, "*sqlite3*", SearchOption.AllDirectories))
+        {
+            var target = Path.Combine(project, Path.GetRelativePath(AppContext.BaseDirectory, native));
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            File.Copy(native, target);
+        }
+        var references = ((string)AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES")!).Split(Path.PathSeparator)
+            .Where(p => Path.GetDirectoryName(p) == Path.GetDirectoryName(typeof(object).Assembly.Location))
+            .Concat(efAssemblies).Select(p => MetadataReference.CreateFromFile(p));
+        var assembly = Path.Combine(project, "Shop.dll");
+        var emitted = CSharpCompilation.Create("Shop", [CSharpSyntaxTree.ParseText(Model)], references,
+            new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary)).Emit(assembly);
+        Assert.True(emitted.Success, string.Join("\n", emitted.Diagnostics));
+        return new ConnectionSettings(Guid.NewGuid(), "Shop", DatabaseProvider.Sqlite, "", file,
+            EfCore: new EfCoreSettings(assembly, "Shop.ShopContext", creation));
+    }
+}
