@@ -13,6 +13,8 @@ namespace QPad;
 /// </summary>
 public static class Dumper
 {
+    internal const string NullHtml = "<i class=\"null\">null</i>";
+
     /// <summary>Takes the title (or null) and the HTML of a dumped value.</summary>
     public static Action<string?, string>? Output { get; set; }
 
@@ -47,12 +49,12 @@ public static class Dumper
 
     static string Html(object? value)
     {
-        if (value is null) return "<i class=\"null\">null</i>";
+        if (value is null) return NullHtml;
         if (IsScalar(value)) return "<pre>" + WebUtility.HtmlEncode(Text(value)) + "</pre>";
         var html = new StringBuilder("<table>");
         foreach (var property in Properties(value))
             html.Append("<tr><th>").Append(WebUtility.HtmlEncode(property.Name)).Append("</th><td>")
-                .Append(WebUtility.HtmlEncode(Text(property.GetValue(value)))).Append("</td></tr>");
+                .Append(property.GetValue(value) is { } cell ? WebUtility.HtmlEncode(Text(cell)) : NullHtml).Append("</td></tr>");
         return html.Append("</table>").ToString();
     }
 
@@ -61,9 +63,8 @@ public static class Dumper
 
     static bool IsScalar(object value) => value is string or bool or char or IFormattable;
 
-    static string Text(object? value) => value switch
+    static string Text(object value) => value switch
     {
-        null => "null",
         DateTime time => time.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
         _ => Convert.ToString(value, CultureInfo.InvariantCulture) ?? "",
     };

@@ -30,7 +30,7 @@ public sealed class ResultLog
         {
             html.Append("<tr>");
             foreach (var cell in row)
-                html.Append(cell.Value is null ? "<td><i class=\"null\">null</i></td>" : "<td>" + WebUtility.HtmlEncode(cell.Value) + "</td>");
+                html.Append("<td>").Append(cell.Value is null ? Dumper.NullHtml : WebUtility.HtmlEncode(cell.Value)).Append("</td>");
             html.Append("</tr>");
         }
         blocks.Add(html.Append("</table>").ToString());

@@ -96,7 +96,7 @@ public class RunTests
     }
 
     [Fact]
-    public void ADumpedTableExportsToCsvAndXlsx()
+    public void ADumpedTableShowsWithItsExportIndexAndExportsToCsvAndXlsx()
     {
         string? json = null;
         Dumper.TableOutput = text => json = text;
@@ -105,8 +105,15 @@ public class RunTests
         var table = ExportTable.FromJson(json!)!;
         string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "table.xlsx");
 
+        var log = new ResultLog();
+        log.AddTable(table);
+        log.Clear();
+        log.AddTable(table);
+        log.AddTable(table);
         table.SaveXlsx(path);
 
+        Assert.Equal(["0", "1"], log.Blocks.Select(b => b.Split('"')[1]));
+        Assert.Contains("<td><i class=\"null\">null</i></td></tr></table>", log.Blocks[0]);
         Assert.Equal("Name,Price,Note\r\n\"a, \"\"b\"\"\",1.5,\r\n", table.ToCsv());
         Assert.Equal("Name\tPrice\tNote\r\na, \"b\"\t1.5\t\r\n", table.ToText());
         using var book = new XLWorkbook(path);
@@ -132,7 +139,7 @@ public class RunTests
         Assert.Equal("using System.Text;\n\nasync Task Main()\n{\n    await Task.Yield();\n    Console.WriteLine(new StringBuilder(\"hi\"));\n}\n", program);
         Assert.Equal("void Main()\n{\n    (1 + 1).Dump();\n}\n", ScriptConverter.ToProgram(" 1 + 1\n", ScriptKind.Expression));
         Assert.Null(ScriptConverter.ToProgram("SELECT 1", ScriptKind.Sql));
-        var (result, messages) = await RunAsync(program, ScriptKind.CSharpProgram);
+        var (_, messages) = await RunAsync(program, ScriptKind.CSharpProgram);
         Assert.Equal("hi", Assert.Single(messages).Text);
     }
 
