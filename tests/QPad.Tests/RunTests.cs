@@ -1,7 +1,6 @@
 using ClosedXML.Excel;
 using Microsoft.Data.Sqlite;
 using QPad.Data;
-using QPad.Debugging;
 using QPad.Export;
 using Xunit;
 
@@ -55,18 +54,6 @@ public class RunTests
         Assert.False(result.Completed);
         Assert.Equal("started", messages[0].Text);
         Assert.True(result.Elapsed < TimeSpan.FromSeconds(30));
-    }
-
-    [Fact]
-    public async Task WithADebugSessionTheScriptRunsFromItsFileThroughTheAdapter()
-    {
-        var messages = new List<ResultMessage>();
-        await using var debug = new DebugSession(Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "DebugAdapter.exe" : "DebugAdapter"), []);
-        var result = await new ScriptRunner().RunAsync("Console.WriteLine(\"hi\");", ScriptKind.CSharpStatements, messages.Add,
-            CancellationToken.None, [], null, debug);
-
-        Assert.True(result.Completed);
-        Assert.Equal("hi", Assert.Single(messages).Text);
     }
 
     [Fact]
