@@ -16,6 +16,8 @@ public sealed class DiagnosticMarkers : IBackgroundRenderer
     readonly TextEditor editor;
     IReadOnlyList<CompileDiagnostic> diagnostics = [];
 
+    public IReadOnlyList<CompileDiagnostic> Diagnostics => diagnostics;
+
     public DiagnosticMarkers(TextEditor editor)
     {
         this.editor = editor;

@@ -227,12 +227,12 @@ public partial class MainWindow : Window
 		}
 	}
 
-	private Task<CompletionResult> RequestCompletionAsync(string text, ScriptKind kind, int offset, List<string> knownTables, ScriptDatabase database, char? trigger)
+	private Task<CompletionResult?> RequestCompletionAsync(string text, ScriptKind kind, int offset, List<string> knownTables, ScriptDatabase? database, char? trigger)
 	{
 		return ScriptCompleter.GetAsync(text, kind, offset, knownTables, database, trigger, default(CancellationToken));
 	}
 
-	private Task<SignatureHelp> RequestSignatureHelpAsync(string text, ScriptKind kind, int offset, List<string> knownTables, ScriptDatabase database)
+	private Task<SignatureHelp?> RequestSignatureHelpAsync(string text, ScriptKind kind, int offset, List<string> knownTables, ScriptDatabase? database)
 	{
 		return ScriptInsight.GetSignatureHelpAsync(text, kind, offset, knownTables, database, default(CancellationToken));
 	}
@@ -247,7 +247,7 @@ public partial class MainWindow : Window
 		}
 	}
 
-	private Task<QuickInfo> RequestQuickInfoAsync(string documentText, ScriptKind kind, int index, List<string> knownTables, ScriptDatabase database)
+	private Task<QuickInfo?> RequestQuickInfoAsync(string documentText, ScriptKind kind, int index, List<string> knownTables, ScriptDatabase? database)
 	{
 		return ScriptInsight.GetQuickInfoAsync(documentText, kind, index, knownTables, database, default(CancellationToken));
 	}
@@ -270,7 +270,7 @@ public partial class MainWindow : Window
 		}
 		try
 		{
-			(List<string> knownTables, ScriptDatabase scriptDatabase) = await ResolveReferencesAsync(document);
+			(List<string> knownTables, ScriptDatabase? scriptDatabase) = await ResolveReferencesAsync(document);
 			// Classification starts here and is awaited only after the diagnostics are applied, so
 			// both run at once and the error markers are not held back by colouring.
 			Task<IReadOnlyList<ClassifiedRange>> colors = Task.Run(() => ScriptClassifier.ClassifyAsync(text, kind, knownTables, scriptDatabase, cancellationTokenSource.Token), cancellationTokenSource.Token);
