@@ -8,5 +8,5 @@ namespace QPad;
 public sealed record ScriptDatabase(string ConnectionString, DatabaseProvider Provider, ContextAssembly? Context, EfScriptContext? EfCore)
 {
     public static ScriptDatabase ForEfCore(string connectionString, EfScriptContext context) =>
-        new(connectionString, DatabaseProvider.SqlServer, null, context);
+        new(connectionString, context.Provider, null, context);
 }

@@ -75,7 +75,7 @@ public sealed class ScriptRunner
     static (CompileResult, byte[]?, ScriptSource?) Compile(string code, ScriptKind kind, ScriptDatabase? database, List<string> references, string? file)
     {
         ScriptSource? script = kind == ScriptKind.Sql ? null : ScriptSource.Build(code, kind, database);
-        var tree = CSharpSyntaxTree.ParseText(script?.Text ?? SqlProgram(code, database), new CSharpParseOptions(LanguageVersion.Latest),
+        var tree = CSharpSyntaxTree.ParseText(script?.Text ?? SqlProgram(code, database), ScriptWorkspace.ParseOptions,
             path: file is null ? "" : Path.ChangeExtension(file, ".cs"), encoding: Encoding.UTF8);
         var compilation = CSharpCompilation.Create(
             Path.GetFileNameWithoutExtension(file) ?? "query_" + Guid.NewGuid().ToString("N"),
@@ -87,18 +87,7 @@ public sealed class ScriptRunner
         using var image = new MemoryStream();
         using var pdb = new MemoryStream();
         var emitted = compilation.Emit(image, file is null ? null : pdb);
-        var diagnostics = new List<CompileDiagnostic>();
-        foreach (var d in emitted.Diagnostics)
-        {
-            // Warnings count only where they stand in the user's text; errors are shown wherever they are.
-            int? user = d.Location.IsInSource ? script?.ToUser(d.Location.SourceSpan.Start) : null;
-            bool error = d.Severity == DiagnosticSeverity.Error;
-            if (!error && (user is null || d.Severity != DiagnosticSeverity.Warning)) continue;
-            int offset = user ?? 0;
-            string before = code[..offset];
-            diagnostics.Add(new CompileDiagnostic(offset, d.Location.SourceSpan.Length, before.Count(c => c == '\n') + 1,
-                offset - before.LastIndexOf('\n'), d.Id, d.GetMessage(), error));
-        }
+        var diagnostics = ScriptCompiler.ToUser(script, code, emitted.Diagnostics).ToList();
         if (!emitted.Success) return (new CompileResult(false, diagnostics), null, script);
         if (file is not null)
         {

@@ -39,7 +39,7 @@ public sealed class ScriptSource
         if (database?.Context is not null) text.Append("using LinqToDB;\n");
 
         // Leading using directives stay at the top of the file; the rest goes into the class.
-        int header = kind == ScriptKind.Expression ? 0 : HeaderEnd(code);
+        var (header, types) = kind == ScriptKind.Expression ? (0, code.Length) : Split(code);
         if (header > 0) User(0, header);
 
         string contextClass = database?.Context?.ContextClassName is { Length: > 0 } name ? " : global::" + name : "";
@@ -65,9 +65,11 @@ public sealed class ScriptSource
                 User(header, code.Length);
                 break;
             default:
+                // Types declared after the statements, as top-level code declares them, are members of the class.
                 text.Append("async Task __Run() {\n");
-                User(header, code.Length);
+                User(header, types);
                 text.Append("}\n");
+                if (types < code.Length) User(types, code.Length);
                 break;
         }
         text.Append("}\n");
@@ -92,10 +94,12 @@ public sealed class ScriptSource
         return segment.SourceStart + Math.Min(userOffset - segment.UserStart, segment.Length);
     }
 
-    internal static int HeaderEnd(string code)
+    /// <summary>Where the leading usings end, and where the type declarations after the statements start (else the end).</summary>
+    internal static (int Header, int Types) Split(string code)
     {
         var root = (CompilationUnitSyntax)CSharpSyntaxTree.ParseText(code).GetRoot();
-        return root.Usings.Count == 0 ? 0 : root.Usings[^1].Span.End;
+        return (root.Usings.Count == 0 ? 0 : root.Usings[^1].Span.End,
+            root.Members.OfType<BaseTypeDeclarationSyntax>().FirstOrDefault()?.SpanStart ?? code.Length);
     }
 
     private static string Literal(string value) => SymbolDisplay.FormatLiteral(value, quote: true);

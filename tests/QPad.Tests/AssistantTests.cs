@@ -3,10 +3,12 @@ using Xunit;
 
 namespace QPad.Tests;
 
-public sealed class AssistantTests(VendorServerFixture vendor) : IClassFixture<VendorServerFixture>
+public sealed class AssistantTests : IClassFixture<VendorServerFixture>
 {
-    private Task<AssistantReply> AskAsync(AssistantProvider provider, string question, List<string> chunks, string apiKey = "key") =>
-        AssistantClients.Create(new AssistantConfig(provider, AssistantConfig.DefaultModel(provider), apiKey), new HttpClient { BaseAddress = vendor.Address })
+    public AssistantTests(VendorServerFixture vendor) => Environment.SetEnvironmentVariable(AssistantClients.AddressVariable, vendor.Address.ToString());
+
+    private static Task<AssistantReply> AskAsync(AssistantProvider provider, string question, List<string> chunks, string apiKey = "key") =>
+        AssistantClients.Create(new AssistantConfig(provider, AssistantConfig.DefaultModel(provider), apiKey))
             .StreamAsync("Answer briefly.", [new AssistantTurn(true, question)], chunks.Add, default);
 
     [Theory]

@@ -3,6 +3,7 @@ using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.Data.Sqlite;
 using QPad.Data;
 using QPad.EfCore;
+using QPad.Export;
 using Xunit;
 
 namespace QPad.Tests;
@@ -27,26 +28,25 @@ public class EfCoreTests
         Assert.Equal("Customers", Assert.Single(context.DbSets).Name);
 
         var messages = new List<ResultMessage>();
+        var database = ScriptDatabase.ForEfCore(connection.BuildScriptConnectionString(), context);
         var result = await new ScriptRunner().RunAsync(
             "Customers.Add(new Shop.Customer { Name = \"Bob\" });\nSaveChanges();\nCustomers.Count().Dump();",
-            ScriptKind.CSharpStatements, messages.Add, CancellationToken.None, [],
-            ScriptDatabase.ForEfCore(connection.BuildScriptConnectionString(), context), null);
+            ScriptKind.CSharpStatements, messages.Add, CancellationToken.None, [], database, null);
 
         Assert.True(result.Completed, string.Join("\n", messages.Select(m => m.Text + m.Detail)));
         Assert.Contains(messages, m => m.Kind == ResultKind.Html && m.Text.Contains('2'));
         Assert.Contains(messages, m => m.Kind == ResultKind.Sql && m.Text.Contains("INSERT", StringComparison.OrdinalIgnoreCase));
-        using var db = new SqliteConnection(connection.BuildConnectionString());
-        db.Open();
-        Assert.Equal(2L, new SqliteCommand("SELECT COUNT(*) FROM Customers", db).ExecuteScalar());
+        // A SQL tab on the same connection reads the saved row.
+        messages.Clear();
+        await new ScriptRunner().RunAsync("SELECT COUNT(*) FROM Customers", ScriptKind.Sql, messages.Add, default, [], database, null);
+        Assert.Equal("2", ExportTable.FromJson(messages.Single(m => m.Kind == ResultKind.Table).Text)!.Rows[0][0].Text);
     }
 
     [Fact]
-    public void LoadRefusesACreationModeTheContextCannotServe()
+    public void LoadFailsWithoutTheDesignTimeFactoryItIsToUse()
     {
-        var service = new EfConnectionService();
-        var error = Assert.Throws<InvalidOperationException>(() => service.Load(MakeProject(EfContextCreation.Parameterless)));
-        Assert.Contains("parameterless", error.Message);
-        Assert.Throws<InvalidOperationException>(() => service.Load(MakeProject(EfContextCreation.DesignTimeFactory)));
+        var error = Assert.Throws<InvalidOperationException>(() => new EfConnectionService().Load(MakeProject(EfContextCreation.DesignTimeFactory)));
+        Assert.Contains("IDesignTimeDbContextFactory<ShopContext>", error.Message);
     }
 
     /// <summary>A SQLite file with one customer and, beside it, a project output folder holding the model compiled
@@ -73,9 +73,7 @@ public class EfCoreTests
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             File.Copy(native, target);
         }
-        var references = ((string)AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES")!).Split(Path.PathSeparator)
-            .Where(p => Path.GetDirectoryName(p) == Path.GetDirectoryName(typeof(object).Assembly.Location))
-            .Concat(efAssemblies).Select(p => MetadataReference.CreateFromFile(p));
+        var references = ScriptRunner.BaseReferences.Value.Concat(efAssemblies.Select(p => MetadataReference.CreateFromFile(p)));
         var assembly = Path.Combine(project, "Shop.dll");
         var emitted = CSharpCompilation.Create("Shop", [CSharpSyntaxTree.ParseText(Model)], references,
             new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary)).Emit(assembly);

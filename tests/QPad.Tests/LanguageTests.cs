@@ -13,6 +13,7 @@ public class LanguageTests
     [InlineData(ScriptKind.Expression, "1 +\n\"a\".Foo", "CS1061", 2, 5)]
     [InlineData(ScriptKind.CSharpStatements, "using System.Net;\nint x = 1;\nstring s = x;", "CS0029", 3, 12)]
     [InlineData(ScriptKind.CSharpProgram, "using System.Net;\nvoid Main()\n{\n    Bar();\n}", "CS0103", 4, 5)]
+    [InlineData(ScriptKind.CSharpProgram, "void Foo() { }", "CS0103", 1, 1)] // no Main: the error in QPad's code stands at the start
     public void AnalyzeReportsErrorsAtUserPositions(ScriptKind kind, string code, string id, int line, int column)
     {
         var diagnostic = Assert.Single(ScriptCompiler.Analyze(code, kind, [], null, default), d => d.IsError);
@@ -72,9 +73,6 @@ public class LanguageTests
         Assert.Contains(all.Items, i => i.InsertText == "LIMIT");
         Assert.Equal("TEXT NOT NULL (Customers)", await Assert.Single(all.Items, i => i.DisplayText == "Name").Description());
         Assert.Null(SqlCompleter.Get("SELECT ", 7, schema, DatabaseProvider.Sqlite, ' '));
-
-        var known = await ScriptCompleter.GetAsync("SELECT * FROM ", ScriptKind.Sql, 14, ["Customers"], null, null, default);
-        Assert.Equal("Customers", Names(known));
     }
 
     [Fact]
@@ -139,7 +137,7 @@ public class LanguageTests
 
     [Theory]
     [InlineData(ScriptKind.Expression, "new List<int> { 1 }\n.Count")]
-    [InlineData(ScriptKind.CSharpStatements, "using System.Net;\nusing System.Xml;\nvar x = 1;\nx++;")]
+    [InlineData(ScriptKind.CSharpStatements, "using System.Net;\nusing System.Xml;\nvar x = 1;\nx++;\nrecord R;")]
     [InlineData(ScriptKind.CSharpProgram, "using System.Net;\nvoid Main()\n{\n}")]
     public void SourceMapsEveryUserOffsetBothWays(ScriptKind kind, string code)
     {

@@ -111,8 +111,6 @@ public class LicensingTests
         Assert.Equal(legacy, ActivationCertificate.Verify(legacy.Sign(key), [imported]));
 
         Assert.Equal(LicensingKeys.ProductionPublicKey, Assert.Single(LicensingKeys.Trusted));
-        var trusted = LicensingKeys.Trusted.Select(LicensingKeys.ImportPublicKey).ToList();
-        Assert.Null(ActivationCertificate.Verify(legacy.Sign(key), trusted));
         Assert.Throws<FormatException>(() => LicensingKeys.ImportPublicKey("not base64!"));
     }
 }

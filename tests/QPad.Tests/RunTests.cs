@@ -10,8 +10,8 @@ public class RunTests
 {
     [Theory]
     [InlineData(ScriptKind.Expression, "Enumerable.Range(40, 3).Max()", "Html:<pre>42</pre>")]
-    [InlineData(ScriptKind.CSharpStatements, "using System.Text;\nConsole.WriteLine(new StringBuilder(\"hi\"));\nawait Task.Yield();\n42.Dump();",
-        "Print:hi|Html:<pre>42</pre>")]
+    [InlineData(ScriptKind.CSharpStatements, "using System.Text;\nConsole.WriteLine(new StringBuilder(\"hi\"));\nawait Task.Yield();\nnew Item(42).Dump();\nrecord Item(int N);",
+        "Print:hi|Html:<table><tr><th>N</th><td>42</td></tr></table>")]
     [InlineData(ScriptKind.CSharpProgram, "using System.Text;\nvoid Main()\n{\n    Console.WriteLine(new StringBuilder(\"hi\"));\n    new Item(42).Dump();\n}\nrecord Item(int N);",
         "Print:hi|Html:<table><tr><th>N</th><td>42</td></tr></table>")]
     public async Task EachCSharpKindRunsWithItsDumpsAndOutput(ScriptKind kind, string code, string expected)
@@ -121,9 +121,9 @@ public class RunTests
     [Fact]
     public async Task ToProgramTurnsStatementsAndExpressionsIntoProgramsThatRunAlike()
     {
-        string program = ScriptConverter.ToProgram("using System.Text;\nawait Task.Yield();\nConsole.WriteLine(new StringBuilder(\"hi\"));", ScriptKind.CSharpStatements)!;
+        string program = ScriptConverter.ToProgram("using System.Text;\nawait Task.Yield();\nConsole.WriteLine(new StringBuilder(\"hi\"));\nrecord R;", ScriptKind.CSharpStatements)!;
 
-        Assert.Equal("using System.Text;\n\nasync Task Main()\n{\n    await Task.Yield();\n    Console.WriteLine(new StringBuilder(\"hi\"));\n}\n", program);
+        Assert.Equal("using System.Text;\n\nasync Task Main()\n{\n    await Task.Yield();\n    Console.WriteLine(new StringBuilder(\"hi\"));\n}\n\nrecord R;\n", program);
         Assert.Equal("void Main()\n{\n    (1 + 1).Dump();\n}\n", ScriptConverter.ToProgram(" 1 + 1\n", ScriptKind.Expression));
         Assert.Null(ScriptConverter.ToProgram("SELECT 1", ScriptKind.Sql));
         var (_, messages) = await RunAsync(program, ScriptKind.CSharpProgram);

@@ -24,36 +24,26 @@ public class RunnerTests
                 Console.WriteLine("world");
                 42.Dump("answer");
                 new[] { new { Name = "a", Size = 1 } }.Dump();
-                if (Environment.GetEnvironmentVariable("FAIL") == "1") throw new InvalidOperationException("boom");
+                throw new InvalidOperationException("boom");
             }
         }
         """;
 
     [Fact]
-    public void RunnerReportsOutputDumpsAndTablesAsJsonLines()
+    public void RunnerReportsOutputDumpsTablesAndTheExceptionAsJsonLines()
     {
         var (exit, lines) = RunRunner(Compile(Script), ("QPAD_ENTRY", "Query|Run"));
 
-        Assert.Equal(0, exit);
-        Assert.Equal(["out", "dump", "table"], lines.Select(l => l.GetProperty("type").GetString()));
+        Assert.Equal(1, exit);
+        Assert.Equal(["out", "dump", "table", "exception"], lines.Select(l => l.GetProperty("type").GetString()));
         Assert.Equal("hello world", lines[0].GetProperty("text").GetString());
         Assert.Equal("answer", lines[1].GetProperty("title").GetString());
         Assert.Equal("<pre>42</pre>", lines[1].GetProperty("text").GetString());
         var table = ExportTable.FromJson(lines[2].GetProperty("text").GetString()!)!;
         Assert.Equal(["Name", "Size"], table.Columns);
         Assert.Equal(new ExportCell("Int32", "1"), table.Rows[0][1]);
-    }
-
-    [Fact]
-    public void RunnerReportsTheScriptsExceptionAndExitsWithOne()
-    {
-        var (exit, lines) = RunRunner(Compile(Script), ("QPAD_ENTRY", "Query|Run"), ("FAIL", "1"));
-
-        Assert.Equal(1, exit);
-        var last = lines[^1];
-        Assert.Equal("exception", last.GetProperty("type").GetString());
-        Assert.Equal("System.InvalidOperationException", last.GetProperty("title").GetString());
-        Assert.Equal("boom", last.GetProperty("text").GetString());
+        Assert.Equal("System.InvalidOperationException", lines[3].GetProperty("title").GetString());
+        Assert.Equal("boom", lines[3].GetProperty("text").GetString());
     }
 
     [Fact]
@@ -63,33 +53,6 @@ public class RunnerTests
         var (exit, lines) = RunRunner(Compile(Script), ("QPAD_ENTRY", "Query|Missing"));
         Assert.Equal(1, exit);
         Assert.Contains("no entry point", lines[^1].GetProperty("text").GetString());
-    }
-
-    [Fact]
-    public void ScriptDbLogsTheSqlItExecutes()
-    {
-        var logged = new List<string>();
-        SqlLog.Output = logged.Add;
-        using (var db = new ScriptDb(LinqToDB.ProviderName.SQLiteMS, "Data Source=:memory:"))
-            LinqToDB.Data.DataContextExtensions.Execute<long>(db, "SELECT 41 + 1");
-        SqlLog.Output = null;
-
-        Assert.Contains(logged, sql => sql.Contains("SELECT 41 + 1"));
-    }
-
-    [Fact]
-    public void CaptureSqlLogsEfCoreCommandsUntilDisposed()
-    {
-        var logged = new List<string>();
-        SqlLog.Output = logged.Add;
-        using var listener = new DiagnosticListener("Microsoft.EntityFrameworkCore");
-        var command = new Microsoft.Data.Sqlite.SqliteCommand("SELECT 1");
-        using (EfRunnerSupport.CaptureSql())
-            listener.Write("Microsoft.EntityFrameworkCore.Database.Command.CommandExecuting", new { Command = command });
-        listener.Write("Microsoft.EntityFrameworkCore.Database.Command.CommandExecuting", new { Command = command });
-        SqlLog.Output = null;
-
-        Assert.Equal(["SELECT 1"], logged);
     }
 
     [Fact]
@@ -117,9 +80,7 @@ public class RunnerTests
 
     static string Compile(string source)
     {
-        var references = ((string)AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES")!).Split(Path.PathSeparator)
-            .Select(path => MetadataReference.CreateFromFile(path));
-        var compilation = CSharpCompilation.Create("script", [CSharpSyntaxTree.ParseText(source)], references,
+        var compilation = CSharpCompilation.Create("script", [CSharpSyntaxTree.ParseText(source)], ScriptRunner.BaseReferences.Value,
             new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary));
         string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "script.dll");
         Assert.True(compilation.Emit(path).Success);

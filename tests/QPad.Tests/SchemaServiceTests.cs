@@ -58,5 +58,6 @@ public class SchemaServiceTests
 
         Assert.True(result.Completed);
         Assert.Equal(["<pre>Ann 1,Bob 0,Cy 0</pre>", "<pre>1</pre>"], messages.Where(m => m.Kind == ResultKind.Html).Select(m => m.Text));
+        Assert.Contains(messages, m => m.Kind == ResultKind.Sql && m.Text.Contains("INSERT"));
     }
 }

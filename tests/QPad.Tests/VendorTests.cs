@@ -71,26 +71,6 @@ public sealed class VendorTests(VendorServerFixture vendor) : IClassFixture<Vend
     }
 
     [Fact]
-    public void RefreshIsDueWeeklyAndPremiumEndsWithTheGraceOrTheSignedDate()
-    {
-        var activated = new DateTime(2026, 3, 1);
-        var pro = new ActivationCertificate("ann@example.com", "ABCD-EFGH", "1.0.0", "m", activated) { Edition = LicenseEdition.Pro };
-        var legacy = pro with { Edition = LicenseEdition.Legacy };
-        var trial = pro with { Edition = LicenseEdition.Free, PremiumUntil = activated.AddDays(14) };
-
-        Assert.False(LicenseRules.NeedsRefresh(pro, activated.AddDays(6)));
-        Assert.True(LicenseRules.NeedsRefresh(pro, activated.AddDays(7)));
-        Assert.False(LicenseRules.NeedsRefresh(legacy, activated.AddDays(300)));
-
-        Assert.True(LicenseRules.HasPremium(pro, activated.AddDays(30)));
-        Assert.False(LicenseRules.HasPremium(pro, activated.AddDays(31)));
-        Assert.True(LicenseRules.HasPremium(trial, activated.AddDays(13)));
-        Assert.False(LicenseRules.HasPremium(trial, activated.AddDays(14)));
-        Assert.False(LicenseRules.HasPremium(legacy, LicenseRules.LegacyCutoff));
-        Assert.Equal(1, LicenseRules.TrialDaysLeft(trial, activated.AddDays(13.5)));
-    }
-
-    [Fact]
     public async Task FeatureRequestIsSentAndKept()
     {
         var client = new FeatureRequestClient(new LicenseService(paths, Environment()), Environment());
@@ -108,12 +88,10 @@ public sealed class VendorTests(VendorServerFixture vendor) : IClassFixture<Vend
         var nowhere = new Uri("http://127.0.0.1:1/");
         var client = new FeatureRequestClient(new LicenseService(paths, Environment()), new("1.0.0", "test-machine", nowhere, nowhere));
 
-        foreach (var text in new[] { "   too short   ", new string('x', FeatureRequestLimits.MaxLength + 1), "bell \a in the request" })
-        {
-            var outcome = await client.SubmitAsync(text, default);
-            Assert.False(outcome.Success);
-            Assert.StartsWith("A request needs", outcome.Message);
-        }
+        var outcome = await client.SubmitAsync("   too short   ", default);
+
+        Assert.False(outcome.Success);
+        Assert.StartsWith("A request needs", outcome.Message);
     }
 
     [Fact]

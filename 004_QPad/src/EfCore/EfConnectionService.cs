@@ -10,7 +10,7 @@ namespace QPad.EfCore;
 /// scripts need of it per connection. When the assembly is rebuilt, the kept context is dropped and
 /// ProjectRebuilt is raised.
 /// </summary>
-public sealed class EfConnectionService : IDisposable
+public sealed class EfConnectionService
 {
     private readonly ConcurrentDictionary<Guid, EfScriptContext> contexts = new();
     private readonly ConcurrentDictionary<Guid, FileSystemWatcher> watchers = new();
@@ -21,10 +21,10 @@ public sealed class EfConnectionService : IDisposable
 
     public EfScriptContext GetContext(ConnectionSettings connection) => TryGetCached(connection.Id) ?? Load(connection);
 
-    /// <summary>Loads the context type the connection's EF Core settings name, checked against their creation mode.</summary>
+    /// <summary>Loads the context type the connection's EF Core settings name, with the factory its creation mode may need.</summary>
     public EfScriptContext Load(ConnectionSettings connection)
     {
-        var settings = connection.EfCore ?? throw new InvalidOperationException($"{connection.Name} has no EF Core context.");
+        var settings = connection.EfCore!;
         var path = Path.GetFullPath(settings.AssemblyPath);
         // A collectible context of its own, resolving through the project's .deps.json, so the file stays free
         // for the next build and the app's own assemblies are not mixed with the project's.
@@ -35,23 +35,10 @@ public sealed class EfConnectionService : IDisposable
             var type = assembly.GetType(settings.ContextType, throwOnError: false)
                 ?? assembly.GetTypes().FirstOrDefault(t => t.Name == settings.ContextType)
                 ?? throw new InvalidOperationException($"{settings.ContextType} is not in {Path.GetFileName(path)}.");
-            if (!BaseTypes(type).Any(t => t.FullName == "Microsoft.EntityFrameworkCore.DbContext"))
-                throw new InvalidOperationException($"{type.FullName} is not a DbContext.");
-
-            string? factory = null;
-            switch (settings.Creation)
-            {
-                case EfContextCreation.Options when !type.GetConstructors().Any(c => c.GetParameters() is [var p]
-                        && p.ParameterType.FullName?.StartsWith("Microsoft.EntityFrameworkCore.DbContextOptions", StringComparison.Ordinal) == true):
-                    throw new InvalidOperationException($"{type.Name} has no constructor that takes DbContextOptions.");
-                case EfContextCreation.Parameterless when type.GetConstructor(Type.EmptyTypes) is null:
-                    throw new InvalidOperationException($"{type.Name} has no parameterless constructor.");
-                case EfContextCreation.DesignTimeFactory:
-                    factory = assembly.GetTypes().FirstOrDefault(t => t.GetInterfaces().Any(i =>
-                            i.Name == "IDesignTimeDbContextFactory`1" && i.GetGenericArguments()[0] == type))?.FullName
-                        ?? throw new InvalidOperationException($"No IDesignTimeDbContextFactory<{type.Name}> in {Path.GetFileName(path)}.");
-                    break;
-            }
+            string? factory = settings.Creation != EfContextCreation.DesignTimeFactory ? null
+                : assembly.GetTypes().FirstOrDefault(t => t.GetInterfaces().Any(i =>
+                    i.Name == "IDesignTimeDbContextFactory`1" && i.GetGenericArguments()[0] == type))?.FullName
+                ?? throw new InvalidOperationException($"No IDesignTimeDbContextFactory<{type.Name}> in {Path.GetFileName(path)}.");
 
             var sets = type.GetProperties(BindingFlags.Public | BindingFlags.Instance)
                 .Where(p => p.PropertyType.IsGenericType && p.PropertyType.GetGenericTypeDefinition().FullName == "Microsoft.EntityFrameworkCore.DbSet`1")
@@ -83,16 +70,6 @@ public sealed class EfConnectionService : IDisposable
         // A build writes the file in several steps; only the first one finds the context still kept.
         if (contexts.TryRemove(connectionId, out _))
             ProjectRebuilt?.Invoke(this, new ProjectRebuiltEventArgs(connectionId));
-    }
-
-    private static IEnumerable<Type> BaseTypes(Type type)
-    {
-        for (var t = type.BaseType; t is not null; t = t.BaseType) yield return t;
-    }
-
-    public void Dispose()
-    {
-        foreach (var watcher in watchers.Values) watcher.Dispose();
     }
 
     private sealed class ProjectLoadContext(string path) : AssemblyLoadContext("QPad EF project", isCollectible: true)

@@ -6,8 +6,8 @@ namespace QPad;
 public static class ScriptCompiler
 {
     /// <summary>
-    /// The diagnostics at positions in the user's text; those that fall in the code QPad adds around it are
-    /// left out. Kinds that are not C# have none.
+    /// The diagnostics at positions in the user's text: warnings that fall in the code QPad adds around it are left
+    /// out, errors there stand at its start. Kinds that are not C# have none.
     /// </summary>
     public static IReadOnlyList<CompileDiagnostic> Analyze(string text, ScriptKind kind, List<string> references, ScriptDatabase? database, CancellationToken ct)
     {
@@ -16,17 +16,19 @@ public static class ScriptCompiler
         return ToUser(script.Source, text, compilation.GetDiagnostics(ct)).ToList();
     }
 
-    /// <summary>The errors and warnings of a compilation of the source that start in the user's text, mapped to it.</summary>
-    internal static IEnumerable<CompileDiagnostic> ToUser(ScriptSource source, string text, IEnumerable<Diagnostic> diagnostics)
+    /// <summary>The errors and warnings of a compilation of the source mapped to the user's text (see Analyze).</summary>
+    internal static IEnumerable<CompileDiagnostic> ToUser(ScriptSource? source, string text, IEnumerable<Diagnostic> diagnostics)
     {
         foreach (var d in diagnostics)
         {
-            if (d.Severity < DiagnosticSeverity.Warning || !d.Location.IsInSource || ScriptWorkspace.ToUser(source, d.Location.SourceSpan) is not { } span)
+            var span = d.Location.IsInSource && source is not null ? ScriptWorkspace.ToUser(source, d.Location.SourceSpan) : null;
+            bool error = d.Severity == DiagnosticSeverity.Error;
+            if (!error && (d.Severity != DiagnosticSeverity.Warning || span is null))
                 continue;
-            int lineStart = text.AsSpan(0, span.Start).LastIndexOf('\n') + 1;
+            var (start, length) = span ?? (0, 0);
+            int lineStart = text.AsSpan(0, start).LastIndexOf('\n') + 1;
             int line = 1 + text.AsSpan(0, lineStart).Count('\n');
-            yield return new CompileDiagnostic(span.Start, span.Length, line, span.Start - lineStart + 1, d.Id,
-                d.GetMessage(), d.Severity == DiagnosticSeverity.Error);
+            yield return new CompileDiagnostic(start, length, line, start - lineStart + 1, d.Id, d.GetMessage(), error);
         }
     }
 }

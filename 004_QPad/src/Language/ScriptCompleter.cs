@@ -1,10 +1,8 @@
 using Microsoft.CodeAnalysis.Completion;
-using QPad.Data;
-using QPad.Schema;
 
 namespace QPad;
 
-/// <summary>Completion for a tab: Roslyn's for C# kinds, SqlCompleter's for SQL.</summary>
+/// <summary>Completion for a tab's C# code, from Roslyn; SQL has SqlCompleter.</summary>
 public static class ScriptCompleter
 {
     private static readonly Dictionary<string, ClassificationKind> TagKinds = new()
@@ -31,16 +29,11 @@ public static class ScriptCompleter
 
     /// <summary>
     /// The completions at offset in the user's text, or null where there are none. trigger is the character just
-    /// typed (null for an explicit request); a character that does not start completion there gives null. For C#
-    /// the list holds the tab's assembly references; for SQL it holds the names of the database's tables.
+    /// typed (null for an explicit request); a character that does not start completion there gives null. Kinds
+    /// that are not C# have none.
     /// </summary>
     public static async Task<CompletionResult?> GetAsync(string text, ScriptKind kind, int offset, List<string> references, ScriptDatabase? database, char? trigger, CancellationToken ct)
     {
-        if (kind == ScriptKind.Sql)
-        {
-            var tables = references.Select(name => new DbObject("", name, DbObjectKind.Table, name, name, [], [])).ToList();
-            return SqlCompleter.Get(text, offset, tables, database?.Provider ?? DatabaseProvider.SqlServer, trigger);
-        }
         if (ScriptWorkspace.Open(text, kind, references, database) is not { } script) return null;
         var document = script.Document;
         var service = CompletionService.GetService(document)!;

@@ -50,15 +50,9 @@ internal sealed class ScriptWorkspace
 
     private static List<MetadataReference> References(IEnumerable<string> references, ScriptDatabase? database)
     {
-        string runtime = Path.GetDirectoryName(typeof(object).Assembly.Location)!;
-        var paths = ((string)AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES")!).Split(Path.PathSeparator)
-            .Where(p => string.Equals(Path.GetDirectoryName(p), runtime, StringComparison.OrdinalIgnoreCase))
-            .Append(typeof(ScriptSource).Assembly.Location)
-            .Append(typeof(LinqToDB.Data.DataConnection).Assembly.Location)
-            .Concat(references);
-        if (database?.Context is { } context) paths = paths.Append(context.Path);
-        if (database?.EfCore is { } ef) paths = paths.Concat(ef.References);
-        return paths.Distinct(StringComparer.OrdinalIgnoreCase).Select(Reference).ToList();
+        if (database?.Context is { } context) references = references.Append(context.Path);
+        if (database?.EfCore is { } ef) references = references.Concat(ef.References);
+        return [.. ScriptRunner.BaseReferences.Value, .. references.Distinct(StringComparer.OrdinalIgnoreCase).Select(Reference)];
     }
 
     /// <summary>A file's reference, read again when the file has changed since.</summary>

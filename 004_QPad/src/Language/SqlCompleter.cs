@@ -32,11 +32,9 @@ public static class SqlCompleter
     /// (or the tables of the schema) so named, elsewhere the keywords, schemas, tables and the columns of the tables
     /// that the script reads. trigger is the character just typed; only a letter, '_' or '.' starts completion.
     /// </summary>
-    public static CompletionResult? Get(string code, int caret, SchemaSnapshot? schema, DatabaseProvider provider, char? trigger) =>
-        Get(code, caret, schema?.Objects ?? [], provider, trigger);
-
-    internal static CompletionResult? Get(string code, int caret, IReadOnlyList<DbObject> objects, DatabaseProvider provider, char? trigger)
+    public static CompletionResult? Get(string code, int caret, SchemaSnapshot? schema, DatabaseProvider provider, char? trigger)
     {
+        var objects = schema?.Objects ?? [];
         if (trigger is { } c && c != '.' && c != '_' && !char.IsLetter(c)) return null;
         int start = caret;
         while (start > 0 && IsWordChar(code[start - 1])) start--;

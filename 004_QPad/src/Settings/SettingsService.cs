@@ -18,8 +18,6 @@ public interface ISettingsService
 
     ConnectionSettings? GetConnection(Guid id);
 
-    event EventHandler? Changed;
-
     event EventHandler? NuGetSourcesChanged;
 }
 
@@ -56,8 +54,6 @@ public sealed class SettingsService : ISettingsService
 
     public AssistantConfig? Assistant => Current.Assistant;
 
-    public event EventHandler? Changed;
-
     public event EventHandler? NuGetSourcesChanged;
 
     public void Update(Func<UserSettings, UserSettings> change)
@@ -70,7 +66,6 @@ public sealed class SettingsService : ISettingsService
             Directory.CreateDirectory(paths.Root);
             File.WriteAllText(paths.SettingsFile, JsonSerializer.Serialize(after, options));
         }
-        Changed?.Invoke(this, EventArgs.Empty);
         if (!before.NuGetSources.SequenceEqual(after.NuGetSources)) NuGetSourcesChanged?.Invoke(this, EventArgs.Empty);
     }
 
