@@ -268,7 +268,7 @@ CustomTitle = string.IsNullOrWhiteSpace(title) ? null : title,
 };
 tab.Tag = item;
 created = item;
-breakpoints.Changed += (_, _) => { SaveSettings(); if (item.Debug is { } session) _ = SetBreakpointsOnDebuggerAsync(session, breakpoints.Lines); };
+breakpoints.Changed += (_, _) => { ScheduleSave(); if (item.Debug is { } session) _ = SetBreakpointsOnDebuggerAsync(session, breakpoints.Lines); };
 label.MouseLeftButtonDown += (_, e) =>
 {
 if (e.ClickCount == 2) BeginRename(item, label, renameBox);
@@ -439,6 +439,7 @@ tab.Packages = dialog.Packages;
 tab.Assemblies = dialog.Assemblies;
 tab.Dirty = true;
 Refresh(tab);
+SchedulePackages();
 }
 }
 private void ApplyTheme()

@@ -22,8 +22,6 @@ public partial class MainWindow
         UpdateAssistantState(tab);
         ListProblems();
         RefreshDebugPanel();
-        analysisTimer.Stop();
-        analysisTimer.Start();
     }
 
     private Task ShowPendingResultsAsync()
@@ -87,9 +85,10 @@ public partial class MainWindow
     private bool ShowAssistantSettings()
     {
         var dialog = new AssistantSettingsDialog(Settings.Assistant) { Owner = this };
-        if (dialog.ShowDialog() != true || dialog.Config is not { } config) return false;
-        Settings.Update(s => s with { Assistant = config });
-        return true;
+        if (dialog.ShowDialog() != true) return false;
+        // A null Config is the dialog's Remove.
+        Settings.Update(s => s with { Assistant = dialog.Config });
+        return dialog.Config != null;
     }
 
     private void UpdateAssistantState(QueryTab tab)

@@ -106,6 +106,7 @@ public partial class MainWindow
     {
         packagesTimer.Stop();
         RefreshPackagePanel();
+        analysisTimer.Start();
     }
 
     private void SchedulePackages()

@@ -190,6 +190,7 @@ public partial class MainWindow
     {
         var menu = ConnectionTree.ContextMenu;
         menu.Items.Clear();
+        if (NodeFromElement(e.OriginalSource as DependencyObject) is { } clicked) clicked.IsSelected = true;
         if (ConnectionTree.SelectedItem is ConnectionNode node)
         {
             AddMenuItem(menu, "Use in active tab", () => UseConnectionInCurrentTab(node), Current != null);

@@ -128,6 +128,8 @@ public partial class MainWindow : Window
     {
         var menu = QueryTree.ContextMenu;
         menu.Items.Clear();
+        // A right-click does not select a tree item by itself; the menu acts on the item clicked.
+        if (NodeFromElement(e.OriginalSource as DependencyObject) is { } clicked) clicked.IsSelected = true;
 
         void Add(string header, Action action, string? gesture)
         {
@@ -456,6 +458,8 @@ public partial class MainWindow : Window
         // A tab stopped at a breakpoint resumes its debug session instead of starting a new run.
         if (Current is { Debug: { IsStopped: true } } stopped)
         {
+            EndDebugView(stopped);
+            SetStatus(stopped, "Running with the debugger…");
             _ = RunDebuggerAsync(stopped, session => session.ContinueAsync());
             return;
         }

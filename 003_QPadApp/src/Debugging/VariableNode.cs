@@ -12,10 +12,6 @@ public sealed class VariableNode : TreeViewItem
     readonly Func<int, Task<IReadOnlyList<DebugVariable>>> children;
     bool loaded;
 
-    public VariableNode(DebugSession session, DebugVariable variable) : this(variable, session.GetChildrenAsync)
-    {
-    }
-
     public VariableNode(DebugVariable variable, Func<int, Task<IReadOnlyList<DebugVariable>>> children)
     {
         this.variable = variable;
