@@ -260,9 +260,9 @@ public partial class MainWindow : Window
 		CancellationTokenSource cancellationTokenSource = document.AnalyzeCts = new CancellationTokenSource();
 		string text = document.Editor.Text;
 		ScriptKind kind = document.Kind;
-		if (kind == ScriptKind.Markdown)
+		if (kind == ScriptKind.Sql)
 		{
-			// Markdown gets no analysis; markers and colours are cleared so nothing from an
+			// SQL gets no analysis; markers and colours are cleared so nothing from an
 			// earlier script kind lingers.
 			document.Markers.Set(Array.Empty<CompileDiagnostic>(), text.Length);
 			document.Colors.Set(Array.Empty<ClassifiedRange>(), text.Length);

@@ -470,7 +470,7 @@ public partial class MainWindow : Window
     private static string GetRunCode(QueryTab tab)
     {
         var editor = tab.Editor;
-        if (tab.Kind != ScriptKind.PowerShell || editor.SelectionLength == 0 || string.IsNullOrWhiteSpace(editor.SelectedText))
+        if (tab.Kind != ScriptKind.Sql || editor.SelectionLength == 0 || string.IsNullOrWhiteSpace(editor.SelectedText))
             return editor.Text;
 
         var line = editor.Document.GetLineByOffset(editor.SelectionStart).LineNumber;
