@@ -303,6 +303,7 @@ Refresh(item);
 // New tabs go just before the "+" item, which always stays last.
 EditorTabs.Items.Insert(EditorTabs.Items.IndexOf(NewTabItem), tab);
 EditorTabs.SelectedItem = tab;
+if (ResolveConnection(item) is { } connection) _ = PrepareScriptContextAsync(connection);
 return item;
 }
 private static bool HasAncestor(TabItem root, DependencyObject? source)

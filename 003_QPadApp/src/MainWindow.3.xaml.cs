@@ -49,6 +49,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void QueriesReloadTimer_Tick(object? sender, EventArgs e)
     {
+        if (FindEditingNode(queryRoots) != null) return;
         queriesReloadTimer.Stop();
         RefreshQueryTree();
     }

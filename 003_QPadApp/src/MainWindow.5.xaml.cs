@@ -156,9 +156,9 @@ public partial class MainWindow : Window
                 if (edit is not null) ApplyEdits(tab, [edit]);
             }
 
-            // The package panel shows only the current tab, so it is refreshed only when the
-            // installed tab is the one on screen.
-            if (ReferenceEquals(tab, Current)) RefreshPackagePanel();
+            // The package panel and the analysis follow the current tab, so they are scheduled only
+            // when the installed tab is the one on screen.
+            if (ReferenceEquals(tab, Current)) SchedulePackages();
             SetStatus(tab, $"Added NuGet package {suggestion.PackageId} {version}.");
         }
         catch (Exception ex) when (ex is InvalidOperationException or HttpRequestException or FatalProtocolException)

@@ -229,7 +229,7 @@ public partial class MainWindow : Window
     private void QuickFix_Executed(object sender, ExecutedRoutedEventArgs e)
     {
         var tab = Current;
-        if (tab != null) _ = ShowQuickFixesAsync(tab);
+        if (tab != null) _ = ShowCodeActionsAsync(tab);
     }
 
     private void ScheduleMarginUpdate()

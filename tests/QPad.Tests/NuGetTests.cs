@@ -127,5 +127,8 @@ public class NuGetTests(NuGetFeed feed) : IClassFixture<NuGetFeed>
         var found = await PackageFinder.FindAsync(new NuGetSearchService(), feed.Sources, [Identifier("Greeter"), Identifier("JObject")], [], default);
 
         Assert.Equal([new PackageSuggestion("Newtonsoft.Json", "Newtonsoft.Json.Linq"), new PackageSuggestion("Greeter", null, "1.0.0", feed.Sources[0].Url)], found);
+        // A source that can't be reached (a closed port) is skipped: the feed beside it still answers.
+        NuGetSource[] offline = [new NuGetSource("offline", "http://127.0.0.1:1/v3/index.json"), .. feed.Sources];
+        Assert.Equal(found, await PackageFinder.FindAsync(new NuGetSearchService(), offline, [Identifier("Greeter"), Identifier("JObject")], [], default));
     }
 }

@@ -57,7 +57,8 @@ public sealed class EfConnectionService
 
     private void Watch(Guid connectionId, string path)
     {
-        if (watchers.ContainsKey(connectionId)) return;
+        if (watchers.TryGetValue(connectionId, out var old) && Path.Combine(old.Path, old.Filter) == path) return;
+        old?.Dispose();
         var watcher = new FileSystemWatcher(Path.GetDirectoryName(path)!, Path.GetFileName(path));
         watcher.Changed += (_, _) => Rebuilt(connectionId);
         watcher.Created += (_, _) => Rebuilt(connectionId);
