@@ -239,7 +239,7 @@ public partial class MainWindow
 
     private void EditConnection(ConnectionSettings settings)
     {
-        var dialog = new ConnectionDialog(settings) { Owner = this };
+        var dialog = new ConnectionDialog(settings, schemaReaders) { Owner = this };
         if (dialog.ShowDialog() != true) return;
         var edited = dialog.Settings;
         Settings.Update(s => s with

@@ -55,6 +55,15 @@ public class SchemaTests
     }
 
     [Fact]
+    public async Task SqliteTestConnectionAnswersWithTheVersionOrThrows()
+    {
+        var reader = new SqliteSchemaReader();
+        Assert.Matches(@"^SQLite 3\.\d+\.\d+$", await reader.TestConnectionAsync($"Data Source={CreateDatabase(ShopSql)};Pooling=False"));
+        var missing = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(), "shop.db");
+        await Assert.ThrowsAsync<SqliteException>(() => reader.TestConnectionAsync($"Data Source={missing}"));
+    }
+
+    [Fact]
     public void NamesFollowTheRules()
     {
         var names = new NameResolver();
