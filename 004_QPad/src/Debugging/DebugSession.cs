@@ -1,24 +1,21 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
-using System.Text;
 using System.Text.Json;
 
 namespace QPad.Debugging;
 
 /// <summary>
-/// Debugs one run: starts the debug adapter, has it launch the runner and speaks the Debug Adapter Protocol with it
+/// Debugs one run: starts the runner, has the debug adapter attach to it and speaks the Debug Adapter Protocol with it
 /// over its stdio. The window's lines are the user's; the adapter sees lines of the source file the script compiles as.
 /// </summary>
 public sealed class DebugSession : IAsyncDisposable
 {
     private readonly string adapterPath;
     private readonly ConcurrentDictionary<int, TaskCompletionSource<JsonElement>> pending = new();
-    private readonly TaskCompletionSource<int> exit = new(TaskCreationOptions.RunContinuationsAsynchronously);
-    private readonly StringBuilder output = new();
+    private readonly TaskCompletionSource initialized = new(TaskCreationOptions.RunContinuationsAsynchronously);
     private IReadOnlyList<int> breakpoints;
     private Process? adapter;
-    private Action<string> onLine = _ => { };
-    private int seq, threadId, exitCode;
+    private int seq, threadId;
     private string code = "", sourcePath = "";
     private ScriptSource? source;
 
@@ -33,20 +30,32 @@ public sealed class DebugSession : IAsyncDisposable
     /// <summary>Called by ScriptRunner before RunAsync: the user's code, the source it compiles as and where that source is written.</summary>
     public void UseScript(string code, ScriptSource source, string sourcePath) => (this.code, this.source, this.sourcePath) = (code, source, sourcePath);
 
-    /// <summary>Has the adapter launch the runner, sets the breakpoints, lets the runner go and returns its exit code.</summary>
+    /// <summary>Starts the runner, has the adapter attach to it, sets the breakpoints, lets the runner go and returns its exit code.</summary>
     public async Task<int> RunAsync(ProcessStartInfo runner, Action<string> onLine, CancellationToken ct)
     {
-        this.onLine = onLine;
+        using var process = Process.Start(runner)!;
+        Task output = Task.Run(async () =>
+        {
+            while (await process.StandardOutput.ReadLineAsync() is { } line) onLine(line);
+        });
         adapter = Process.Start(new ProcessStartInfo(adapterPath) { RedirectStandardInput = true, RedirectStandardOutput = true })!;
         _ = ReadMessagesAsync(adapter.StandardOutput.BaseStream);
         await RequestAsync("initialize", new { clientID = "qpad", adapterID = "coreclr", linesStartAt1 = true, columnsStartAt1 = true, pathFormat = "path" });
-        await RequestAsync("launch", new { program = runner.FileName, args = runner.ArgumentList, cwd = runner.WorkingDirectory, env = runner.Environment });
+        // The adapter may answer attach only after configurationDone, which it takes once it has sent initialized.
+        Task attached = RequestAsync("attach", new { processId = process.Id });
+        await initialized.Task;
         await SendBreakpointsAsync();
         await RequestAsync("configurationDone", new { });
-        using var cancel = ct.Register(() => _ = RequestAsync("terminate", new { }));
-        // The runner waits for "go" on its stdin; the adapter started it, so the adapter passes it on.
-        await RequestAsync("input", new { text = "go" });
-        return await exit.Task;
+        await attached;
+        // The runner waits for "go" on its stdin.
+        await process.StandardInput.WriteLineAsync("go");
+        await process.StandardInput.FlushAsync();
+        using (ct.Register(() => process.Kill(entireProcessTree: true)))
+            await process.WaitForExitAsync();
+        await output;
+        IsStopped = false;
+        Finished?.Invoke();
+        return process.ExitCode;
     }
 
     public async Task SetBreakpointsAsync(IReadOnlyList<int> lines)
@@ -148,21 +157,15 @@ public sealed class DebugSession : IAsyncDisposable
         }
         var ended = new IOException("The debug adapter has ended.");
         foreach (var request in pending.Values) request.TrySetException(ended);
-        exit.TrySetException(ended);
+        initialized.TrySetException(ended);
     }
 
     private void OnEvent(DapEvent e)
     {
         switch (e.Name)
         {
-            case "output" when e.Body.TryGetProperty("category", out var category) && category.GetString() == "stdout":
-                // Output may arrive in pieces; only whole lines go on.
-                output.Append(e.Body.GetProperty("output").GetString());
-                string text = output.ToString();
-                int end = text.LastIndexOf('\n');
-                if (end < 0) break;
-                foreach (string line in text[..end].Split('\n')) onLine(line.TrimEnd('\r'));
-                output.Remove(0, end + 1);
+            case "initialized":
+                initialized.TrySetResult();
                 break;
             case "stopped":
                 IsStopped = true;
@@ -170,14 +173,6 @@ public sealed class DebugSession : IAsyncDisposable
                 break;
             case "continued":
                 IsStopped = false;
-                break;
-            case "exited":
-                exitCode = e.Body.GetProperty("exitCode").GetInt32();
-                break;
-            case "terminated":
-                IsStopped = false;
-                Finished?.Invoke();
-                exit.TrySetResult(exitCode);
                 break;
         }
     }
