@@ -38,15 +38,5 @@ public sealed class CompletionItem(CompletionEntry entry, CompletionResult resul
         textArea.Document.Replace(completionSegment, entry.InsertText);
     }
 
-    async Task ShowDescriptionAsync(TextBlock block)
-    {
-        try
-        {
-            block.Text = await entry.Description();
-        }
-        catch (Exception ex) when (ex is not OutOfMemoryException)
-        {
-            block.Text = "";
-        }
-    }
+    async Task ShowDescriptionAsync(TextBlock block) => block.Text = await entry.Description();
 }

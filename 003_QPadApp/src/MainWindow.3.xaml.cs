@@ -37,10 +37,6 @@ public partial class MainWindow : Window
         {
             new FeatureRequestDialog(featureRequests, certificate.Email) { Owner = this }.ShowDialog();
         }
-        else
-        {
-            MessageBox.Show(this, "A feature request is sent with the e-mail of your licence: activate QPad first (Help → Licence…).", "QPad");
-        }
     }
 
     /// <summary>

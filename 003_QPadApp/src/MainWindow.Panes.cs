@@ -35,7 +35,7 @@ public partial class MainWindow
     {
         using var message = JsonDocument.Parse(e.WebMessageAsJson);
         var index = message.RootElement.GetProperty("export").GetInt32();
-        if (Current?.Output.Tables is not { } tables || index < 0 || index >= tables.Count) return;
+        if (Current?.Output.Tables is not { } tables) return;
         var table = tables[index];
         try
         {

@@ -13,7 +13,7 @@ public sealed record QueryDocument(string Code, ScriptKind Kind, ImmutableArray<
 {
     private const string HeaderStart = "// qpad: ";
 
-    private static readonly JsonSerializerOptions options = new(JsonSerializerDefaults.Web)
+    private static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web)
     {
         Converters = { new JsonStringEnumConverter() },
         DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
@@ -28,7 +28,7 @@ public sealed record QueryDocument(string Code, ScriptKind Kind, ImmutableArray<
             return new QueryDocument(fileText, ScriptKind.CSharpStatements, [], [], null);
         var lineEnd = fileText.IndexOf('\n');
         var headerText = lineEnd < 0 ? fileText[HeaderStart.Length..] : fileText[HeaderStart.Length..lineEnd];
-        var header = JsonSerializer.Deserialize<Header>(headerText, options) ?? throw new JsonException("The query file's header is empty.");
+        var header = JsonSerializer.Deserialize<Header>(headerText, Options) ?? throw new JsonException("The query file's header is empty.");
         return new QueryDocument(lineEnd < 0 ? "" : fileText[(lineEnd + 1)..], header.Kind,
             [.. header.Packages ?? []], [.. header.Assemblies ?? []], header.Connection);
     }
@@ -36,5 +36,5 @@ public sealed record QueryDocument(string Code, ScriptKind Kind, ImmutableArray<
     /// <summary>The text of the query file.</summary>
     public string ToFileText() =>
         HeaderStart + JsonSerializer.Serialize(new Header(Kind, Packages.IsDefaultOrEmpty ? null : [.. Packages],
-            Assemblies.IsDefaultOrEmpty ? null : [.. Assemblies], ConnectionId), options) + "\n" + Code;
+            Assemblies.IsDefaultOrEmpty ? null : [.. Assemblies], ConnectionId), Options) + "\n" + Code;
 }

@@ -18,19 +18,9 @@ public sealed record ResultMessage(ResultKind Kind, string? Title, string Text, 
 {
     sealed record Wire(string Type, string? Title, string? Text, string? Detail, int? Line);
 
-    /// <summary>A line that is no runner message is taken as printed text.</summary>
     internal static ResultMessage Parse(string line)
     {
-        Wire? wire;
-        try
-        {
-            wire = JsonSerializer.Deserialize<Wire>(line, Export.ExportTable.Json);
-        }
-        catch (JsonException)
-        {
-            wire = null;
-        }
-        if (wire is null) return new ResultMessage(ResultKind.Print, null, line, null, null);
+        var wire = JsonSerializer.Deserialize<Wire>(line, Export.ExportTable.Json)!;
         var kind = wire.Type switch
         {
             "dump" => ResultKind.Html,

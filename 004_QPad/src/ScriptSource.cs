@@ -102,5 +102,5 @@ public sealed class ScriptSource
             root.Members.OfType<BaseTypeDeclarationSyntax>().FirstOrDefault()?.SpanStart ?? code.Length);
     }
 
-    private static string Literal(string value) => SymbolDisplay.FormatLiteral(value, quote: true);
+    internal static string Literal(string value) => SymbolDisplay.FormatLiteral(value, quote: true);
 }

@@ -1,5 +1,4 @@
 using Microsoft.CodeAnalysis;
-using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.Data.Sqlite;
 using QPad.Data;
 using QPad.EfCore;
@@ -73,11 +72,7 @@ public class EfCoreTests
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             File.Copy(native, target);
         }
-        var references = ScriptRunner.BaseReferences.Value.Concat(efAssemblies.Select(p => MetadataReference.CreateFromFile(p)));
-        var assembly = Path.Combine(project, "Shop.dll");
-        var emitted = CSharpCompilation.Create("Shop", [CSharpSyntaxTree.ParseText(Model)], references,
-            new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary)).Emit(assembly);
-        Assert.True(emitted.Success, string.Join("\n", emitted.Diagnostics));
+        var assembly = TestAssembly.Compile(Path.Combine(project, "Shop.dll"), Model, efAssemblies.Select(p => MetadataReference.CreateFromFile(p)));
         return new ConnectionSettings(Guid.NewGuid(), "Shop", DatabaseProvider.Sqlite, "", file,
             EfCore: new EfCoreSettings(assembly, "Shop.ShopContext", creation));
     }

@@ -1,5 +1,3 @@
-using Microsoft.CodeAnalysis;
-using Microsoft.CodeAnalysis.CSharp;
 using QPad.Context;
 using QPad.Data;
 using QPad.Schema;
@@ -45,14 +43,13 @@ public class LanguageTests
         var members = await ScriptCompleter.GetAsync(code, ScriptKind.CSharpStatements, code.Length, [], null, '.', default);
         Assert.Equal(code.Length, members!.Start);
         var add = Assert.Single(members.Items, i => i.DisplayText == "Add");
-        Assert.Equal(ClassificationKind.Method, add.Kind);
         Assert.Contains("List<int>.Add", await add.Description());
         Assert.Null(await ScriptCompleter.GetAsync(code + " ", ScriptKind.CSharpStatements, code.Length + 1, [], null, ' ', default));
 
         var database = new ScriptDatabase("", DatabaseProvider.Sqlite, ShopContext(), null);
         var tables = await ScriptCompleter.GetAsync("Custo", ScriptKind.Expression, 5, [], database, null, default);
         Assert.Equal(0, tables!.Start);
-        Assert.Equal(ClassificationKind.Property, Assert.Single(tables.Items, i => i.DisplayText == "Customers").Kind);
+        Assert.Single(tables.Items, i => i.DisplayText == "Customers");
     }
 
     [Fact]
@@ -153,11 +150,8 @@ public class LanguageTests
 
     private static ContextAssembly ShopContext()
     {
-        string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".dll");
-        var tree = CSharpSyntaxTree.ParseText("public class ShopDb { public ShopDb(string c) { } public int[] Customers => null; }");
-        var compilation = CSharpCompilation.Create("ShopDb", [tree], [MetadataReference.CreateFromFile(typeof(object).Assembly.Location)],
-            new(OutputKind.DynamicallyLinkedLibrary));
-        Assert.True(compilation.Emit(path).Success);
+        string path = TestAssembly.Compile(Path.Combine(Directory.CreateTempSubdirectory().FullName, "ShopDb.dll"),
+            "public class ShopDb { public ShopDb(string c) { } public int[] Customers => null; }");
         return new ContextAssembly(Guid.NewGuid(), "", path, "ShopDb");
     }
 }

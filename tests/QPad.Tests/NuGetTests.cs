@@ -1,7 +1,5 @@
-using System.Collections.Immutable;
 using System.IO.Compression;
 using Microsoft.CodeAnalysis;
-using Microsoft.CodeAnalysis.CSharp;
 using QPad.Settings;
 using Xunit;
 
@@ -17,25 +15,16 @@ public sealed class NuGetFeed : IDisposable
     public NuGetFeed()
     {
         Directory.CreateDirectory(Path.Combine(Root, "feed"));
-        byte[] words = Compile("Words", "public static class Words { public static string Hello => \"Hello\"; }");
-        byte[] greeter = Compile("Greeter", "public static class Greeter { public static string Greet(string name) => Words.Hello + \", \" + name; }",
-            MetadataReference.CreateFromImage(words));
+        string wordsPath = TestAssembly.Compile(Path.Combine(Root, "Words.dll"), "public static class Words { public static string Hello => \"Hello\"; }");
+        byte[] words = File.ReadAllBytes(wordsPath);
+        byte[] greeter = File.ReadAllBytes(TestAssembly.Compile(Path.Combine(Root, "Greeter.dll"),
+            "public static class Greeter { public static string Greet(string name) => Words.Hello + \", \" + name; }", MetadataReference.CreateFromFile(wordsPath)));
         foreach (string version in new[] { "1.0.0", "1.1.0", "2.0.0-beta" })
             Pack("Words", version, "", ("net8.0", words), ("netstandard2.0", words));
         Pack("Greeter", "1.0.0", "<dependency id=\"Words\" version=\"1.0.0\" />", ("net10.0", greeter));
     }
 
     public void Dispose() => Directory.Delete(Root, true);
-
-    private static byte[] Compile(string name, string code, params MetadataReference[] references)
-    {
-        var compilation = CSharpCompilation.Create(name, [CSharpSyntaxTree.ParseText(code)],
-            [MetadataReference.CreateFromFile(typeof(object).Assembly.Location), .. references],
-            new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary));
-        using var stream = new MemoryStream();
-        Assert.True(compilation.Emit(stream).Success);
-        return stream.ToArray();
-    }
 
     private void Pack(string id, string version, string dependencies, params (string Framework, byte[] Dll)[] libs)
     {

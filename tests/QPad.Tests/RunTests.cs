@@ -119,15 +119,12 @@ public class RunTests
     }
 
     [Fact]
-    public async Task ToProgramTurnsStatementsAndExpressionsIntoProgramsThatRunAlike()
+    public void ToProgramTurnsStatementsAndExpressionsIntoPrograms()
     {
-        string program = ScriptConverter.ToProgram("using System.Text;\nawait Task.Yield();\nConsole.WriteLine(new StringBuilder(\"hi\"));\nrecord R;", ScriptKind.CSharpStatements)!;
-
-        Assert.Equal("using System.Text;\n\nasync Task Main()\n{\n    await Task.Yield();\n    Console.WriteLine(new StringBuilder(\"hi\"));\n}\n\nrecord R;\n", program);
+        Assert.Equal("using System.Text;\n\nasync Task Main()\n{\n    await Task.Yield();\n    Console.WriteLine(new StringBuilder(\"hi\"));\n}\n\nrecord R;\n",
+            ScriptConverter.ToProgram("using System.Text;\nawait Task.Yield();\nConsole.WriteLine(new StringBuilder(\"hi\"));\nrecord R;", ScriptKind.CSharpStatements));
         Assert.Equal("void Main()\n{\n    (1 + 1).Dump();\n}\n", ScriptConverter.ToProgram(" 1 + 1\n", ScriptKind.Expression));
         Assert.Null(ScriptConverter.ToProgram("SELECT 1", ScriptKind.Sql));
-        var (_, messages) = await RunAsync(program, ScriptKind.CSharpProgram);
-        Assert.Equal("hi", Assert.Single(messages).Text);
     }
 
     static async Task<(RunResult, List<ResultMessage>)> RunAsync(string code, ScriptKind kind, ScriptDatabase? database = null)

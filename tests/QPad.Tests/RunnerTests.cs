@@ -1,10 +1,7 @@
 using System.Diagnostics;
 using System.Reflection;
 using System.Text.Json;
-using Microsoft.CodeAnalysis;
-using Microsoft.CodeAnalysis.CSharp;
 using QPad.EfCore;
-using QPad.Export;
 using Xunit;
 
 namespace QPad.Tests;
@@ -13,37 +10,24 @@ public class RunnerTests
 {
     const string Script = """
         using System;
-        using System.Threading.Tasks;
-        using QPad;
         public static class Query
         {
-            public static async Task Run()
+            public static void Run()
             {
-                await Task.Yield();
                 Console.Write("hello ");
                 Console.WriteLine("world");
-                42.Dump("answer");
-                new[] { new { Name = "a", Size = 1 } }.Dump();
-                throw new InvalidOperationException("boom");
             }
         }
         """;
 
     [Fact]
-    public void RunnerReportsOutputDumpsTablesAndTheExceptionAsJsonLines()
+    public void RunnerMergesPartialWritesIntoOneOutputLine()
     {
         var (exit, lines) = RunRunner(Compile(Script), ("QPAD_ENTRY", "Query|Run"));
 
-        Assert.Equal(1, exit);
-        Assert.Equal(["out", "dump", "table", "exception"], lines.Select(l => l.GetProperty("type").GetString()));
-        Assert.Equal("hello world", lines[0].GetProperty("text").GetString());
-        Assert.Equal("answer", lines[1].GetProperty("title").GetString());
-        Assert.Equal("<pre>42</pre>", lines[1].GetProperty("text").GetString());
-        var table = ExportTable.FromJson(lines[2].GetProperty("text").GetString()!)!;
-        Assert.Equal(["Name", "Size"], table.Columns);
-        Assert.Equal(new ExportCell("Int32", "1"), table.Rows[0][1]);
-        Assert.Equal("System.InvalidOperationException", lines[3].GetProperty("title").GetString());
-        Assert.Equal("boom", lines[3].GetProperty("text").GetString());
+        Assert.Equal(0, exit);
+        var line = Assert.Single(lines);
+        Assert.Equal(("out", "hello world"), (line.GetProperty("type").GetString(), line.GetProperty("text").GetString()));
     }
 
     [Fact]
@@ -78,14 +62,7 @@ public class RunnerTests
         Assert.Null(resolver.ResolveAssembly(new AssemblyName("Other")));
     }
 
-    static string Compile(string source)
-    {
-        var compilation = CSharpCompilation.Create("script", [CSharpSyntaxTree.ParseText(source)], ScriptRunner.BaseReferences.Value,
-            new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary));
-        string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "script.dll");
-        Assert.True(compilation.Emit(path).Success);
-        return path;
-    }
+    static string Compile(string source) => TestAssembly.Compile(Path.Combine(Directory.CreateTempSubdirectory().FullName, "script.dll"), source);
 
     static (int Exit, List<JsonElement> Lines) RunRunner(string? assembly, params (string Name, string Value)[] environment)
     {

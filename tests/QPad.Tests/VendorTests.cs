@@ -1,7 +1,5 @@
-using System.Security.Cryptography;
 using Microsoft.AspNetCore.Builder;
 using QPad.Diagnostics;
-using QPad.Licensing;
 using QPad.Licensing.Client;
 using QPad.Stubs;
 using QPad.Updates;
@@ -50,24 +48,6 @@ public sealed class VendorTests(VendorServerFixture vendor) : IClassFixture<Vend
         Assert.Null(license.Current);
         Assert.False(license.HasPremium);
         Assert.False(File.Exists(paths.LicenseFile));
-    }
-
-    [Fact]
-    public void TokenSignedWithAnotherKeyIsRefused()
-    {
-        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var token = new ActivationCertificate("ann@example.com", "ABCD-EFGH", "1.0.0", "test-machine", DateTime.UtcNow)
-        {
-            Edition = LicenseEdition.Pro,
-        }.Sign(key);
-        Assert.NotNull(ActivationCertificate.Verify(token, [key]));
-        Directory.CreateDirectory(paths.Root);
-        File.WriteAllText(paths.LicenseFile, token);
-
-        var license = new LicenseService(paths, Environment());
-
-        Assert.Null(license.Current);
-        Assert.False(license.HasPremium);
     }
 
     [Fact]

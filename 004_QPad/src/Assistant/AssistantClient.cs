@@ -10,11 +10,11 @@ public static class AssistantClients
     /// <summary>Points both providers' API at another server (a stand-in); unset, each provider's own address is used.</summary>
     public const string AddressVariable = "QPAD_ASSISTANT_URL";
 
-    private static readonly HttpClient shared = new();
+    private static readonly HttpClient Shared = new();
 
     /// <summary>A client for the configured provider.</summary>
     public static AssistantClient Create(AssistantConfig config, HttpClient? http = null) =>
-        new(config, http ?? shared, new Uri(Environment.GetEnvironmentVariable(AddressVariable) ??
+        new(config, http ?? Shared, new Uri(Environment.GetEnvironmentVariable(AddressVariable) ??
             (config.Provider == AssistantProvider.OpenAi ? "https://api.openai.com/" : "https://api.anthropic.com/")));
 }
 

@@ -10,15 +10,15 @@ public enum AssistantProvider
 /// <summary>The assistant's provider, model and the user's API key.</summary>
 public sealed record AssistantConfig(AssistantProvider Provider, string Model, string ApiKey)
 {
-    private static readonly string[] anthropicModels = ["claude-sonnet-4-5", "claude-opus-4-1", "claude-haiku-4-5"];
-    private static readonly string[] openAiModels = ["gpt-5", "gpt-5-mini", "gpt-4.1"];
+    private static readonly string[] AnthropicModels = ["claude-sonnet-4-5", "claude-opus-4-1", "claude-haiku-4-5"];
+    private static readonly string[] OpenAiModels = ["gpt-5", "gpt-5-mini", "gpt-4.1"];
 
     public bool IsComplete => !string.IsNullOrWhiteSpace(Model) && !string.IsNullOrWhiteSpace(ApiKey);
 
     public static string DefaultModel(AssistantProvider provider) => SuggestedModels(provider)[0];
 
     public static IReadOnlyList<string> SuggestedModels(AssistantProvider provider) =>
-        provider == AssistantProvider.OpenAi ? openAiModels : anthropicModels;
+        provider == AssistantProvider.OpenAi ? OpenAiModels : AnthropicModels;
 }
 
 /// <summary>One message of a conversation: the user's or the assistant's.</summary>

@@ -92,11 +92,11 @@ public sealed class ContextAssemblyProvider
             code.Append($"    public ITable<{o.ClassName}> {o.ContextPropertyName} => this.GetTable<{o.ClassName}>();\n");
         foreach (var o in snapshot.Objects)
         {
-            code.Append($"\n    [Table({Literal(o.Name)}, Schema = {Literal(o.Schema)}{(o.Kind == DbObjectKind.View ? ", IsView = true" : "")})]\n")
+            code.Append($"\n    [Table({ScriptSource.Literal(o.Name)}, Schema = {ScriptSource.Literal(o.Schema)}{(o.Kind == DbObjectKind.View ? ", IsView = true" : "")})]\n")
                 .Append($"    public partial class {o.ClassName}\n    {{\n");
             foreach (var c in o.Columns)
             {
-                var attributes = $"Column({Literal(c.Name)}, CanBeNull = {(c.IsNullable ? "true" : "false")}"
+                var attributes = $"Column({ScriptSource.Literal(c.Name)}, CanBeNull = {(c.IsNullable ? "true" : "false")}"
                     + (c.IsComputed ? ", SkipOnInsert = true, SkipOnUpdate = true)" : ")")
                     + (c.IsPrimaryKey ? $", PrimaryKey({c.PrimaryKeyOrder})" : "") + (c.IsIdentity ? ", Identity" : "");
                 code.Append($"        [{attributes}] public {c.ClrType} {c.PropertyName} {{ get; set; }}{(c.ClrType is "string" or "byte[]" ? " = null!;" : "")}\n");
@@ -115,6 +115,4 @@ public sealed class ContextAssemblyProvider
 
     private static string Properties(DbObject o, IEnumerable<string> columns) =>
         string.Join(",", columns.Select(name => o.Columns.First(c => c.Name == name).PropertyName));
-
-    private static string Literal(string value) => SymbolDisplay.FormatLiteral(value, quote: true);
 }

@@ -23,9 +23,9 @@ public sealed class ErrorReporter(string directory, LicenseEnvironment environme
     public const string UserCodeOrigin = "run";
 
     /// <summary>Context entries that name a server, a database or a file (a tab's title is its file's name).</summary>
-    private static readonly string[] withheld = ["Tab", "File", "Assemblies", "Connection", "Server", "Database", "EfCoreAssembly", "ContextAssembly", "Runner"];
+    private static readonly string[] Withheld = ["Tab", "File", "Assemblies", "Connection", "Server", "Database", "EfCoreAssembly", "ContextAssembly", "Runner"];
 
-    private static readonly JsonSerializerOptions indented = new() { WriteIndented = true };
+    private static readonly JsonSerializerOptions Indented = new() { WriteIndented = true };
 
     public string Directory => directory;
 
@@ -33,7 +33,7 @@ public sealed class ErrorReporter(string directory, LicenseEnvironment environme
     {
         // The withheld values are masked wherever else they turn up, such as an error naming the
         // database; a path's file name too, since messages often name only that.
-        var masks = withheld
+        var masks = Withheld
             .Select(key => context.GetValueOrDefault(key))
             .SelectMany(value => new[] { value, Path.GetFileNameWithoutExtension(value) })
             .Where(value => !string.IsNullOrEmpty(value))
@@ -52,8 +52,8 @@ public sealed class ErrorReporter(string directory, LicenseEnvironment environme
             details = Mask(details),
             appVersion = environment.AppVersion,
             os = Environment.OSVersion.VersionString,
-            context = context.Where(entry => !withheld.Contains(entry.Key)).ToDictionary(entry => entry.Key, entry => Mask(entry.Value)),
-        }, indented);
+            context = context.Where(entry => !Withheld.Contains(entry.Key)).ToDictionary(entry => entry.Key, entry => Mask(entry.Value)),
+        }, Indented);
         string path;
         try
         {
@@ -72,14 +72,7 @@ public sealed class ErrorReporter(string directory, LicenseEnvironment environme
 
     private async Task UploadAsync(string json)
     {
-        try
-        {
-            using var content = new StringContent(json, System.Text.Encoding.UTF8, "application/json");
-            using var response = await VendorHttp.Client.PostAsync(new Uri(environment.ReportsAddress, "api/reports"), content);
-        }
-        catch (Exception ex) when (VendorHttp.Unreachable(ex, default))
-        {
-            // The report stays saved; nothing else is to be done about it.
-        }
+        using var content = new StringContent(json, System.Text.Encoding.UTF8, "application/json");
+        using var response = await VendorHttp.Client.PostAsync(new Uri(environment.ReportsAddress, "api/reports"), content);
     }
 }

@@ -33,7 +33,6 @@ public sealed class EfConnectionService
         {
             var assembly = loader.LoadFromAssemblyPath(path);
             var type = assembly.GetType(settings.ContextType, throwOnError: false)
-                ?? assembly.GetTypes().FirstOrDefault(t => t.Name == settings.ContextType)
                 ?? throw new InvalidOperationException($"{settings.ContextType} is not in {Path.GetFileName(path)}.");
             string? factory = settings.Creation != EfContextCreation.DesignTimeFactory ? null
                 : assembly.GetTypes().FirstOrDefault(t => t.GetInterfaces().Any(i =>

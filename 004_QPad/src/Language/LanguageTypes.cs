@@ -28,7 +28,7 @@ public sealed record ClassifiedRange(int Start, int Length, ClassificationKind K
 public sealed record CompletionResult(int Start, IReadOnlyList<CompletionEntry> Items, bool IsSuggestionMode);
 
 /// <summary>One completion; Description is fetched only when asked for, as it takes a lookup of its own.</summary>
-public sealed record CompletionEntry(string DisplayText, string InsertText, ClassificationKind Kind, Func<Task<string>> Description);
+public sealed record CompletionEntry(string DisplayText, string InsertText, Func<Task<string>> Description);
 
 /// <summary>What the code at Start..Start+Length is: its declaration and its documentation.</summary>
 public sealed record QuickInfo(int Start, int Length, string Description, string Documentation);

@@ -5,28 +5,6 @@ namespace QPad;
 /// <summary>Completion for a tab's C# code, from Roslyn; SQL has SqlCompleter.</summary>
 public static class ScriptCompleter
 {
-    private static readonly Dictionary<string, ClassificationKind> TagKinds = new()
-    {
-        ["Keyword"] = ClassificationKind.Keyword,
-        ["Class"] = ClassificationKind.Type,
-        ["Structure"] = ClassificationKind.Type,
-        ["Interface"] = ClassificationKind.Type,
-        ["Enum"] = ClassificationKind.Type,
-        ["Delegate"] = ClassificationKind.Type,
-        ["TypeParameter"] = ClassificationKind.Type,
-        ["Method"] = ClassificationKind.Method,
-        ["ExtensionMethod"] = ClassificationKind.Method,
-        ["Property"] = ClassificationKind.Property,
-        ["Event"] = ClassificationKind.Property,
-        ["Field"] = ClassificationKind.Field,
-        ["Constant"] = ClassificationKind.Field,
-        ["EnumMember"] = ClassificationKind.Field,
-        ["Local"] = ClassificationKind.Local,
-        ["RangeVariable"] = ClassificationKind.Local,
-        ["Parameter"] = ClassificationKind.Parameter,
-        ["Namespace"] = ClassificationKind.Namespace,
-    };
-
     /// <summary>
     /// The completions at offset in the user's text, or null where there are none. trigger is the character just
     /// typed (null for an explicit request); a character that does not start completion there gives null. Kinds
@@ -45,7 +23,6 @@ public static class ScriptCompleter
         var items = list.ItemsList.Select(item => new CompletionEntry(
             item.DisplayTextPrefix + item.DisplayText + item.DisplayTextSuffix,
             item.Properties.TryGetValue("InsertionText", out var insertion) ? insertion : item.DisplayText,
-            item.Tags.Select(tag => TagKinds.GetValueOrDefault(tag)).FirstOrDefault(k => k != ClassificationKind.Plain),
             async () => (await service.GetDescriptionAsync(document, item))?.Text ?? "")).ToList();
         return new CompletionResult(start, items, list.SuggestionModeItem is not null);
     }

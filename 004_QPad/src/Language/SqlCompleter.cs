@@ -59,9 +59,9 @@ public static class SqlCompleter
         {
             string previous = Regex.Match(code[..start], @"(\w+)\s*$").Groups[1].Value;
             bool tablesOnly = TableKeywords.Any(k => Same(k, previous));
-            if (!tablesOnly) entries.AddRange(keywords.Select(k => Entry(k, k, ClassificationKind.Keyword, "keyword")));
+            if (!tablesOnly) entries.AddRange(keywords.Select(k => Entry(k, k, "keyword")));
             entries.AddRange(objects.Select(o => o.Schema).Where(s => s.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase)
-                .Select(s => Entry(s, Quote(s, keywords, provider), ClassificationKind.Namespace, "schema")));
+                .Select(s => Entry(s, Quote(s, keywords, provider), "schema")));
             entries.AddRange(objects.Select(o => Table(o, keywords, provider)));
             if (!tablesOnly)
                 entries.AddRange(references.Select(r => r.Table!).Distinct()
@@ -71,15 +71,15 @@ public static class SqlCompleter
     }
 
     private static CompletionEntry Table(DbObject table, List<string> keywords, DatabaseProvider provider) =>
-        Entry(table.Name, Quote(table.Name, keywords, provider), ClassificationKind.Type,
+        Entry(table.Name, Quote(table.Name, keywords, provider),
             (table.Kind == DbObjectKind.View ? "view " : "table ") + (table.Schema.Length > 0 ? table.Schema + "." : "") + table.Name);
 
     private static CompletionEntry Column(DbColumn column, DbObject table, List<string> keywords, DatabaseProvider provider) =>
-        Entry(column.Name, Quote(column.Name, keywords, provider), ClassificationKind.Field,
+        Entry(column.Name, Quote(column.Name, keywords, provider),
             $"{column.SqlType}{(column.IsNullable ? " NULL" : " NOT NULL")}{(column.IsPrimaryKey ? ", primary key" : "")} ({table.Name})");
 
-    private static CompletionEntry Entry(string display, string insert, ClassificationKind kind, string description) =>
-        new(display, insert, kind, () => Task.FromResult(description));
+    private static CompletionEntry Entry(string display, string insert, string description) =>
+        new(display, insert, () => Task.FromResult(description));
 
     /// <summary>A name as the provider quotes it where it is not a plain identifier or is a keyword.</summary>
     private static string Quote(string name, List<string> keywords, DatabaseProvider provider) =>

@@ -24,14 +24,13 @@ public interface ISettingsService
 /// <summary>The settings in <see cref="AppPaths.SettingsFile"/> as JSON; a missing or unreadable file gives the defaults.</summary>
 public sealed class SettingsService : ISettingsService
 {
-    private static readonly JsonSerializerOptions options = new()
+    private static readonly JsonSerializerOptions Options = new()
     {
         WriteIndented = true,
         Converters = { new JsonStringEnumConverter() },
     };
 
     private readonly AppPaths paths;
-    private readonly Lock gate = new();
 
     public SettingsService(AppPaths paths)
     {
@@ -39,7 +38,7 @@ public sealed class SettingsService : ISettingsService
         UserSettings? loaded = null;
         try
         {
-            loaded = JsonSerializer.Deserialize<UserSettings>(File.ReadAllText(paths.SettingsFile), options);
+            loaded = JsonSerializer.Deserialize<UserSettings>(File.ReadAllText(paths.SettingsFile), Options);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
         {
@@ -58,14 +57,10 @@ public sealed class SettingsService : ISettingsService
 
     public void Update(Func<UserSettings, UserSettings> change)
     {
-        UserSettings before, after;
-        lock (gate)
-        {
-            before = Current;
-            after = Current = change(before);
-            Directory.CreateDirectory(paths.Root);
-            File.WriteAllText(paths.SettingsFile, JsonSerializer.Serialize(after, options));
-        }
+        var before = Current;
+        var after = Current = change(before);
+        Directory.CreateDirectory(paths.Root);
+        File.WriteAllText(paths.SettingsFile, JsonSerializer.Serialize(after, Options));
         if (!before.NuGetSources.SequenceEqual(after.NuGetSources)) NuGetSourcesChanged?.Invoke(this, EventArgs.Empty);
     }
 

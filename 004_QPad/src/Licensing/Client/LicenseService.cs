@@ -10,7 +10,7 @@ namespace QPad.Licensing.Client;
 public sealed class LicenseService
 {
     // Only the production key: no token signed with any other passes.
-    private static readonly IReadOnlyList<ECDsa> trustedKeys = [.. LicensingKeys.Trusted.Select(LicensingKeys.ImportPublicKey)];
+    private static readonly IReadOnlyList<ECDsa> TrustedKeys = [.. LicensingKeys.Trusted.Select(LicensingKeys.ImportPublicKey)];
 
     private readonly AppPaths paths;
     private readonly LicenseEnvironment environment;
@@ -76,7 +76,7 @@ public sealed class LicenseService
 
     /// <summary>A token signed with a trusted key and issued for this machine, or null.</summary>
     private ActivationCertificate? Verify(string token) =>
-        ActivationCertificate.Verify(token, trustedKeys) is { } certificate && certificate.MachineId == environment.MachineId
+        ActivationCertificate.Verify(token, TrustedKeys) is { } certificate && certificate.MachineId == environment.MachineId
             ? certificate
             : null;
 
