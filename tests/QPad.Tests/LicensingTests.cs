@@ -8,14 +8,14 @@ namespace QPad.Tests;
 
 public class LicensingTests
 {
-    private static readonly ECDsa key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-    private static readonly DateTime activated = new(2026, 3, 1, 12, 30, 15);
-    private static readonly ActivationCertificate legacy = new("a@b.c", "ABCD-EFGH", "1.2", "m1", activated);
+    private static readonly ECDsa Key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+    private static readonly DateTime Activated = new(2026, 3, 1, 12, 30, 15);
+    private static readonly ActivationCertificate Legacy = new("a@b.c", "ABCD-EFGH", "1.2", "m1", Activated);
 
     private static string SignPayload(string payload)
     {
         var data = Encoding.UTF8.GetBytes(payload);
-        return Base64Url.EncodeToString(data) + "." + Base64Url.EncodeToString(key.SignData(data, HashAlgorithmName.SHA256));
+        return Base64Url.EncodeToString(data) + "." + Base64Url.EncodeToString(Key.SignData(data, HashAlgorithmName.SHA256));
     }
 
     [Fact]
@@ -28,25 +28,25 @@ public class LicensingTests
     [Fact]
     public void CertificatesVerifyInBothLayouts()
     {
-        Assert.Equal(legacy, ActivationCertificate.Verify(legacy.Sign(key), [key]));
-        var pro = legacy with { Edition = LicenseEdition.Pro };
-        Assert.Equal(pro, ActivationCertificate.Verify(pro.Sign(key), [key]));
-        var free = legacy with { Edition = LicenseEdition.Free, PremiumUntil = activated.AddDays(14) };
-        Assert.Equal(free, ActivationCertificate.Verify(free.Sign(key), [key]));
+        Assert.Equal(Legacy, ActivationCertificate.Verify(Legacy.Sign(Key), [Key]));
+        var pro = Legacy with { Edition = LicenseEdition.Pro };
+        Assert.Equal(pro, ActivationCertificate.Verify(pro.Sign(Key), [Key]));
+        var free = Legacy with { Edition = LicenseEdition.Free, PremiumUntil = Activated.AddDays(14) };
+        Assert.Equal(free, ActivationCertificate.Verify(free.Sign(Key), [Key]));
     }
 
     [Fact]
     public void VerifyRejectsWhatIsNotAToken()
     {
-        var token = legacy.Sign(key);
+        var token = Legacy.Sign(Key);
         using var other = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        Assert.Null(ActivationCertificate.Verify(" ", [key]));
-        Assert.Null(ActivationCertificate.Verify(token + ".x", [key]));
-        Assert.Null(ActivationCertificate.Verify("!!." + token.Split('.')[1], [key]));
+        Assert.Null(ActivationCertificate.Verify(" ", [Key]));
+        Assert.Null(ActivationCertificate.Verify(token + ".x", [Key]));
+        Assert.Null(ActivationCertificate.Verify("!!." + token.Split('.')[1], [Key]));
         Assert.Null(ActivationCertificate.Verify(token, [other]));
         Assert.Null(ActivationCertificate.Verify(token, []));
-        var tampered = Base64Url.EncodeToString(Encoding.UTF8.GetBytes(legacy.Payload.Replace("a@", "b@")));
-        Assert.Null(ActivationCertificate.Verify(tampered + "." + token.Split('.')[1], [key]));
+        var tampered = Base64Url.EncodeToString(Encoding.UTF8.GetBytes(Legacy.Payload.Replace("a@", "b@")));
+        Assert.Null(ActivationCertificate.Verify(tampered + "." + token.Split('.')[1], [Key]));
     }
 
     [Theory]
@@ -56,13 +56,13 @@ public class LicensingTests
     [InlineData("QPAD2|a@b.c|ABCD-EFGH|Pro|1.2|m1|2026-03-01T12:30:15|soon")]
     [InlineData("QPAD3|a@b.c|ABCD-EFGH|1.2|m1|2026-03-01T12:30:15")]
     public void VerifyRejectsSignedPayloadsOfNoLayout(string payload) =>
-        Assert.Null(ActivationCertificate.Verify(SignPayload(payload), [key]));
+        Assert.Null(ActivationCertificate.Verify(SignPayload(payload), [Key]));
 
     [Fact]
     public void SignRefusesFieldsThatWouldNotVerify()
     {
-        Assert.Throws<ArgumentException>(() => (legacy with { MachineId = "a|b" }).Sign(key));
-        Assert.Throws<ArgumentException>(() => (legacy with { Email = "A@b.c" }).Sign(key));
+        Assert.Throws<ArgumentException>(() => (Legacy with { MachineId = "a|b" }).Sign(Key));
+        Assert.Throws<ArgumentException>(() => (Legacy with { Email = "A@b.c" }).Sign(Key));
     }
 
     [Fact]
@@ -79,20 +79,20 @@ public class LicensingTests
     [Fact]
     public void PremiumFollowsTheEdition()
     {
-        Assert.True(LicenseRules.HasPremium(legacy, LicenseRules.LegacyCutoff.AddDays(-1)));
-        Assert.False(LicenseRules.HasPremium(legacy, LicenseRules.LegacyCutoff));
-        Assert.False(LicenseRules.NeedsRefresh(legacy, activated.AddYears(1)));
+        Assert.True(LicenseRules.HasPremium(Legacy, LicenseRules.LegacyCutoff.AddDays(-1)));
+        Assert.False(LicenseRules.HasPremium(Legacy, LicenseRules.LegacyCutoff));
+        Assert.False(LicenseRules.NeedsRefresh(Legacy, Activated.AddYears(1)));
 
-        var pro = legacy with { Edition = LicenseEdition.Pro };
-        Assert.True(LicenseRules.HasPremium(pro, activated + LicenseRules.OfflineGrace));
-        Assert.False(LicenseRules.HasPremium(pro, activated + LicenseRules.OfflineGrace + TimeSpan.FromSeconds(1)));
-        Assert.True(LicenseRules.NeedsRefresh(pro, activated + LicenseRules.RefreshInterval));
-        Assert.Null(LicenseRules.TrialDaysLeft(pro, activated));
+        var pro = Legacy with { Edition = LicenseEdition.Pro };
+        Assert.True(LicenseRules.HasPremium(pro, Activated + LicenseRules.OfflineGrace));
+        Assert.False(LicenseRules.HasPremium(pro, Activated + LicenseRules.OfflineGrace + TimeSpan.FromSeconds(1)));
+        Assert.True(LicenseRules.NeedsRefresh(pro, Activated + LicenseRules.RefreshInterval));
+        Assert.Null(LicenseRules.TrialDaysLeft(pro, Activated));
 
-        var free = legacy with { Edition = LicenseEdition.Free, PremiumUntil = activated + LicenseRules.TrialLength };
-        Assert.False(LicenseRules.HasPremium(free, activated.AddDays(14)));
-        Assert.Equal(2, LicenseRules.TrialDaysLeft(free, activated.AddDays(12.5)));
-        Assert.Equal(0, LicenseRules.TrialDaysLeft(free, activated.AddDays(20)));
+        var free = Legacy with { Edition = LicenseEdition.Free, PremiumUntil = Activated + LicenseRules.TrialLength };
+        Assert.False(LicenseRules.HasPremium(free, Activated.AddDays(14)));
+        Assert.Equal(2, LicenseRules.TrialDaysLeft(free, Activated.AddDays(12.5)));
+        Assert.Equal(0, LicenseRules.TrialDaysLeft(free, Activated.AddDays(20)));
     }
 
     [Fact]
@@ -107,8 +107,8 @@ public class LicensingTests
     [Fact]
     public void ImportedPublicKeysVerifyAndOnlyProductionIsTrusted()
     {
-        using var imported = LicensingKeys.ImportPublicKey(LicensingKeys.PublicKeyOf(key));
-        Assert.Equal(legacy, ActivationCertificate.Verify(legacy.Sign(key), [imported]));
+        using var imported = LicensingKeys.ImportPublicKey(LicensingKeys.PublicKeyOf(Key));
+        Assert.Equal(Legacy, ActivationCertificate.Verify(Legacy.Sign(Key), [imported]));
 
         Assert.Equal(LicensingKeys.ProductionPublicKey, Assert.Single(LicensingKeys.Trusted));
         Assert.Throws<FormatException>(() => LicensingKeys.ImportPublicKey("not base64!"));
