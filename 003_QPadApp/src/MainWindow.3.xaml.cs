@@ -45,7 +45,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void QueriesReloadTimer_Tick(object? sender, EventArgs e)
     {
-        if (FindEditingNode(queryRoots) != null) return;
+        if (FindEditingNode(QueryRoots) != null) return;
         queriesReloadTimer.Stop();
         RefreshQueryTree();
     }

@@ -96,7 +96,7 @@ public partial class MainWindow
     private void UpdateLicenseState()
     {
         var certificate = license.Current;
-        LicenseText.Text = certificate == null ? "Free edition: activate a licence…"
+        LicenseText.Text = certificate == null ? "Free edition: activate a license…"
             : $"{certificate.Edition} – {certificate.Email}" + (license.HasPremium ? "" : " (expired)");
     }
 
@@ -139,7 +139,7 @@ public partial class MainWindow
         ResultTree.ItemsSource = Current?.Output.Tables.Select((table, i) => new TreeViewItem
         {
             Header = (table.Title ?? "Table " + (i + 1)) + $" ({table.Rows.Count} rows)",
-            ItemsSource = table.Rows.Take(1000).Select(row => string.Join(" | ", row.Select(cell => cell.Value ?? "null"))).ToList(),
+            ItemsSource = table.Rows.Select(row => string.Join(" | ", row.Select(cell => cell.Value ?? "null"))).ToList(),
         }).ToList();
     }
 
@@ -221,7 +221,6 @@ public partial class MainWindow
         var path = tab.FilePath;
         if (path == null || saveAs)
         {
-            Directory.CreateDirectory(QueriesFolder);
             var dialog = new SaveFileDialog { Filter = QueryFileFilter, InitialDirectory = QueriesFolder, FileName = tab.BaseTitle };
             if (dialog.ShowDialog(this) != true) return false;
             path = dialog.FileName;

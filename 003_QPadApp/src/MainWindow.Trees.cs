@@ -12,7 +12,7 @@ namespace QPad.App;
 // The left panel: the saved connections with their schema, and the queries folder with the samples.
 public partial class MainWindow
 {
-    private IEnumerable<TreeNode> queryRoots => QueryTree.Items.OfType<TreeNode>();
+    private IEnumerable<TreeNode> QueryRoots => QueryTree.Items.OfType<TreeNode>();
 
     private static IEnumerable<TreeNode> Descendants(IEnumerable<TreeNode> nodes) =>
         nodes.SelectMany(node => Descendants(node.Children).Prepend(node));
@@ -56,7 +56,7 @@ public partial class MainWindow
     /// <summary>Rebuilds the queries tree from the folder; expanded folders stay expanded.</summary>
     private void RefreshQueryTree()
     {
-        var expanded = Descendants(queryRoots).Where(node => node.IsExpanded).Select(node => PathOf(node) ?? node.Text).ToHashSet();
+        var expanded = Descendants(QueryRoots).Where(node => node.IsExpanded).Select(node => PathOf(node) ?? node.Text).ToHashSet();
         QueryTree.Items.Clear();
         if (Directory.Exists(QueriesFolder))
             QueryTree.Items.Add(FolderNode(QueriesFolder, true, expanded));
@@ -79,7 +79,7 @@ public partial class MainWindow
     private void RevealQueryFile(string path, bool rename, bool select)
     {
         RefreshQueryTree();
-        var node = Descendants(queryRoots).FirstOrDefault(n => string.Equals(PathOf(n), path, StringComparison.OrdinalIgnoreCase));
+        var node = Descendants(QueryRoots).FirstOrDefault(n => string.Equals(PathOf(n), path, StringComparison.OrdinalIgnoreCase));
         if (node == null) return;
         for (var parent = node.Parent as TreeNode; parent != null; parent = parent.Parent as TreeNode)
             parent.IsExpanded = true;
@@ -155,7 +155,7 @@ public partial class MainWindow
 
     private void QueryTree_KeyDown(object sender, KeyEventArgs e)
     {
-        if (FindEditingNode(queryRoots) != null) return;
+        if (FindEditingNode(QueryRoots) != null) return;
         switch (e.Key, QueryTree.SelectedItem)
         {
             case (Key.Enter, { } item):

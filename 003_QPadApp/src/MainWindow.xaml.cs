@@ -47,7 +47,7 @@ public partial class MainWindow : Window
         // A move is allowed only when the target folder differs from the file's current folder,
         // compared case-insensitively as Windows paths are.
         if (e.Data.GetData("QPad.QueryFile") is string file
-            && FindDropFolder(e, queryRoots) is { } folder
+            && FindDropFolder(e, QueryRoots) is { } folder
             && !string.Equals(Path.GetDirectoryName(file), folder.Path, StringComparison.OrdinalIgnoreCase))
         {
             e.Effects = DragDropEffects.Move;
@@ -61,7 +61,7 @@ public partial class MainWindow : Window
     private void QueryTree_Drop(object sender, DragEventArgs e)
     {
         e.Handled = true;
-        if (e.Data.GetData("QPad.QueryFile") is not string file || FindDropFolder(e, queryRoots) is not { } folder)
+        if (e.Data.GetData("QPad.QueryFile") is not string file || FindDropFolder(e, QueryRoots) is not { } folder)
             return;
         var moved = RelocateQueryFile(() => Path.Combine(folder.Path, Path.GetFileName(file)), file);
         if (moved != null)

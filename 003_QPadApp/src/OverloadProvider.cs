@@ -41,7 +41,7 @@ public sealed class OverloadProvider(SignatureHelp help) : IOverloadProvider
                 if (i > 0) header.Inlines.Add(", ");
                 header.Inlines.Add(new Run(signature.Parameters[i]) { FontWeight = i == help.ActiveParameter ? FontWeights.Bold : FontWeights.Normal });
             }
-            header.Inlines.Add(signature.Suffix);
+            header.Inlines.Add(")");
             return header;
         }
     }

@@ -21,7 +21,7 @@ public static class VendorServer
     {
         var app = WebApplication.CreateBuilder(args).Build();
         var data = Directory.CreateDirectory(app.Configuration["data"] ?? "VendorData").FullName;
-        var refusal = Results.Json(new { message = "This licence key is not valid." }, statusCode: 403);
+        var refusal = Results.Json(new { message = "This license key is not valid." }, statusCode: 403);
 
         app.MapPost("/api/activate", () => refusal);
         app.MapPost("/api/refresh", () => refusal);

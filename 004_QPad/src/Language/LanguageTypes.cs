@@ -12,10 +12,6 @@ public enum ClassificationKind
     Method,
     Property,
     Field,
-    Local,
-    Parameter,
-    Namespace,
-    Preprocessor,
 }
 
 /// <summary>Length characters at Start of the user's text are of the given kind.</summary>
@@ -30,11 +26,11 @@ public sealed record CompletionResult(int Start, IReadOnlyList<CompletionEntry> 
 /// <summary>One completion; Description is fetched only when asked for, as it takes a lookup of its own.</summary>
 public sealed record CompletionEntry(string DisplayText, string InsertText, Func<Task<string>> Description);
 
-/// <summary>What the code at Start..Start+Length is: its declaration and its documentation.</summary>
-public sealed record QuickInfo(int Start, int Length, string Description, string Documentation);
+/// <summary>What the code at a position is: its declaration and its documentation.</summary>
+public sealed record QuickInfo(string Description, string Documentation);
 
 /// <summary>The overloads of the call at a position, the one that fits best and the argument the caret is in.</summary>
 public sealed record SignatureHelp(IReadOnlyList<SignatureHelpItem> Signatures, int ActiveSignature, int ActiveParameter);
 
-/// <summary>One overload, shown as Prefix, the Parameters separated by ", ", then Suffix.</summary>
-public sealed record SignatureHelpItem(string Prefix, IReadOnlyList<string> Parameters, string Suffix, string Documentation);
+/// <summary>One overload, shown as Prefix, the Parameters separated by ", ", then ")".</summary>
+public sealed record SignatureHelpItem(string Prefix, IReadOnlyList<string> Parameters, string Documentation);

@@ -15,7 +15,6 @@ public static class ScriptClassifier
         [Names.ControlKeyword] = ClassificationKind.Keyword,
         [Names.StringLiteral] = ClassificationKind.String,
         [Names.VerbatimStringLiteral] = ClassificationKind.String,
-        [Names.StringEscapeCharacter] = ClassificationKind.String,
         [Names.NumericLiteral] = ClassificationKind.Number,
         [Names.ClassName] = ClassificationKind.Type,
         [Names.RecordClassName] = ClassificationKind.Type,
@@ -32,18 +31,12 @@ public static class ScriptClassifier
         [Names.FieldName] = ClassificationKind.Field,
         [Names.ConstantName] = ClassificationKind.Field,
         [Names.EnumMemberName] = ClassificationKind.Field,
-        [Names.LocalName] = ClassificationKind.Local,
-        [Names.ParameterName] = ClassificationKind.Parameter,
-        [Names.NamespaceName] = ClassificationKind.Namespace,
-        [Names.PreprocessorKeyword] = ClassificationKind.Preprocessor,
-        [Names.PreprocessorText] = ClassificationKind.Preprocessor,
     };
 
-    /// <summary>The classified ranges of the user's text, in order; punctuation, operators and plain names get none,
-    /// and kinds that are not C# get none at all.</summary>
+    /// <summary>The classified ranges of the user's text, in order; punctuation, operators and plain names get none.</summary>
     public static async Task<IReadOnlyList<ClassifiedRange>> ClassifyAsync(string text, ScriptKind kind, List<string> references, ScriptDatabase? database, CancellationToken ct)
     {
-        if (ScriptWorkspace.Open(text, kind, references, database) is not { } script) return [];
+        var script = ScriptWorkspace.Open(text, kind, references, database);
         var spans = await Classifier.GetClassifiedSpansAsync(script.Document, new TextSpan(0, script.Source.Text.Length), ct);
         var ranges = new List<ClassifiedRange>();
         foreach (var span in spans)

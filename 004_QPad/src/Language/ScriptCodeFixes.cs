@@ -21,7 +21,7 @@ public static class ScriptCodeFixes
     /// </summary>
     public static async Task<CodeFixResult> AnalyzeAsync(string text, int position, ScriptKind kind, List<string> references, ScriptDatabase? database)
     {
-        if (ScriptWorkspace.Open(text, kind, references, database) is not { } script) return CodeFixResult.Empty;
+        var script = ScriptWorkspace.Open(text, kind, references, database);
         int lineStart = text.AsSpan(0, position).LastIndexOf('\n') + 1;
         int lineEnd = text.IndexOf('\n', position) is var end and >= 0 ? end : text.Length;
         var model = (await script.Document.GetSemanticModelAsync())!;
@@ -57,7 +57,6 @@ public static class ScriptCodeFixes
     /// <summary>The edits that format the user's text, in its own offsets.</summary>
     public static IReadOnlyList<CodeEdit> Format(string text, ScriptKind kind)
     {
-        if (!ScriptWorkspace.IsCSharp(kind)) return [];
         // A script parse takes statements, members and a final expression at the top level, as a tab holds them.
         var root = CSharpSyntaxTree.ParseText(text, ScriptWorkspace.ParseOptions.WithKind(SourceCodeKind.Script)).GetRoot();
         using var workspace = new AdhocWorkspace();

@@ -7,11 +7,11 @@ public static class ScriptCompiler
 {
     /// <summary>
     /// The diagnostics at positions in the user's text: warnings that fall in the code QPad adds around it are left
-    /// out, errors there stand at its start. Kinds that are not C# have none.
+    /// out, errors there stand at its start.
     /// </summary>
     public static IReadOnlyList<CompileDiagnostic> Analyze(string text, ScriptKind kind, List<string> references, ScriptDatabase? database, CancellationToken ct)
     {
-        if (ScriptWorkspace.Open(text, kind, references, database) is not { } script) return [];
+        var script = ScriptWorkspace.Open(text, kind, references, database);
         var compilation = script.Document.Project.GetCompilationAsync(ct).GetAwaiter().GetResult()!;
         return ToUser(script.Source, text, compilation.GetDiagnostics(ct)).ToList();
     }

@@ -7,12 +7,11 @@ public static class ScriptCompleter
 {
     /// <summary>
     /// The completions at offset in the user's text, or null where there are none. trigger is the character just
-    /// typed (null for an explicit request); a character that does not start completion there gives null. Kinds
-    /// that are not C# have none.
+    /// typed (null for an explicit request); a character that does not start completion there gives null.
     /// </summary>
     public static async Task<CompletionResult?> GetAsync(string text, ScriptKind kind, int offset, List<string> references, ScriptDatabase? database, char? trigger, CancellationToken ct)
     {
-        if (ScriptWorkspace.Open(text, kind, references, database) is not { } script) return null;
+        var script = ScriptWorkspace.Open(text, kind, references, database);
         var document = script.Document;
         var service = CompletionService.GetService(document)!;
         int position = script.Source.ToSource(offset);

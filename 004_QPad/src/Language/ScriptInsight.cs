@@ -11,12 +11,12 @@ public static class ScriptInsight
     /// <summary>What the code at offset is, or null where Roslyn has nothing to say or it is not the user's text.</summary>
     public static async Task<QuickInfo?> GetQuickInfoAsync(string text, ScriptKind kind, int offset, List<string> references, ScriptDatabase? database, CancellationToken ct)
     {
-        if (ScriptWorkspace.Open(text, kind, references, database) is not { } script) return null;
+        var script = ScriptWorkspace.Open(text, kind, references, database);
         var service = QuickInfoService.GetService(script.Document)!;
         var item = await service.GetQuickInfoAsync(script.Document, script.Source.ToSource(offset), ct);
-        if (item is null || script.ToUser(item.Span) is not { } span) return null;
+        if (item is null || script.ToUser(item.Span) is null) return null;
         string Section(string sectionKind) => item.Sections.FirstOrDefault(s => s.Kind == sectionKind)?.Text ?? "";
-        return new QuickInfo(span.Start, span.Length, Section(QuickInfoSectionKinds.Description), Section(QuickInfoSectionKinds.DocumentationComments));
+        return new QuickInfo(Section(QuickInfoSectionKinds.Description), Section(QuickInfoSectionKinds.DocumentationComments));
     }
 
     /// <summary>
@@ -25,7 +25,7 @@ public static class ScriptInsight
     /// </summary>
     public static async Task<SignatureHelp?> GetSignatureHelpAsync(string text, ScriptKind kind, int offset, List<string> references, ScriptDatabase? database, CancellationToken ct)
     {
-        if (ScriptWorkspace.Open(text, kind, references, database) is not { } script) return null;
+        var script = ScriptWorkspace.Open(text, kind, references, database);
         int position = script.Source.ToSource(offset);
         var root = await script.Document.GetSyntaxRootAsync(ct);
         var arguments = root!.FindToken(position).Parent?.AncestorsAndSelf().OfType<ArgumentListSyntax>().FirstOrDefault(a =>
@@ -48,7 +48,6 @@ public static class ScriptInsight
             (m.MethodKind == MethodKind.Constructor ? m.ContainingType.ToMinimalDisplayString(model, position)
                 : m.ReturnType.ToMinimalDisplayString(model, position) + " " + m.ContainingType.Name + "." + m.Name) + "(",
             m.Parameters.Select(p => p.ToMinimalDisplayString(model, position)).ToList(),
-            ")",
             Summary(m.GetDocumentationCommentXml(cancellationToken: ct)))).ToList();
         return new SignatureHelp(items, active, parameter);
     }

@@ -21,10 +21,9 @@ internal sealed class ScriptWorkspace
 
     private ScriptWorkspace(ScriptSource source, Document document) => (Source, Document) = (source, document);
 
-    /// <summary>The workspace of a C# kind's code, or null for the kinds that are not C#.</summary>
-    public static ScriptWorkspace? Open(string text, ScriptKind kind, IEnumerable<string> references, ScriptDatabase? database)
+    /// <summary>The workspace of a C# kind's code.</summary>
+    public static ScriptWorkspace Open(string text, ScriptKind kind, IEnumerable<string> references, ScriptDatabase? database)
     {
-        if (!IsCSharp(kind)) return null;
         var source = ScriptSource.Build(text, kind, database);
         var project = ProjectInfo.Create(ProjectId.CreateNewId(), VersionStamp.Create(), "Query", "Query", LanguageNames.CSharp,
             compilationOptions: new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary),
@@ -35,8 +34,6 @@ internal sealed class ScriptWorkspace
         solution = solution.AddDocument(documentId, "Query.cs", SourceText.From(source.Text));
         return new ScriptWorkspace(source, solution.GetDocument(documentId)!);
     }
-
-    public static bool IsCSharp(ScriptKind kind) => kind is ScriptKind.Expression or ScriptKind.CSharpStatements or ScriptKind.CSharpProgram;
 
     /// <summary>The user's span of a source span, or null when it starts outside the user's text.</summary>
     public static (int Start, int Length)? ToUser(ScriptSource source, TextSpan span)

@@ -24,7 +24,7 @@ public static class SqlCompleter
     private static readonly string[] TableKeywords = ["FROM", "JOIN", "INTO", "UPDATE", "TABLE"];
 
     private static readonly Regex TableReference = new(
-        @"\b(?:FROM|JOIN|INTO|UPDATE)\s+(?:[\w\[\]""`]+\.)?[\[""`]?(\w+)[\]""`]?(?:\s+(?:AS\s+)?(\w+))?",
+        @"\b(?:FROM|JOIN|INTO|UPDATE)\s+(?:[\w\[\]""`]+\.)?[\[""`]?(\w+)[\]""`]?(?=\s+(?:AS\s+)?(\w+))?",
         RegexOptions.IgnoreCase);
 
     /// <summary>

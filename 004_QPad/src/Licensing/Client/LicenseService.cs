@@ -35,7 +35,7 @@ public sealed class LicenseService
         var normalizedEmail = LicenseEmail.Normalize(email);
         var normalizedKey = LicenseKey.Normalize(key);
         if (normalizedEmail is null || normalizedKey is null)
-            return "Enter the e-mail address and the key (XXXX-XXXX) of your licence.";
+            return "Enter the e-mail address and the key (XXXX-XXXX) of your license.";
         try
         {
             return await RequestTokenAsync("api/activate",
@@ -43,7 +43,7 @@ public sealed class LicenseService
         }
         catch (Exception ex) when (VendorHttp.Unreachable(ex, ct))
         {
-            return "The licence server could not be reached: " + ex.Message;
+            return "The license server could not be reached: " + ex.Message;
         }
     }
 
@@ -66,7 +66,7 @@ public sealed class LicenseService
             return await VendorHttp.MessageAsync(response, ct);
         var token = (await response.Content.ReadFromJsonAsync<TokenAnswer>(ct))?.Token;
         if (token is null || Verify(token) is not { } certificate)
-            return "The licence server's answer could not be verified.";
+            return "The license server's answer could not be verified.";
         Directory.CreateDirectory(Path.GetDirectoryName(paths.LicenseFile)!);
         await File.WriteAllTextAsync(paths.LicenseFile, token, ct);
         Current = certificate;
