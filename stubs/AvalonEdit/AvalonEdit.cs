@@ -133,7 +133,7 @@ namespace ICSharpCode.AvalonEdit.Document
 
 namespace ICSharpCode.AvalonEdit.Rendering
 {
-    public enum KnownLayer { Background, Selection, Text, Caret }
+    public enum KnownLayer { Background, Selection }
 
     public interface IBackgroundRenderer
     {
@@ -143,7 +143,7 @@ namespace ICSharpCode.AvalonEdit.Rendering
 
     public interface IVisualLineTransformer { }
 
-    public enum VisualYPosition { LineTop, TextTop, LineBottom, TextBottom, TextMiddle, Baseline, LineMiddle }
+    public enum VisualYPosition { LineBottom }
 
     public class TextView : FrameworkElement
     {

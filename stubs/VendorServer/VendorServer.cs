@@ -56,51 +56,31 @@ public static class VendorServer
         if (key == "bad")
         {
             response.StatusCode = 401;
-            await response.WriteAsJsonAsync<object>(anthropic
-                ? new { type = "error", error = new { type = "authentication_error", message = "invalid x-api-key" } }
-                : new { error = new { message = "Incorrect API key provided: bad.", type = "invalid_request_error", code = "invalid_api_key" } });
+            await response.WriteAsJsonAsync(new { error = new { message = anthropic ? "invalid x-api-key" : "Incorrect API key provided: bad." } });
             return;
         }
         var question = (string?)request["messages"]!.AsArray().Last(m => (string?)m!["role"] == "user")!["content"];
         var words = ("You asked: " + question).Split(' ');
         var limit = (int?)request[anthropic ? "max_tokens" : "max_completion_tokens"] ?? int.MaxValue;
         var cut = words.Length > limit;
-        var model = (string?)request["model"];
         response.ContentType = "text/event-stream";
 
-        async Task Send(string? name, object payload)
+        async Task Send(object payload)
         {
-            await response.WriteAsync((name is null ? "" : $"event: {name}\n") + $"data: {JsonSerializer.Serialize(payload)}\n\n");
+            await response.WriteAsync($"data: {JsonSerializer.Serialize(payload)}\n\n");
             await response.Body.FlushAsync();
         }
-        object Chunk(object delta, string? finish) => new
-        {
-            id = "chatcmpl-stand-in", @object = "chat.completion.chunk", created = 0, model,
-            choices = new[] { new { index = 0, delta, finish_reason = finish } },
-        };
 
-        if (anthropic)
-        {
-            await Send("message_start", new { type = "message_start", message = new { id = "msg_stand_in", type = "message", role = "assistant", model, content = Array.Empty<object>() } });
-            await Send("content_block_start", new { type = "content_block_start", index = 0, content_block = new { type = "text", text = "" } });
-        }
         for (var i = 0; i < Math.Min(words.Length, limit); i++)
         {
             var text = i == 0 ? words[i] : " " + words[i];
-            await (anthropic
-                ? Send("content_block_delta", new { type = "content_block_delta", index = 0, delta = new { type = "text_delta", text } })
-                : Send(null, Chunk(new { content = text }, null)));
+            await Send(anthropic
+                ? new { type = "content_block_delta", delta = new { text } }
+                : new { choices = new[] { new { delta = new { content = text } } } });
         }
-        if (anthropic)
-        {
-            await Send("content_block_stop", new { type = "content_block_stop", index = 0 });
-            await Send("message_delta", new { type = "message_delta", delta = new { stop_reason = cut ? "max_tokens" : "end_turn" } });
-            await Send("message_stop", new { type = "message_stop" });
-        }
-        else
-        {
-            await Send(null, Chunk(new { }, cut ? "length" : "stop"));
-            await response.WriteAsync("data: [DONE]\n\n");
-        }
+        await Send(anthropic
+            ? new { type = "message_delta", delta = new { stop_reason = cut ? "max_tokens" : "end_turn" } }
+            : new { choices = new[] { new { finish_reason = cut ? "length" : "stop" } } });
+        if (!anthropic) await response.WriteAsync("data: [DONE]\n\n");
     }
 }

@@ -1,5 +1,4 @@
 using Microsoft.CodeAnalysis;
-using Microsoft.Data.Sqlite;
 using QPad.Data;
 using QPad.EfCore;
 using QPad.Export;
@@ -49,29 +48,14 @@ public class EfCoreTests
     }
 
     /// <summary>A SQLite file with one customer and, beside it, a project output folder holding the model compiled
-    /// against EF Core with the EF Core assemblies the tests run with.</summary>
+    /// against EF Core with the EF Core assemblies the tests run with (the runner brings SQLite itself).</summary>
     static ConnectionSettings MakeProject(EfContextCreation creation)
     {
-        var folder = Directory.CreateTempSubdirectory("qpad-ef").FullName;
-        var file = Path.Combine(folder, "shop.db");
-        using (var db = new SqliteConnection("Data Source=" + file))
-        {
-            db.Open();
-            new SqliteCommand("CREATE TABLE Customers (Id INTEGER PRIMARY KEY, Name TEXT NOT NULL); INSERT INTO Customers (Name) VALUES ('Ann');", db)
-                .ExecuteNonQuery();
-        }
-        var project = Directory.CreateDirectory(Path.Combine(folder, "bin")).FullName;
+        var file = SchemaTests.CreateDatabase("CREATE TABLE Customers (Id INTEGER PRIMARY KEY, Name TEXT NOT NULL); INSERT INTO Customers (Name) VALUES ('Ann');");
+        var project = Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(file)!, "bin")).FullName;
         var efAssemblies = Directory.GetFiles(AppContext.BaseDirectory, "*.dll").Where(f => Path.GetFileName(f) is var name
-            && (name.StartsWith("Microsoft.EntityFrameworkCore") || name.StartsWith("Microsoft.Extensions") || name.StartsWith("Microsoft.Data.Sqlite")
-                || name.StartsWith("SQLitePCLRaw"))).ToList();
+            && (name.StartsWith("Microsoft.EntityFrameworkCore") || name.StartsWith("Microsoft.Extensions"))).ToList();
         efAssemblies.ForEach(f => File.Copy(f, Path.Combine(project, Path.GetFileName(f))));
-        var runtimes = Path.Combine(AppContext.BaseDirectory, "runtimes");
-        foreach (var native in Directory.GetFiles(runtimes, "*sqlite3*", SearchOption.AllDirectories))
-        {
-            var target = Path.Combine(project, Path.GetRelativePath(AppContext.BaseDirectory, native));
-            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-            File.Copy(native, target);
-        }
         var assembly = TestAssembly.Compile(Path.Combine(project, "Shop.dll"), Model, efAssemblies.Select(p => MetadataReference.CreateFromFile(p)));
         return new ConnectionSettings(Guid.NewGuid(), "Shop", DatabaseProvider.Sqlite, "", file,
             EfCore: new EfCoreSettings(assembly, "Shop.ShopContext", creation));

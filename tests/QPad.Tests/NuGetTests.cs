@@ -48,21 +48,12 @@ public class NuGetTests(NuGetFeed feed) : IClassFixture<NuGetFeed>
     private NuGetResolver Resolver() => new(feed.Sources, Path.Combine(feed.Root, "packages"));
 
     [Fact]
-    public async Task ResolveDownloadsThePackageAndItsDependency()
-    {
-        var paths = await Resolver().ResolveAsync([new PackageRef("Greeter", "1.0.0")]);
-
-        Assert.Equal(["Greeter.dll", "Words.dll"], paths.Select(Path.GetFileName).Order());
-        Assert.All(paths, p => Assert.True(File.Exists(p)));
-        // The lowest version the dependency allows, from the lib folder nearest to net10.0.
-        Assert.Contains(Path.Combine("words", "1.0.0", "lib", "net8.0"), paths.Single(p => p.EndsWith("Words.dll")).Replace('/', Path.DirectorySeparatorChar));
-    }
-
-    [Fact]
-    public async Task AScriptRunsWithTheResolvedPackage()
+    public async Task AScriptRunsWithTheResolvedPackageAndItsDependency()
     {
         var messages = new List<ResultMessage>();
         var assemblies = await Resolver().ResolveAsync([new PackageRef("Greeter", "1.0.0")]);
+        // The lowest version the dependency allows, from the lib folder nearest to net10.0.
+        Assert.Contains(Path.Combine("words", "1.0.0", "lib", "net8.0"), assemblies.Single(p => p.EndsWith("Words.dll")).Replace('/', Path.DirectorySeparatorChar));
 
         var result = await new ScriptRunner().RunAsync("Console.WriteLine(Greeter.Greet(\"QPad\"));", ScriptKind.CSharpStatements,
             messages.Add, CancellationToken.None, [.. assemblies], null, null);

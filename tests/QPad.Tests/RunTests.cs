@@ -1,5 +1,4 @@
 using ClosedXML.Excel;
-using Microsoft.Data.Sqlite;
 using QPad.Data;
 using QPad.Export;
 using Xunit;
@@ -49,25 +48,16 @@ public class RunTests
         using var cancel = new CancellationTokenSource();
         var messages = new List<ResultMessage>();
         var result = await new ScriptRunner().RunAsync("Console.WriteLine(\"started\");\nwhile (true) { }", ScriptKind.CSharpStatements,
-            message => { messages.Add(message); cancel.Cancel(); }, cancel.Token, [], null, null);
+            message => { messages.Add(message); cancel.Cancel(); }, cancel.Token, [], null, null).WaitAsync(TimeSpan.FromSeconds(30));
 
         Assert.False(result.Completed);
         Assert.Equal("started", messages[0].Text);
-        Assert.True(result.Elapsed < TimeSpan.FromSeconds(30));
     }
 
     [Fact]
     public async Task ASqlScriptRunsItsBatchesAndFailsOnTheLineOfTheFailingOne()
     {
-        string file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "shop.db");
-        using (var connection = new SqliteConnection("Data Source=" + file))
-        {
-            connection.Open();
-            using var command = connection.CreateCommand();
-            command.CommandText = "CREATE TABLE People (Name TEXT); INSERT INTO People VALUES ('Ann'), ('Bob');";
-            command.ExecuteNonQuery();
-        }
-        SqliteConnection.ClearAllPools();
+        string file = SchemaTests.CreateDatabase("CREATE TABLE People (Name TEXT); INSERT INTO People VALUES ('Ann'), ('Bob');");
         string script = "SELECT 1 AS One;\nGO\nSELECT Name FROM People ORDER BY Name;\ngo\n\n\nSELECT * FROM Missing;\n";
 
         var (result, messages) = await RunAsync(script, ScriptKind.Sql,

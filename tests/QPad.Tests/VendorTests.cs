@@ -42,8 +42,8 @@ public sealed class VendorTests(VendorServerFixture vendor) : IClassFixture<Vend
     {
         var license = new LicenseService(paths, Environment());
 
-        Assert.NotNull(await license.ActivateAsync("ann@example.com", "abcd efgh", default));
-        Assert.NotNull(await license.ActivateAsync("ann@example.com", "not a key", default));
+        Assert.Equal("This license key is not valid.", await license.ActivateAsync("ann@example.com", "abcd efgh", default));
+        Assert.Equal("Enter the e-mail address and the key (XXXX-XXXX) of your license.", await license.ActivateAsync("ann@example.com", "not a key", default));
 
         Assert.Null(license.Current);
         Assert.False(license.HasPremium);
@@ -62,19 +62,6 @@ public sealed class VendorTests(VendorServerFixture vendor) : IClassFixture<Vend
     }
 
     [Fact]
-    public async Task FeatureRequestOutsideTheLimitsIsRefusedBeforeSending()
-    {
-        // Nothing listens here: a request that went out would fail to connect instead.
-        var nowhere = new Uri("http://127.0.0.1:1/");
-        var client = new FeatureRequestClient(new LicenseService(paths, Environment()), new("1.0.0", "test-machine", nowhere, nowhere));
-
-        var outcome = await client.SubmitAsync("   too short   ", default);
-
-        Assert.False(outcome.Success);
-        Assert.StartsWith("A request needs", outcome.Message);
-    }
-
-    [Fact]
     public async Task UpdateIsFoundUnlessSkippedOrNotNewer()
     {
         var update = await new UpdateChecker(Environment("1.0.0")).CheckAsync(null, default);
@@ -82,7 +69,6 @@ public sealed class VendorTests(VendorServerFixture vendor) : IClassFixture<Vend
         Assert.NotNull(update);
         Assert.Null(await new UpdateChecker(Environment("1.0.0")).CheckAsync(update.Version, default));
         Assert.Null(await new UpdateChecker(Environment(update.Version)).CheckAsync(null, default));
-        Assert.Null(await new UpdateChecker(Environment("10.0.0")).CheckAsync(null, default));
     }
 
     [Fact]

@@ -5,12 +5,10 @@ namespace QPad.Licensing.Client;
 /// <summary>Sends feature requests to the vendor, with the e-mail of the licence.</summary>
 public sealed class FeatureRequestClient(LicenseService license, LicenseEnvironment environment)
 {
-    /// <summary>Sends the request; what <see cref="FeatureRequestLimits"/> refuses is never sent.</summary>
+    /// <summary>Sends the request, which the dialog lets through only once <see cref="FeatureRequestLimits"/> takes it.</summary>
     public async Task<FeatureRequestOutcome> SubmitAsync(string text, CancellationToken ct)
     {
-        var normalized = FeatureRequestLimits.Normalize(text);
-        if (normalized is null)
-            return new(false, $"A request needs {FeatureRequestLimits.MinLength} to {FeatureRequestLimits.MaxLength} characters and no control characters.");
+        var normalized = FeatureRequestLimits.Normalize(text)!;
         try
         {
             using var response = await VendorHttp.Client.PostAsJsonAsync(new Uri(environment.VendorAddress, "api/feature-requests"),
