@@ -38,13 +38,13 @@ public static class Dumper
 
     static ExportTable TableOf(string? title, List<object?> rows)
     {
-        // The columns are the properties of the first row's type; rows of plain values get one column.
+        // The columns are the properties of the first row's type, empty in rows of other types; rows of plain values get one column.
         var first = rows.FirstOrDefault(row => row is not null);
         if (first is null || IsScalar(first))
             return new ExportTable(title, ["Value"], rows.Select(row => (IReadOnlyList<ExportCell>)[Cell(row)]).ToList());
         var properties = Properties(first);
         return new ExportTable(title, properties.Select(p => p.Name).ToList(),
-            rows.Select(row => (IReadOnlyList<ExportCell>)properties.Select(p => Cell(row is null ? null : p.GetValue(row))).ToList()).ToList());
+            rows.Select(row => (IReadOnlyList<ExportCell>)properties.Select(p => Cell(p.DeclaringType!.IsInstanceOfType(row) ? p.GetValue(row) : null)).ToList()).ToList());
     }
 
     static string Html(object? value)

@@ -12,11 +12,8 @@ namespace QPad;
 /// </summary>
 public sealed class ScriptRunner
 {
-    /// <summary>The runner beside the app: its apphost where the build made one, else QPad.Runner.dll run by dotnet.</summary>
-    public static string DefaultRunnerPath { get; } =
-        File.Exists(Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "QPad.Runner.exe" : "QPad.Runner"))
-            ? Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "QPad.Runner.exe" : "QPad.Runner")
-            : Path.Combine(AppContext.BaseDirectory, "QPad.Runner.dll");
+    /// <summary>The runner's apphost beside the app.</summary>
+    public static string DefaultRunnerPath { get; } = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "QPad.Runner.exe" : "QPad.Runner");
 
     /// <summary>How long a cancelled script has to stop after "cancel" before its process is killed.</summary>
     static readonly TimeSpan CancelGrace = TimeSpan.FromSeconds(2);
@@ -38,19 +35,18 @@ public sealed class ScriptRunner
         var references = new List<string>(assemblies);
         if (database?.Context is { } context) references.Add(context.Path);
         string? file = debug is null ? null : Path.Combine(Path.GetTempPath(), "QPad", "query_" + Guid.NewGuid().ToString("N") + ".dll");
-        var (compile, image, script) = await Task.Run(() => Compile(code, kind, database, [.. references, .. database?.EfCore?.References ?? []], file), ct);
+        var (compile, image, script) = await Task.Run(() => Compile(code, kind, database, ScriptWorkspace.References(assemblies, database), file), ct);
         if (!compile.Success) return new RunResult(compile, false, clock.Elapsed);
 
         var start = new ProcessStartInfo
         {
-            FileName = DefaultRunnerPath.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) ? "dotnet" : DefaultRunnerPath,
+            FileName = DefaultRunnerPath,
             RedirectStandardInput = true,
             RedirectStandardOutput = true,
             RedirectStandardError = true,
             StandardOutputEncoding = Encoding.UTF8,
             CreateNoWindow = true,
         };
-        if (start.FileName == "dotnet") start.ArgumentList.Add(DefaultRunnerPath);
         start.ArgumentList.Add(file ?? "-");
         references.ForEach(start.ArgumentList.Add);
         start.Environment["QPAD_ENTRY"] = ScriptSource.Entry;
@@ -65,14 +61,14 @@ public sealed class ScriptRunner
         {
             start.Environment["QPAD_SCRIPT_FILE"] = file;
             start.Environment["QPAD_WAIT_FOR_DEBUGGER"] = "1";
-            if (script is not null) debug.UseScript(code, script, Path.ChangeExtension(file!, ".cs"));
+            debug.UseScript(code, script!, Path.ChangeExtension(file!, ".cs"));
             exitCode = await debug.RunAsync(start, line => onMessage(ResultMessage.Parse(line)), ct);
         }
         return new RunResult(compile, exitCode == 0, clock.Elapsed);
     }
 
     /// <summary>Compiles the script; with a file, writes the assembly, its pdb and its source there for the debugger.</summary>
-    static (CompileResult, byte[]?, ScriptSource?) Compile(string code, ScriptKind kind, ScriptDatabase? database, List<string> references, string? file)
+    static (CompileResult, byte[]?, ScriptSource?) Compile(string code, ScriptKind kind, ScriptDatabase? database, List<MetadataReference> references, string? file)
     {
         ScriptSource? script = kind == ScriptKind.Sql ? null : ScriptSource.Build(code, kind, database);
         var tree = CSharpSyntaxTree.ParseText(script?.Text ?? SqlProgram(code, database), ScriptWorkspace.ParseOptions,
@@ -80,7 +76,7 @@ public sealed class ScriptRunner
         var compilation = CSharpCompilation.Create(
             Path.GetFileNameWithoutExtension(file) ?? "query_" + Guid.NewGuid().ToString("N"),
             [tree],
-            BaseReferences.Value.Concat(references.Select(path => MetadataReference.CreateFromFile(path))),
+            references,
             new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary,
                 optimizationLevel: file is null ? OptimizationLevel.Release : OptimizationLevel.Debug));
 
@@ -104,8 +100,8 @@ public sealed class ScriptRunner
     {
         if (database is null) throw new InvalidOperationException("A SQL query needs a connection.");
         return "public static class " + ScriptSource.ClassName + "\n{\n    public static System.Threading.Tasks.Task __Main() => QPad.SqlScript.RunAsync(QPad.Data.DatabaseProvider."
-            + database.Provider + ", " + SymbolDisplay.FormatLiteral(database.ConnectionString, true) + ", "
-            + SymbolDisplay.FormatLiteral(script, true) + ");\n}\n";
+            + database.Provider + ", " + ScriptSource.Literal(database.ConnectionString) + ", "
+            + ScriptSource.Literal(script) + ");\n}\n";
     }
 
     static async Task<int> RunProcessAsync(ProcessStartInfo start, string image, Action<ResultMessage> onMessage, CancellationToken ct)

@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Diagnostics;
 using QPad.Debugging;
 using Xunit;
@@ -36,6 +37,17 @@ public class DebuggerTests
         var runner = new ProcessStartInfo("dotnet", "--list-runtimes") { RedirectStandardInput = true, RedirectStandardOutput = true };
         var error = await Assert.ThrowsAsync<DapException>(() => session.RunAsync(runner, _ => { }, CancellationToken.None));
         Assert.Equal("attach", error.Command);
+    }
+
+    [Fact]
+    public async Task ADebugRunWhoseAdapterFailsToStartRunsNothing()
+    {
+        await using var session = new DebugSession(Path.Combine(AppContext.BaseDirectory, "missing-adapter"), [1]);
+        var marker = Path.Combine(Directory.CreateTempSubdirectory().FullName, "ran");
+        await Assert.ThrowsAsync<Win32Exception>(() => new ScriptRunner().RunAsync($"File.WriteAllText(@\"{marker}\", \"\");",
+            ScriptKind.CSharpStatements, _ => { }, CancellationToken.None, [], null, session));
+        await Task.Delay(TimeSpan.FromSeconds(3));
+        Assert.False(File.Exists(marker));
     }
 
     [Fact]

@@ -77,6 +77,9 @@ public class RunTests
     {
         string? json = null;
         Dumper.TableOutput = text => json = text;
+        // A row of another type than the first has empty cells for the first row's columns.
+        new object[] { new { A = 1 }, new { B = 2 } }.Dump();
+        Assert.Equal(["1", ""], ExportTable.FromJson(json!)!.Rows.Select(row => row[0].Text));
         new[] { new { Name = "a, \"b\"", Price = 1.5m, Note = (string?)null } }.Dump();
         Dumper.TableOutput = null;
         var table = ExportTable.FromJson(json!)!;

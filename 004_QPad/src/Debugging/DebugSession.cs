@@ -34,24 +34,33 @@ public sealed class DebugSession : IAsyncDisposable
     public async Task<int> RunAsync(ProcessStartInfo runner, Action<string> onLine, CancellationToken ct)
     {
         using var process = Process.Start(runner)!;
+        using var cancel = ct.Register(() => process.Kill(entireProcessTree: true));
         Task output = Task.Run(async () =>
         {
             while (await process.StandardOutput.ReadLineAsync() is { } line) onLine(line);
         });
-        adapter = Process.Start(new ProcessStartInfo(adapterPath) { RedirectStandardInput = true, RedirectStandardOutput = true })!;
-        _ = ReadMessagesAsync(adapter.StandardOutput.BaseStream);
-        await RequestAsync("initialize", new { clientID = "qpad", adapterID = "coreclr", linesStartAt1 = true, columnsStartAt1 = true, pathFormat = "path" });
-        // The adapter may answer attach only after configurationDone, which it takes once it has sent initialized.
-        Task attached = RequestAsync("attach", new { processId = process.Id });
-        await initialized.Task;
-        await SendBreakpointsAsync();
-        await RequestAsync("configurationDone", new { });
-        await attached;
+        try
+        {
+            adapter = Process.Start(new ProcessStartInfo(adapterPath) { RedirectStandardInput = true, RedirectStandardOutput = true })!;
+            _ = ReadMessagesAsync(adapter.StandardOutput.BaseStream);
+            await RequestAsync("initialize", new { clientID = "qpad", adapterID = "coreclr", linesStartAt1 = true, columnsStartAt1 = true, pathFormat = "path" });
+            // The adapter may answer attach only after configurationDone, which it takes once it has sent initialized.
+            Task attached = RequestAsync("attach", new { processId = process.Id });
+            await initialized.Task;
+            await SendBreakpointsAsync();
+            await RequestAsync("configurationDone", new { });
+            await attached;
+        }
+        catch
+        {
+            // The runner would take its closed stdin for "go" and run the script without the debugger.
+            process.Kill(entireProcessTree: true);
+            throw;
+        }
         // The runner waits for "go" on its stdin.
         await process.StandardInput.WriteLineAsync("go");
         await process.StandardInput.FlushAsync();
-        using (ct.Register(() => process.Kill(entireProcessTree: true)))
-            await process.WaitForExitAsync();
+        await process.WaitForExitAsync();
         await output;
         IsStopped = false;
         Finished?.Invoke();

@@ -74,14 +74,9 @@ public sealed class EfConnectionService
 
     private sealed class ProjectLoadContext(string path) : AssemblyLoadContext("QPad EF project", isCollectible: true)
     {
-        private readonly AssemblyDependencyResolver resolver = new(path);
-        private readonly string folder = Path.GetDirectoryName(path)!;
+        private readonly EfRunnerSupport.Resolver resolver = new(path);
 
-        protected override Assembly? Load(AssemblyName name)
-        {
-            var file = resolver.ResolveAssemblyToPath(name) ?? Path.Combine(folder, name.Name + ".dll");
-            return File.Exists(file) ? LoadFromAssemblyPath(file) : null;
-        }
+        protected override Assembly? Load(AssemblyName name) => resolver.ResolveAssembly(name) is { } file ? LoadFromAssemblyPath(file) : null;
     }
 }
 

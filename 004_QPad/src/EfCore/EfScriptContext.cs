@@ -1,4 +1,3 @@
-using Microsoft.CodeAnalysis.CSharp;
 using QPad.Data;
 
 namespace QPad.EfCore;
@@ -14,7 +13,7 @@ public sealed record EfScriptContext(
     DatabaseProvider Provider)
 {
     /// <summary>The project's managed assemblies the script compiles against: everything beside the context's assembly.</summary>
-    public IReadOnlyList<string> References =>
+    public IReadOnlyList<string> References { get; } =
         Directory.GetFiles(Path.GetDirectoryName(Path.GetFullPath(AssemblyPath))!, "*.dll").Where(IsManaged).ToList();
 
     /// <summary>The members the script class gets: Context, a property per DbSet and SaveChanges().</summary>
@@ -22,7 +21,7 @@ public sealed record EfScriptContext(
     {
         var context = "global::" + ContextTypeName;
         var options = $"new global::Microsoft.EntityFrameworkCore.DbContextOptionsBuilder<{context}>()";
-        var literal = SymbolDisplay.FormatLiteral(connectionString, quote: true);
+        var literal = ScriptSource.Literal(connectionString);
         var create = Creation switch
         {
             EfContextCreation.DesignTimeFactory => $"new global::{FactoryTypeName}().CreateDbContext(new string[0])",

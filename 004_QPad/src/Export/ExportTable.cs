@@ -13,18 +13,8 @@ public sealed record ExportTable(string? Title, IReadOnlyList<string> Columns, I
     static readonly HashSet<string> Numbers =
         ["Byte", "SByte", "Int16", "UInt16", "Int32", "UInt32", "Int64", "UInt64", "Single", "Double", "Decimal"];
 
-    /// <summary>The table in a "table" message, or null when the text is not one.</summary>
-    public static ExportTable? FromJson(string json)
-    {
-        try
-        {
-            return JsonSerializer.Deserialize<ExportTable>(json, Json);
-        }
-        catch (JsonException)
-        {
-            return null;
-        }
-    }
+    /// <summary>The table in a "table" message.</summary>
+    public static ExportTable? FromJson(string json) => JsonSerializer.Deserialize<ExportTable>(json, Json);
 
     public string ToJson() => JsonSerializer.Serialize(this, Json);
 

@@ -45,7 +45,7 @@ internal sealed class ScriptWorkspace
 
     public (int Start, int Length)? ToUser(TextSpan span) => ToUser(Source, span);
 
-    private static List<MetadataReference> References(IEnumerable<string> references, ScriptDatabase? database)
+    internal static List<MetadataReference> References(IEnumerable<string> references, ScriptDatabase? database)
     {
         if (database?.Context is { } context) references = references.Append(context.Path);
         if (database?.EfCore is { } ef) references = references.Concat(ef.References);
