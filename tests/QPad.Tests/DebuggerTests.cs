@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Diagnostics;
 using QPad.Debugging;
@@ -17,16 +18,41 @@ public class DebuggerTests
         var finished = false;
         session.Stopped += stopped.SetResult;
         session.Finished += () => finished = true;
-        var messages = new List<ResultMessage>();
-        Task<RunResult> run = new ScriptRunner().RunAsync("Console.WriteLine(\"before\");\nConsole.WriteLine(\"after\");",
-            ScriptKind.CSharpStatements, messages.Add, CancellationToken.None, [], null, session);
+        var messages = new List<(ResultMessage Message, int Thread)>();
+        // The window's thread: every runner line must be handed on there, as a plain run does.
+        var window = new OneThreadContext();
+        var started = new TaskCompletionSource<Task<RunResult>>();
+        window.Post(_ => started.SetResult(new ScriptRunner().RunAsync(
+            "Console.WriteLine(\"before\");\nConsole.WriteLine(\"after\");\nthrow new Exception(\"boom\");", ScriptKind.CSharpStatements,
+            message => messages.Add((message, Environment.CurrentManagedThreadId)), CancellationToken.None, [], null, session)), null);
+        Task<RunResult> run = await started.Task;
 
         DebugStop stop = await stopped.Task.WaitAsync(TimeSpan.FromSeconds(60));
         Assert.Equal(2, stop.Current!.Line);
         await session.ContinueAsync();
-        Assert.True((await run.WaitAsync(TimeSpan.FromSeconds(60))).Completed);
+        Assert.False((await run.WaitAsync(TimeSpan.FromSeconds(60))).Completed);
         Assert.True(finished);
-        Assert.Equal(["before", "after"], messages.Select(message => message.Text));
+        Assert.Equal(["before", "after", "boom"], messages.Select(m => m.Message.Text));
+        Assert.All(messages, m => Assert.Equal(window.Thread.ManagedThreadId, m.Thread));
+    }
+
+    private sealed class OneThreadContext : SynchronizationContext
+    {
+        private readonly BlockingCollection<(SendOrPostCallback Callback, object? State)> queue = [];
+
+        public OneThreadContext()
+        {
+            Thread = new Thread(() =>
+            {
+                SetSynchronizationContext(this);
+                foreach (var (callback, state) in queue.GetConsumingEnumerable()) callback(state);
+            }) { IsBackground = true };
+            Thread.Start();
+        }
+
+        public Thread Thread { get; }
+
+        public override void Post(SendOrPostCallback d, object? state) => queue.Add((d, state));
     }
 
     [Fact]

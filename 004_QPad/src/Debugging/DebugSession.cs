@@ -35,10 +35,14 @@ public sealed class DebugSession : IAsyncDisposable
     {
         using var process = Process.Start(runner)!;
         using var cancel = ct.Register(() => process.Kill(entireProcessTree: true));
-        Task output = Task.Run(async () =>
+
+        async Task ReadAsync()
         {
             while (await process.StandardOutput.ReadLineAsync() is { } line) onLine(line);
-        });
+        }
+
+        // Started on the caller's context, so each line is handed on where the caller's awaits resume.
+        Task output = ReadAsync();
         try
         {
             adapter = Process.Start(new ProcessStartInfo(adapterPath) { RedirectStandardInput = true, RedirectStandardOutput = true })!;
