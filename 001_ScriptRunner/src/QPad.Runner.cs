@@ -67,7 +67,7 @@ internal static class ScriptHost
             assembly = args[0] == "-"
                 ? Convert.FromBase64String(Console.In.ReadLine() ?? throw new InvalidDataException("No script assembly on stdin."))
                 : File.ReadAllBytes(args[0]);
-        } catch (Exception x) when (x is IOException or FormatException or UnauthorizedAccessException) {
+        } catch (Exception x) when (x is IOException or InvalidDataException or FormatException or UnauthorizedAccessException) {
             WriteException(x);
             return 1;
         }

@@ -117,7 +117,7 @@ public partial class AssistantSettingsDialog : Window
         }
         catch (OperationCanceledException) { if (ReferenceEquals (this.cts, cts)) { this.Show (false, "No answer within a minute."); } }
         catch (AssistantException ex)      { this.Show (false, ex.Message); }
-        finally                            { if (ReferenceEquals (this.cts, cts)) { this.TestButton.IsEnabled = true; } }
+        finally                            { if (ReferenceEquals (this.cts, cts)) { this.cts = null; this.TestButton.IsEnabled = true; } cts.Dispose(); }
     }
 
     private void Show (bool works, string message)

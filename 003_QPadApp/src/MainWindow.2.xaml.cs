@@ -195,10 +195,11 @@ _healthTimer.Stop();
 e.Cancel = AllTabs.Any(tab => tab.Cts != null);
 foreach (var tab in AllTabs)
 {
-if (tab.AssistantCts is not null)
+if (tab.AssistantCts is { } assistantCts)
 {
-await tab.AssistantCts.CancelAsync();
-tab.AssistantCts.Dispose();
+// The request's own finally may clear tab.AssistantCts during the await, so the local is disposed.
+await assistantCts.CancelAsync();
+assistantCts.Dispose();
 tab.AssistantCts = null;
 }
 if (tab.Cts is null) continue;
@@ -213,6 +214,8 @@ e.Cancel = true;
 if (e.Cancel && AllTabs.Select(tab => tab.CompletableTask).ToArray() is { Length: > 0 } tabs)
 {
 await Task.WhenAll(tabs);
+// A second close request during the wait awaits the same tabs; only the first to finish closes the window.
+if (_shuttingDown) return;
 _shuttingDown = true;
 Close();
 return;

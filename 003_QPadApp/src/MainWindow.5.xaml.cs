@@ -183,8 +183,8 @@ public partial class MainWindow : Window
         catch (Exception ex) when (ex is DapException or IOException or InvalidOperationException)
         {
             // On a debugger failure the locals view is cleared instead of showing values from an
-            // earlier frame.
-            LocalsTree.ItemsSource = null;
+            // earlier frame, unless the tab has moved on to another frame whose locals stand there.
+            if (tab.Frame == frame) LocalsTree.ItemsSource = null;
         }
     }
 

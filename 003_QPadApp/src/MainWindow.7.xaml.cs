@@ -112,6 +112,7 @@ public partial class MainWindow : Window
     /// </summary>
     async Task<bool> IsStoppedOnAsync(QueryTab? doc, int offset)
     {
+        int version = hoverVersion;
         var debug = doc?.Debug;
         if (debug is null || !debug.IsStopped) return false;
         var frame = doc!.Frame;
@@ -120,8 +121,8 @@ public partial class MainWindow : Window
         // While stopped, a hover off an expression still suppresses normal help.
         if (expr is null) return true;
         var dv = await debug.EvaluateAsync(expr, frame.Id);
-        // The session or tab may have changed during evaluation; a stale value is not shown.
-        if (dv is not null && ReferenceEquals(doc, Current) && ReferenceEquals(doc.Debug, debug))
+        // The session, tab or hover may have changed during evaluation; a stale value is not shown.
+        if (dv is not null && hoverVersion == version && ReferenceEquals(doc, Current) && ReferenceEquals(doc.Debug, debug))
         {
             string display = expr + " = " + dv.Value + (dv.Type is null ? "" : "   (" + dv.Type + ")");
             ShowHoverContent(doc, new TextBlock
