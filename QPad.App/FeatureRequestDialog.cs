@@ -17,7 +17,7 @@ public partial class FeatureRequestDialog : System.Windows.Window
         PromptText.Text =
             $"Missing something in QPad? Describe it here. The request is sent to vendor.example together with your license ({email}), so we can get back to you if something is unclear.";
         // Matches the 4000 shown by the counter.
-        MessageBox.MaxLength = 4000;
+        MessageBox.MaxLength = FeatureRequestLimits.MaxLength;
         UpdateCounter();
         // Closing cancels any request still in flight, so no result is written into a closed
         // window.
@@ -33,9 +33,9 @@ public partial class FeatureRequestDialog : System.Windows.Window
         if (CounterText is null) return;
         // Counts trimmed text, so whitespace alone stays under the 10-character hint.
         int length = MessageBox.Text.Trim().Length;
-        CounterText.Text = length < 10
+        CounterText.Text = length < FeatureRequestLimits.MinLength
             ? "At least 10 characters"
-            : $"{length} / 4000";
+            : $"{length} / {FeatureRequestLimits.MaxLength}";
         // Stays disabled while sending, whatever the text.
         SendButton.IsEnabled = !_sending && FeatureRequestLimits.Normalize(MessageBox.Text) is not null;
     }
