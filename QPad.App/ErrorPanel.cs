@@ -108,11 +108,10 @@ public sealed class ErrorPanel : Border
         AutomationProperties.SetName(row, error.CopyText);
         if (error.Line is { } oneBased)
         {
-            var line0 = oneBased;
             row.Cursor = Cursors.Hand;
-            row.ToolTip = $"Click to go to line {line0}";
+            row.ToolTip = $"Click to go to line {oneBased}";
             // A missing column falls back to 1, the start of the line.
-            row.MouseLeftButtonUp += (_, _) => _goTo(line0, error.Column ?? 1);
+            row.MouseLeftButtonUp += (_, _) => _goTo(oneBased, error.Column ?? 1);
         }
         if (error.Details is { Length: > 0 } details)
         {
