@@ -100,7 +100,7 @@ public partial class AssistantSettingsDialog : Window
     private async void Test_Click (object sender, RoutedEventArgs e)
     {
         var config = this.Entered;
-        if (!config.IsComplete) { this.Show (false, "Fill in the model and the API key first."); return; }
+        if (!config.IsComplete) { this.ShowStatus (false, "Fill in the model and the API key first."); return; }
 
         // A newer test cancels the running one; only the test that still owns this.cts may report
         // a timeout or re-enable the button.
@@ -113,14 +113,14 @@ public partial class AssistantSettingsDialog : Window
         try
         {
             var reply = await AssistantClients.Create(config).StreamAsync("Answer with one short sentence.", [new AssistantTurn (true, "Say hello to a QPad user.")], _ => {}, cts.Token);
-            this.Show (true, "Works" + (string.IsNullOrWhiteSpace (reply.Text) ? "." : ": " + reply.Text.Trim()));
+            this.ShowStatus (true, "Works" + (string.IsNullOrWhiteSpace (reply.Text) ? "." : ": " + reply.Text.Trim()));
         }
-        catch (OperationCanceledException) { if (ReferenceEquals (this.cts, cts)) { this.Show (false, "No answer within a minute."); } }
-        catch (AssistantException ex)      { this.Show (false, ex.Message); }
+        catch (OperationCanceledException) { if (ReferenceEquals (this.cts, cts)) { this.ShowStatus (false, "No answer within a minute."); } }
+        catch (AssistantException ex)      { this.ShowStatus (false, ex.Message); }
         finally                            { if (ReferenceEquals (this.cts, cts)) { this.cts = null; this.TestButton.IsEnabled = true; } cts.Dispose(); }
     }
 
-    private void Show (bool works, string message)
+    private void ShowStatus (bool works, string message)
     {
         this.Status.Text       = (works ? "✔ " : "✖ ") + message;
         this.Status.Foreground = new SolidColorBrush (works ? Color.FromRgb (0x2E, 0x7D, 0x32) : Color.FromRgb (0xC4, 0x2B, 0x1C));
@@ -136,7 +136,7 @@ public partial class AssistantSettingsDialog : Window
     private void Ok_Click (object sender, RoutedEventArgs e)
     {
         var config = this.Entered;
-        if (!config.IsComplete) { this.Show (false, "The assistant needs a model and an API key."); return; }
+        if (!config.IsComplete) { this.ShowStatus (false, "The assistant needs a model and an API key."); return; }
         this.Config = config; this.DialogResult = true;
     }
 }
