@@ -124,8 +124,8 @@ namespace QPad.App
             // longer triggers redraws here.
             if (oldTextView != null)
             {
-                oldTextView.VisualLinesChanged -= OnTextViewChanged;
-                oldTextView.ScrollOffsetChanged -= OnTextViewChanged;
+                oldTextView.VisualLinesChanged -= Redraw;
+                oldTextView.ScrollOffsetChanged -= Redraw;
             }
 
             base.OnTextViewChanged(oldTextView, newTextView);
@@ -134,14 +134,14 @@ namespace QPad.App
             {
                 // Scrolling and relayout move the bulb's line without any call to Show, so either
                 // one triggers a redraw.
-                newTextView.VisualLinesChanged += OnTextViewChanged;
-                newTextView.ScrollOffsetChanged += OnTextViewChanged;
+                newTextView.VisualLinesChanged += Redraw;
+                newTextView.ScrollOffsetChanged += Redraw;
             }
 
             InvalidateVisual();
         }
 
-        private void OnTextViewChanged(object? sender, EventArgs e) => InvalidateVisual();
+        private void Redraw(object? sender, EventArgs e) => InvalidateVisual();
 
         protected override Wpf::Size MeasureOverride(Wpf::Size availableSize)
         {
