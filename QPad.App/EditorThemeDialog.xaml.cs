@@ -189,7 +189,7 @@ namespace QPad.App
             inner.Children.Add(sample);
             inner.Children.Add(labelBlock);
 
-            var border = new Border
+            return new Border
             {
                 Background = ThemeManager.Brush(palette.Background),
                 CornerRadius = new CornerRadius(4),
@@ -198,8 +198,6 @@ namespace QPad.App
                 Child = inner,
                 ToolTip = label + " version"
             };
-
-            return border;
         }
     
         private void OK_Click(object sender, RoutedEventArgs e) => DialogResult = true;
