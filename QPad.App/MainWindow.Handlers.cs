@@ -172,11 +172,11 @@ public partial class MainWindow : Window
         public ImmutableArray<string> Assemblies { get => assemblies; set => assemblies = value; }
         public System.Guid? ConnectionId { get; set; }
         public bool Dirty { get; set; }
-        public ResultLog Output => log;
-        public StringBuilder Sql => output;
+        public ResultLog Output => output;
+        public StringBuilder Sql => sql;
         public string? Status { get => statusText; set => statusText = value; }
         public CancellationTokenSource? Cts { get; set; }
-        public string? RunCode { get => statusDetail; set => statusDetail = value; }
+        public string? RunCode { get => runCode; set => runCode = value; }
         public required DiagnosticMarkers Markers { get; init; }
         public required SemanticColorizer Colors { get; init; }
         public required ErrorPanel ErrorBox { get; init; }

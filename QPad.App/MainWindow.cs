@@ -12,8 +12,8 @@ namespace QPad.App;
 
 public partial class MainWindow : Window
 {
-    // A query tab's own state: the script kind, packages and assemblies, the result log and output,
-    // the status line and the assistant conversation.
+    // A query tab's own state: the script kind, packages and assemblies, the result log and SQL text,
+    // the status line, the code last run and the assistant conversation.
     private sealed partial class QueryTab
     {
         /// <summary>
@@ -22,10 +22,10 @@ public partial class MainWindow : Window
         private ScriptKind kind = ScriptKind.CSharpStatements;
         private ImmutableArray<PackageRef> packages = ImmutableArray<PackageRef>.Empty;
         private ImmutableArray<string> assemblies = ImmutableArray<string>.Empty;
-        private readonly ResultLog log = new ResultLog();
-        private readonly StringBuilder output = new StringBuilder();
+        private readonly ResultLog output = new ResultLog();
+        private readonly StringBuilder sql = new StringBuilder();
         private string statusText = "Ready";
-        private string statusDetail = "";
+        private string runCode = "";
         private readonly List<AssistantTurn> assistantTurns = new List<AssistantTurn>();
         private readonly StackPanel assistantPanel = new StackPanel { Margin = new Thickness(0, 0, 8, 0) };
     }
