@@ -83,16 +83,16 @@ public partial class MainWindow : Window
     private bool? ShowAboutDialog() => new AboutDialog(QPad.Licensing.Client.LicenseEnvironment.Default.AppVersion) { Owner = this }.ShowDialog();
 
     /// <summary>
-    /// One-shot debounce: the quick-fix bulb is updated only for the sheet current when the timer
+    /// One-shot debounce: the quick-fix bulb is updated only for the tab current when the timer
     /// fires, at its present caret.
     /// </summary>
-    private void CompletionTimer_Tick(object? sender, EventArgs e)
+    private void MarginTimer_Tick(object? sender, EventArgs e)
     {
         marginTimer.Stop();
-        var sheet = Current;
-        if (sheet != null)
+        var tab = Current;
+        if (tab != null)
         {
-            _ = UpdateFixBulbAsync(sheet, sheet.Editor.CaretOffset);
+            _ = UpdateFixBulbAsync(tab, tab.Editor.CaretOffset);
         }
     }
 
@@ -124,10 +124,10 @@ public partial class MainWindow : Window
     private void AnalyzeTimer_Tick(object? sender, EventArgs e)
     {
         analysisTimer.Stop();
-        var sheet = Current;
-        if (sheet != null)
+        var tab = Current;
+        if (tab != null)
         {
-            _ = AnalyzeAsync(sheet);
+            _ = AnalyzeAsync(tab);
         }
     }
 
@@ -153,7 +153,7 @@ public partial class MainWindow : Window
     /// A navigation marks the grid page fresh, so the success flag is kept and a render is forced
     /// with a reset once the page can accept messages.
     /// </summary>
-    private void Grid_NavigationCompleted(object? sender, CoreWebView2NavigationCompletedEventArgs e)
+    private void ResultView_NavigationCompleted(object? sender, CoreWebView2NavigationCompletedEventArgs e)
     {
         resultsPageReady = e.IsSuccess;
         UpdateResultsView(true);

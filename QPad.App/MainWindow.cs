@@ -64,7 +64,7 @@ public partial class MainWindow : Window
         // Handlers are attached only after the core exists, since CoreWebView2 is null until
         // EnsureCoreWebView2Async completes.
         ResultsView.CoreWebView2.WebMessageReceived += ResultView_WebMessageReceived;
-        ResultsView.CoreWebView2.NavigationCompleted += Grid_NavigationCompleted;
+        ResultsView.CoreWebView2.NavigationCompleted += ResultView_NavigationCompleted;
         ApplyResultsTheme();
         // The page is inline so it needs no files. A message with reset clears the body before any
         // html in the same message is appended, so one message can replace the view. Export bars

@@ -237,7 +237,7 @@ public partial class MainWindow : Window
         if (marginTimer == null)
         {
             marginTimer = new DispatcherTimer(DispatcherPriority.Background) { Interval = TimeSpan.FromMilliseconds(250) };
-            marginTimer.Tick += CompletionTimer_Tick;
+            marginTimer.Tick += MarginTimer_Tick;
         }
         // Stopping and restarting the timer debounces updates: the margin refreshes once, 250 ms
         // after the last call.
