@@ -192,7 +192,7 @@ public partial class MainWindow : Window
         public List<AssistantTurn> AssistantHistory => assistantTurns;
         public StackPanel AssistantTranscript => assistantPanel;
         public CancellationTokenSource? AssistantCts { get; set; }
-        public Task CompletableTask { get; set; } = Task.CompletedTask;
+        public Task RunTask { get; set; } = Task.CompletedTask;
         /// <summary>The tab's title before the dirty marker.</summary>
         public string BaseTitle => CustomTitle ?? (FilePath is { } path ? Path.GetFileNameWithoutExtension(path) : $"Query {Number}");
         /// <summary>

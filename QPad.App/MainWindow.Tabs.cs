@@ -206,15 +206,15 @@ if (tab.Cts is null) continue;
 await tab.Cts.CancelAsync();
 // Each running tab gets at most 500 ms to finish after cancellation, so a script that ignores the
 // token cannot hold the window open indefinitely.
-tab.CompletableTask = Task.WhenAny(tab.CompletableTask, Task.Delay(500));
+tab.RunTask = Task.WhenAny(tab.RunTask, Task.Delay(500));
 // Closing is cancelled while awaits are pending; the window is closed again once every tab's task
 // settles, and that second pass is let through by _shuttingDown.
 e.Cancel = true;
 }
-if (e.Cancel && AllTabs.Select(tab => tab.CompletableTask).ToArray() is { Length: > 0 } tabs)
+if (e.Cancel && AllTabs.Select(tab => tab.RunTask).ToArray() is { Length: > 0 } tasks)
 {
-await Task.WhenAll(tabs);
-// A second close request during the wait awaits the same tabs; only the first to finish closes the window.
+await Task.WhenAll(tasks);
+// A second close request during the wait awaits the same tasks; only the first to finish closes the window.
 if (_shuttingDown) return;
 _shuttingDown = true;
 Close();

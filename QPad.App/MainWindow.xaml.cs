@@ -464,7 +464,7 @@ public partial class MainWindow : Window
             return;
         }
         var tab = Current;
-        if (tab != null) tab.CompletableTask = RunTabAsync(tab);
+        if (tab != null) tab.RunTask = RunTabAsync(tab);
     }
 
     private static string GetRunCode(QueryTab tab)
