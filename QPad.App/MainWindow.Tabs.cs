@@ -234,7 +234,7 @@ QueryTab? created = null;
 // assigned before any error can be shown.
 var errorPanel = new ErrorPanel((line, column) => GoTo(created!, line, column), OpenReport);
 DockPanel.SetDock(errorPanel, Dock.Top);
-var tab = new TabItem
+var tabItem = new TabItem
 {
 Header = new StackPanel { Orientation = Orientation.Horizontal, Children = { label, renameBox, closeButton } },
 Content = new DockPanel { Children = { errorPanel, editor } },
@@ -250,7 +250,7 @@ var debugLines = new DebugLineRenderer(breakpoints);
 editor.TextArea.TextView.BackgroundRenderers.Add(debugLines);
 var item = new QueryTab
 {
-Item = tab,
+Item = tabItem,
 Editor = editor,
 Header = label,
 Number = tabNumber++,
@@ -269,7 +269,7 @@ Assemblies = assemblies.IsDefault ? ImmutableArray<string>.Empty : assemblies,
 ConnectionId = connectionId,
 CustomTitle = string.IsNullOrWhiteSpace(title) ? null : title,
 };
-tab.Tag = item;
+tabItem.Tag = item;
 created = item;
 breakpoints.Changed += (_, _) => { ScheduleSave(); if (item.Debug is { } session) _ = SetBreakpointsOnDebuggerAsync(session, breakpoints.Lines); };
 label.MouseLeftButtonDown += (_, e) =>
@@ -284,9 +284,9 @@ else if (e.Key == Key.Escape) EndRename(item, label, renameBox, false);
 // Losing focus commits the rename; EndRename returns early when the box is already hidden, so
 // Return followed by the focus loss commits only once.
 renameBox.LostKeyboardFocus += (_, _) => EndRename(item, label, renameBox, true);
-tab.PreviewMouseUp += (_, e) =>
+tabItem.PreviewMouseUp += (_, e) =>
 {
-if (e.ChangedButton == MouseButton.Middle && HasAncestor(tab, e.OriginalSource as DependencyObject)) CloseTab(item);
+if (e.ChangedButton == MouseButton.Middle && HasAncestor(tabItem, e.OriginalSource as DependencyObject)) CloseTab(item);
 };
 quickFixMargin.Activated += (_, _) => { item.Editor.Focus(); _ = ShowQuickFixesAsync(item); };
 editor.TextArea.Caret.PositionChanged += (_, _) => UpdateCaretPosition();
@@ -304,8 +304,8 @@ editor.GotFocus += forwarder.OnGotFocus;
 closeButton.Click += (_, _) => CloseTab(item);
 Refresh(item);
 // New tabs go just before the "+" item, which always stays last.
-EditorTabs.Items.Insert(EditorTabs.Items.IndexOf(NewTabItem), tab);
-EditorTabs.SelectedItem = tab;
+EditorTabs.Items.Insert(EditorTabs.Items.IndexOf(NewTabItem), tabItem);
+EditorTabs.SelectedItem = tabItem;
 if (ResolveConnection(item) is { } connection) _ = PrepareScriptContextAsync(connection);
 return item;
 }
