@@ -201,7 +201,7 @@ public partial class MainWindow : Window
             // The popup goes below the caret line, in view coordinates relative to the current
             // scroll.
             Point p = v.GetVisualPosition(doc.Editor.TextArea.Caret.Position, VisualYPosition.LineBottom) - v.ScrollOffset;
-            ShowBulbMenu(doc, set, suggestions, v, new Point(p.X, p.Y));
+            ShowBulbMenu(doc, set, suggestions, v, p);
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {

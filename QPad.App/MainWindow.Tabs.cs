@@ -90,8 +90,8 @@ private void RestoreTabs()
 foreach (var restored in Settings.Current.Tabs)
 {
 var code = restored.Code; var kind = restored.Kind;
-var packages = (restored.Packages ?? System.Array.Empty<PackageRef>()).ToArray().ToImmutableArray();
-var assemblies = (restored.Assemblies ?? System.Array.Empty<string>()).ToArray().ToImmutableArray();
+var packages = (restored.Packages ?? System.Array.Empty<PackageRef>()).ToImmutableArray();
+var assemblies = (restored.Assemblies ?? System.Array.Empty<string>()).ToImmutableArray();
 var connectionId = restored.ConnectionId;
 // A clean file-backed tab re-reads its file so edits saved while QPad was closed are not lost.
 // (Dirty tabs keep their saved session copy.)
@@ -111,8 +111,7 @@ continue; // the file is gone or unreadable: the tab is dropped
 // connection.
 if (connectionId is { } id && Settings.GetConnection(id) is null) connectionId = null;
 var tab = AddTab(code, kind, restored.FilePath, restored.Dirty, packages, assemblies, connectionId, restored.Title);
-var restoredBreakpoints = restored.Breakpoints;
-if (restoredBreakpoints is { Count: > 0 }) tab.Breakpoints.Set(restoredBreakpoints);
+if (restored.Breakpoints is { Count: > 0 }) tab.Breakpoints.Set(restored.Breakpoints);
 }
 var tabs = AllTabs.ToList();
 // The saved active index is clamped because tabs may have been dropped during restore.
