@@ -51,7 +51,7 @@ public partial class MainWindow : Window
             {
                 await contexts.GetAsync(connection.Id);
             }
-            // OnContextReady runs only when loading succeeds; a failure is logged at information
+            // RefreshCurrentContext runs only when loading succeeds; a failure is logged at information
             // level and the run itself reports any later problem.
             RefreshCurrentContext();
         }
