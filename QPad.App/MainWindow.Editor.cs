@@ -45,7 +45,7 @@ public partial class MainWindow
         var typed = e.Text[0];
         if (typed is '(' or ',')
             _ = ShowParameterInfoAsync(tab, false);
-        else if (completionWindow == null && !bCompletionPending && (typed == '.' || (char.IsLetter(typed) && CaretOnLine(tab) == tab.Editor.CaretOffset - 1)))
+        else if (completionWindow == null && !completionPending && (typed == '.' || (char.IsLetter(typed) && CaretOnLine(tab) == tab.Editor.CaretOffset - 1)))
             _ = ShowCompletionAsync(tab, typed, false);
     }
 

@@ -28,7 +28,7 @@ public partial class MainWindow : Window
         if (!RunWatch(!trigger.HasValue && !auto)) return;
         // Each request takes a new version; any await below may let a later request supersede it.
         int version = ++completionVersion;
-        bCompletionPending = true;
+        completionPending = true;
         int caretBeforeRequest = doc.Editor.CaretOffset;
         string code = doc.Editor.Text;
         ScriptKind scriptKind = doc.Kind;
@@ -90,7 +90,7 @@ public partial class MainWindow : Window
             // finishes late leaves both to the one that replaced it.
             if (version == completionVersion)
             {
-                bCompletionPending = false;
+                completionPending = false;
                 int start = CaretOnLine(doc);
                 // Text typed while the request was running is not covered by this result. When no
                 // popup opened, the caret is still on the request's line past its start and the

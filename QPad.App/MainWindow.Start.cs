@@ -54,7 +54,7 @@ public partial class MainWindow
 
     private readonly TabItem NewTabItem = new() { Header = "+", ToolTip = "New query (Ctrl+T)" };
     private int tabNumber = 1;
-    private bool closingTabs, loadingScriptKind, _shuttingDown, bCompletionPending, resultsPageReady;
+    private bool closingTabs, loadingScriptKind, _shuttingDown, completionPending, resultsPageReady;
     private QueryTab? postedTab, sqlShownTab;
     private int postedBlocks, sqlShownLength;
     private int completionVersion, hoverVersion, parameterInfoVersion, bulbVersion, _quickFixVersion;
