@@ -115,7 +115,7 @@ public partial class MainWindow : Window
 
     private void OnExternalStateChanged(object? sender, EventArgs e) => Dispatcher.Invoke(UpdateLicenseState);
 
-    private void OnResultsChanged(object? sender, EventArgs e) => UpdateResultsView(false);
+    private void RunTimer_Tick(object? sender, EventArgs e) => UpdateResultsView(false);
 
     /// <summary>
     /// Analysis runs for whichever sheet is current at tick time; with no sheet the tick only stops

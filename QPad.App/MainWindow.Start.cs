@@ -74,7 +74,7 @@ public partial class MainWindow
 
     private void InitializePanels()
     {
-        _runTimer.Tick += OnResultsChanged;
+        _runTimer.Tick += RunTimer_Tick;
         _healthTimer.Tick += (_, _) => _ = RefreshLicenseAsync();
         queriesReloadTimer.Tick += QueriesReloadTimer_Tick;
         schemas.SchemaChanged += (_, e) => Dispatcher.InvokeAsync(() => ApplySchemaChange(e));
