@@ -45,12 +45,12 @@ public partial class MainWindow
         var typed = e.Text[0];
         if (typed is '(' or ',')
             _ = ShowParameterInfoAsync(tab, false);
-        else if (completionWindow == null && !completionPending && (typed == '.' || (char.IsLetter(typed) && CaretOnLine(tab) == tab.Editor.CaretOffset - 1)))
+        else if (completionWindow == null && !completionPending && (typed == '.' || (char.IsLetter(typed) && NameStartAtCaret(tab) == tab.Editor.CaretOffset - 1)))
             _ = ShowCompletionAsync(tab, typed, false);
     }
 
     /// <summary>Where the name that ends at the caret starts, on the caret's line.</summary>
-    private static int CaretOnLine(QueryTab tab)
+    private static int NameStartAtCaret(QueryTab tab)
     {
         var document = tab.Editor.Document;
         var start = tab.Editor.CaretOffset;

@@ -91,7 +91,7 @@ public partial class MainWindow : Window
             if (version == completionVersion)
             {
                 completionPending = false;
-                int start = CaretOnLine(doc);
+                int start = NameStartAtCaret(doc);
                 // Text typed while the request was running is not covered by this result. When no
                 // popup opened, the caret is still on the request's line past its start and the
                 // text changed, one automatic request is re-run. For a letter trigger the line
