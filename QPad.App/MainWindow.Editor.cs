@@ -61,7 +61,7 @@ public partial class MainWindow
     }
 
     /// <summary>Help that comes by itself waits while the tab runs, since both compete for the same cores; asked for, it always comes.</summary>
-    private bool RunWatch(bool explicitRequest) => explicitRequest || Current is { Cts: null };
+    private bool HelpAllowed(bool explicitRequest) => explicitRequest || Current is { Cts: null };
 
     private static void Size(CompletionWindowBase window, double width, double height)
     {

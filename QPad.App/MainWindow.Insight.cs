@@ -25,7 +25,7 @@ public partial class MainWindow : Window
 {
     async Task ShowCompletionAsync(QueryTab doc, char? trigger, bool auto)
     {
-        if (!RunWatch(!trigger.HasValue && !auto)) return;
+        if (!HelpAllowed(!trigger.HasValue && !auto)) return;
         // Each request takes a new version; any await below may let a later request supersede it.
         int version = ++completionVersion;
         completionPending = true;
@@ -156,7 +156,7 @@ public partial class MainWindow : Window
             ShowHoverAt(doc, diagnostics[0].Start);
         }
 
-        if (!RunWatch(false)) return;
+        if (!HelpAllowed(false)) return;
         // Diagnostics stay on screen for SQL; only the language help is skipped.
         if (doc.Kind == ScriptKind.Sql) return;   // no language help / schema for a SQL editor
 
@@ -177,7 +177,7 @@ public partial class MainWindow : Window
 
     async Task ShowCodeActionsAsync(QueryTab doc)
     {
-        if (!RunWatch(true)) return;
+        if (!HelpAllowed(true)) return;
 
         int version = ++_quickFixVersion;
         string code = doc.Editor.Text;
@@ -212,7 +212,7 @@ public partial class MainWindow : Window
 
     async Task ShowParameterInfoAsync(QueryTab doc, bool explicitRequest)
     {
-        if (doc.Kind == ScriptKind.Sql || !RunWatch(explicitRequest)) return;
+        if (doc.Kind == ScriptKind.Sql || !HelpAllowed(explicitRequest)) return;
 
         int version = ++parameterInfoVersion;
         string code = doc.Editor.Text;
