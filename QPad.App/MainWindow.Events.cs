@@ -46,45 +46,45 @@ public partial class MainWindow : Window
 
 	private sealed partial class EditorEventForwarder(MainWindow window, QueryTab tab)
 	{
-		internal void OnKeyDown(object? sender, KeyEventArgs source)
+		internal void OnKeyDown(object? sender, KeyEventArgs e)
 		{
 			// Ctrl+Space opens completion; Ctrl+Shift+Space is checked separately because
 			// Modifiers must match exactly.
-			if (source.Key == Key.Space && Keyboard.Modifiers == ModifierKeys.Control)
+			if (e.Key == Key.Space && Keyboard.Modifiers == ModifierKeys.Control)
 			{
-				source.Handled = true;
+				e.Handled = true;
 				_ = window.ShowCompletionAsync(tab, null, false);
 			}
-			else if (source.Key == Key.Space && Keyboard.Modifiers == (ModifierKeys.Control | ModifierKeys.Shift))
+			else if (e.Key == Key.Space && Keyboard.Modifiers == (ModifierKeys.Control | ModifierKeys.Shift))
 			{
-				source.Handled = true;
+				e.Handled = true;
 				_ = window.ShowParameterInfoAsync(tab, true);
 			}
-			else if ((source.Key == Key.Decimal || source.Key == Key.OemPeriod) && Keyboard.Modifiers == ModifierKeys.Control)
+			else if ((e.Key == Key.Decimal || e.Key == Key.OemPeriod) && Keyboard.Modifiers == ModifierKeys.Control)
 			{
-				source.Handled = true;
+				e.Handled = true;
 				window.HideQuickInfo();
 				window.completionWindow?.Close();
 				_ = window.ShowCodeActionsAsync(tab);
 			}
 		}
 
-		internal void OnDrop(object sender, DragEventArgs source)
+		internal void OnDrop(object sender, DragEventArgs e)
 		{
-			window.OnEditorDrop(tab, source);
+			window.OnEditorDrop(tab, e);
 		}
 
-		internal void OnMouseHover(object sender, MouseEventArgs source)
+		internal void OnMouseHover(object sender, MouseEventArgs e)
 		{
-			_ = window.ShowHoverAsync(tab, source);
+			_ = window.ShowHoverAsync(tab, e);
 		}
 
-		internal void OnMouseHoverStopped(object sender, MouseEventArgs source)
+		internal void OnMouseHoverStopped(object sender, MouseEventArgs e)
 		{
 			window.HideQuickInfo();
 		}
 
-		internal void OnGotFocus(object sender, RoutedEventArgs source)
+		internal void OnGotFocus(object sender, RoutedEventArgs e)
 		{
 			window.ActivateDocument(tab);
 		}
