@@ -83,16 +83,16 @@ public partial class MainWindow : Window
     private bool? ShowAboutDialog() => new AboutDialog(QPad.Licensing.Client.LicenseEnvironment.Default.AppVersion) { Owner = this }.ShowDialog();
 
     /// <summary>
-    /// One-shot debounce: the quick-fix bulb is updated only for the sheet current when the timer
+    /// One-shot debounce: the quick-fix bulb is updated only for the tab current when the timer
     /// fires, at its present caret.
     /// </summary>
-    private void CompletionTimer_Tick(object? sender, EventArgs e)
+    private void MarginTimer_Tick(object? sender, EventArgs e)
     {
         marginTimer.Stop();
-        var sheet = Current;
-        if (sheet != null)
+        var tab = Current;
+        if (tab != null)
         {
-            _ = UpdateFixBulbAsync(sheet, sheet.Editor.CaretOffset);
+            _ = UpdateFixBulbAsync(tab, tab.Editor.CaretOffset);
         }
     }
 
@@ -115,7 +115,7 @@ public partial class MainWindow : Window
 
     private void OnExternalStateChanged(object? sender, EventArgs e) => Dispatcher.Invoke(UpdateLicenseState);
 
-    private void OnResultsChanged(object? sender, EventArgs e) => UpdateResultsView(false);
+    private void RunTimer_Tick(object? sender, EventArgs e) => UpdateResultsView(false);
 
     /// <summary>
     /// Analysis runs for whichever sheet is current at tick time; with no sheet the tick only stops
@@ -124,10 +124,10 @@ public partial class MainWindow : Window
     private void AnalyzeTimer_Tick(object? sender, EventArgs e)
     {
         analysisTimer.Stop();
-        var sheet = Current;
-        if (sheet != null)
+        var tab = Current;
+        if (tab != null)
         {
-            _ = AnalyzeAsync(sheet);
+            _ = AnalyzeAsync(tab);
         }
     }
 
@@ -153,7 +153,7 @@ public partial class MainWindow : Window
     /// A navigation marks the grid page fresh, so the success flag is kept and a render is forced
     /// with a reset once the page can accept messages.
     /// </summary>
-    private void Grid_NavigationCompleted(object? sender, CoreWebView2NavigationCompletedEventArgs e)
+    private void ResultView_NavigationCompleted(object? sender, CoreWebView2NavigationCompletedEventArgs e)
     {
         resultsPageReady = e.IsSuccess;
         UpdateResultsView(true);
@@ -172,11 +172,11 @@ public partial class MainWindow : Window
         public ImmutableArray<string> Assemblies { get => assemblies; set => assemblies = value; }
         public System.Guid? ConnectionId { get; set; }
         public bool Dirty { get; set; }
-        public ResultLog Output => log;
-        public StringBuilder Sql => output;
+        public ResultLog Output => output;
+        public StringBuilder Sql => sql;
         public string? Status { get => statusText; set => statusText = value; }
         public CancellationTokenSource? Cts { get; set; }
-        public string? RunCode { get => statusDetail; set => statusDetail = value; }
+        public string? RunCode { get => runCode; set => runCode = value; }
         public required DiagnosticMarkers Markers { get; init; }
         public required SemanticColorizer Colors { get; init; }
         public required ErrorPanel ErrorBox { get; init; }
@@ -192,7 +192,7 @@ public partial class MainWindow : Window
         public List<AssistantTurn> AssistantHistory => assistantTurns;
         public StackPanel AssistantTranscript => assistantPanel;
         public CancellationTokenSource? AssistantCts { get; set; }
-        public Task CompletableTask { get; set; } = Task.CompletedTask;
+        public Task RunTask { get; set; } = Task.CompletedTask;
         /// <summary>The tab's title before the dirty marker.</summary>
         public string BaseTitle => CustomTitle ?? (FilePath is { } path ? Path.GetFileNameWithoutExtension(path) : $"Query {Number}");
         /// <summary>

@@ -25,10 +25,10 @@ public partial class MainWindow : Window
 {
     async Task ShowCompletionAsync(QueryTab doc, char? trigger, bool auto)
     {
-        if (!RunWatch(!trigger.HasValue && !auto)) return;
+        if (!HelpAllowed(!trigger.HasValue && !auto)) return;
         // Each request takes a new version; any await below may let a later request supersede it.
         int version = ++completionVersion;
-        bCompletionPending = true;
+        completionPending = true;
         int caretBeforeRequest = doc.Editor.CaretOffset;
         string code = doc.Editor.Text;
         ScriptKind scriptKind = doc.Kind;
@@ -90,8 +90,8 @@ public partial class MainWindow : Window
             // finishes late leaves both to the one that replaced it.
             if (version == completionVersion)
             {
-                bCompletionPending = false;
-                int start = CaretOnLine(doc);
+                completionPending = false;
+                int start = NameStartAtCaret(doc);
                 // Text typed while the request was running is not covered by this result. When no
                 // popup opened, the caret is still on the request's line past its start and the
                 // text changed, one automatic request is re-run. For a letter trigger the line
@@ -156,7 +156,7 @@ public partial class MainWindow : Window
             ShowHoverAt(doc, diagnostics[0].Start);
         }
 
-        if (!RunWatch(false)) return;
+        if (!HelpAllowed(false)) return;
         // Diagnostics stay on screen for SQL; only the language help is skipped.
         if (doc.Kind == ScriptKind.Sql) return;   // no language help / schema for a SQL editor
 
@@ -177,7 +177,7 @@ public partial class MainWindow : Window
 
     async Task ShowCodeActionsAsync(QueryTab doc)
     {
-        if (!RunWatch(true)) return;
+        if (!HelpAllowed(true)) return;
 
         int version = ++_quickFixVersion;
         string code = doc.Editor.Text;
@@ -201,7 +201,7 @@ public partial class MainWindow : Window
             // The popup goes below the caret line, in view coordinates relative to the current
             // scroll.
             Point p = v.GetVisualPosition(doc.Editor.TextArea.Caret.Position, VisualYPosition.LineBottom) - v.ScrollOffset;
-            ShowBulbMenu(doc, set, suggestions, v, new Point(p.X, p.Y));
+            ShowBulbMenu(doc, set, suggestions, v, p);
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
@@ -212,7 +212,7 @@ public partial class MainWindow : Window
 
     async Task ShowParameterInfoAsync(QueryTab doc, bool explicitRequest)
     {
-        if (doc.Kind == ScriptKind.Sql || !RunWatch(explicitRequest)) return;
+        if (doc.Kind == ScriptKind.Sql || !HelpAllowed(explicitRequest)) return;
 
         int version = ++parameterInfoVersion;
         string code = doc.Editor.Text;

@@ -90,8 +90,8 @@ private void RestoreTabs()
 foreach (var restored in Settings.Current.Tabs)
 {
 var code = restored.Code; var kind = restored.Kind;
-var packages = (restored.Packages ?? System.Array.Empty<PackageRef>()).ToArray().ToImmutableArray();
-var assemblies = (restored.Assemblies ?? System.Array.Empty<string>()).ToArray().ToImmutableArray();
+var packages = (restored.Packages ?? System.Array.Empty<PackageRef>()).ToImmutableArray();
+var assemblies = (restored.Assemblies ?? System.Array.Empty<string>()).ToImmutableArray();
 var connectionId = restored.ConnectionId;
 // A clean file-backed tab re-reads its file so edits saved while QPad was closed are not lost.
 // (Dirty tabs keep their saved session copy.)
@@ -111,8 +111,7 @@ continue; // the file is gone or unreadable: the tab is dropped
 // connection.
 if (connectionId is { } id && Settings.GetConnection(id) is null) connectionId = null;
 var tab = AddTab(code, kind, restored.FilePath, restored.Dirty, packages, assemblies, connectionId, restored.Title);
-var restoredBreakpoints = restored.Breakpoints;
-if (restoredBreakpoints is { Count: > 0 }) tab.Breakpoints.Set(restoredBreakpoints);
+if (restored.Breakpoints is { Count: > 0 }) tab.Breakpoints.Set(restored.Breakpoints);
 }
 var tabs = AllTabs.ToList();
 // The saved active index is clamped because tabs may have been dropped during restore.
@@ -206,15 +205,15 @@ if (tab.Cts is null) continue;
 await tab.Cts.CancelAsync();
 // Each running tab gets at most 500 ms to finish after cancellation, so a script that ignores the
 // token cannot hold the window open indefinitely.
-tab.CompletableTask = Task.WhenAny(tab.CompletableTask, Task.Delay(500));
+tab.RunTask = Task.WhenAny(tab.RunTask, Task.Delay(500));
 // Closing is cancelled while awaits are pending; the window is closed again once every tab's task
 // settles, and that second pass is let through by _shuttingDown.
 e.Cancel = true;
 }
-if (e.Cancel && AllTabs.Select(tab => tab.CompletableTask).ToArray() is { Length: > 0 } tabs)
+if (e.Cancel && AllTabs.Select(tab => tab.RunTask).ToArray() is { Length: > 0 } tasks)
 {
-await Task.WhenAll(tabs);
-// A second close request during the wait awaits the same tabs; only the first to finish closes the window.
+await Task.WhenAll(tasks);
+// A second close request during the wait awaits the same tasks; only the first to finish closes the window.
 if (_shuttingDown) return;
 _shuttingDown = true;
 Close();
@@ -234,7 +233,7 @@ QueryTab? created = null;
 // assigned before any error can be shown.
 var errorPanel = new ErrorPanel((line, column) => GoTo(created!, line, column), OpenReport);
 DockPanel.SetDock(errorPanel, Dock.Top);
-var tab = new TabItem
+var tabItem = new TabItem
 {
 Header = new StackPanel { Orientation = Orientation.Horizontal, Children = { label, renameBox, closeButton } },
 Content = new DockPanel { Children = { errorPanel, editor } },
@@ -250,7 +249,7 @@ var debugLines = new DebugLineRenderer(breakpoints);
 editor.TextArea.TextView.BackgroundRenderers.Add(debugLines);
 var item = new QueryTab
 {
-Item = tab,
+Item = tabItem,
 Editor = editor,
 Header = label,
 Number = tabNumber++,
@@ -269,7 +268,7 @@ Assemblies = assemblies.IsDefault ? ImmutableArray<string>.Empty : assemblies,
 ConnectionId = connectionId,
 CustomTitle = string.IsNullOrWhiteSpace(title) ? null : title,
 };
-tab.Tag = item;
+tabItem.Tag = item;
 created = item;
 breakpoints.Changed += (_, _) => { ScheduleSave(); if (item.Debug is { } session) _ = SetBreakpointsOnDebuggerAsync(session, breakpoints.Lines); };
 label.MouseLeftButtonDown += (_, e) =>
@@ -284,9 +283,9 @@ else if (e.Key == Key.Escape) EndRename(item, label, renameBox, false);
 // Losing focus commits the rename; EndRename returns early when the box is already hidden, so
 // Return followed by the focus loss commits only once.
 renameBox.LostKeyboardFocus += (_, _) => EndRename(item, label, renameBox, true);
-tab.PreviewMouseUp += (_, e) =>
+tabItem.PreviewMouseUp += (_, e) =>
 {
-if (e.ChangedButton == MouseButton.Middle && HasAncestor(tab, e.OriginalSource as DependencyObject)) CloseTab(item);
+if (e.ChangedButton == MouseButton.Middle && HasAncestor(tabItem, e.OriginalSource as DependencyObject)) CloseTab(item);
 };
 quickFixMargin.Activated += (_, _) => { item.Editor.Focus(); _ = ShowQuickFixesAsync(item); };
 editor.TextArea.Caret.PositionChanged += (_, _) => UpdateCaretPosition();
@@ -304,8 +303,8 @@ editor.GotFocus += forwarder.OnGotFocus;
 closeButton.Click += (_, _) => CloseTab(item);
 Refresh(item);
 // New tabs go just before the "+" item, which always stays last.
-EditorTabs.Items.Insert(EditorTabs.Items.IndexOf(NewTabItem), tab);
-EditorTabs.SelectedItem = tab;
+EditorTabs.Items.Insert(EditorTabs.Items.IndexOf(NewTabItem), tabItem);
+EditorTabs.SelectedItem = tabItem;
 if (ResolveConnection(item) is { } connection) _ = PrepareScriptContextAsync(connection);
 return item;
 }
