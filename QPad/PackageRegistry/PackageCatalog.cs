@@ -85,7 +85,7 @@ internal static class PackageCatalog {
 			"Execute", "ExecuteAsync",
 			"ExecuteScalar", "ExecuteScalarAsync"
 		})
-	}.SelectMany(p => p.MethodNames.Select(_ => (_, new MethodEntry(p.PackageId, p.Namespace, p.ReceiverType)))).GroupBy(g => g.Item1, System.StringComparer.Ordinal).ToDictionary(g => g.Key, g => (IReadOnlyList<MethodEntry>)new ReadOnlyList<MethodEntry>(g.Select(_ => _.Item2).ToList()), System.StringComparer.Ordinal);
+	}.SelectMany(p => p.MethodNames.Select(_ => (_, new MethodEntry(p.PackageId, p.Namespace, p.ReceiverType)))).GroupBy(g => g.Item1, System.StringComparer.Ordinal).ToDictionary(g => g.Key, g => (IReadOnlyList<MethodEntry>)new System.Collections.ObjectModel.ReadOnlyCollection<MethodEntry>(g.Select(_ => _.Item2).ToList()), System.StringComparer.Ordinal);
 
 	/// <summary>
 	/// Static initializers run in textual order, so this must stay below TypePackages and
