@@ -27,7 +27,7 @@ public static class PackageFinder
         {
             if (name.Kind == MissingNameKind.Identifier && PackageCatalog.TypePackages.TryGetValue(name.Name, out var type))
                 suggestions.Add(new PackageSuggestion(type.PackageId, type.Namespace));
-            if (name.Kind == MissingNameKind.Member && PackageCatalog.MethodsByType.TryGetValue(name.Name, out var methods))
+            if (name.Kind == MissingNameKind.Member && PackageCatalog.MethodPackages.TryGetValue(name.Name, out var methods))
                 suggestions.AddRange(methods
                     .Where(m => m.ReceiverType is null || name.ReceiverTypes.Contains(m.ReceiverType))
                     .Select(m => new PackageSuggestion(m.PackageId, m.Namespace)));

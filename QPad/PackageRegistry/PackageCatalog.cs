@@ -19,7 +19,7 @@ internal static class PackageCatalog {
 	/// nothing.
 	/// </summary>
 	private static Dictionary<string, TypeEntry> BuildTypeIndex(params (string PackageId, string Namespace, string[] TypeNames)[] packages)
-		=> packages.SelectMany(p => p.TypeNames.Select(_ => (_, new TypeEntry(p.PackageId, p.Namespace)))).ToDictionary(_ => _.Item1, _ => _.Item2, System.StringComparer.Ordinal);
+		=> packages.SelectMany(p => p.TypeNames.Select(name => (Name: name, Entry: new TypeEntry(p.PackageId, p.Namespace)))).ToDictionary(e => e.Name, e => e.Entry, System.StringComparer.Ordinal);
 
 	/// <summary>
 	/// Maps a simple type name to the package and namespace that declare it. Several namespaces of
@@ -70,7 +70,7 @@ internal static class PackageCatalog {
 	/// for a name into one list, in declaration order, instead of throwing. Lookups are ordinal and
 	/// case-sensitive.
 	/// </summary>
-	public static readonly IReadOnlyDictionary<string, IReadOnlyList<MethodEntry>> MethodsByType = new [] {
+	public static readonly IReadOnlyDictionary<string, IReadOnlyList<MethodEntry>> MethodPackages = new [] {
 		( PackageId: "Humanizer.Core", Namespace: "Humanizer", ReceiverType: (string)null, MethodNames: new [] {
 			"Humanize", "Dehumanize", "Pluralize", "Singularize", "Titleize",
 			"Pascalize", "Camelize", "Underscore", "Kebaberize", "ToWords",
@@ -85,15 +85,15 @@ internal static class PackageCatalog {
 			"Execute", "ExecuteAsync",
 			"ExecuteScalar", "ExecuteScalarAsync"
 		})
-	}.SelectMany(p => p.MethodNames.Select(_ => (_, new MethodEntry(p.PackageId, p.Namespace, p.ReceiverType)))).GroupBy(g => g.Item1, System.StringComparer.Ordinal).ToDictionary(g => g.Key, g => (IReadOnlyList<MethodEntry>)new System.Collections.ObjectModel.ReadOnlyCollection<MethodEntry>(g.Select(_ => _.Item2).ToList()), System.StringComparer.Ordinal);
+	}.SelectMany(p => p.MethodNames.Select(name => (Name: name, Entry: new MethodEntry(p.PackageId, p.Namespace, p.ReceiverType)))).GroupBy(e => e.Name, System.StringComparer.Ordinal).ToDictionary(g => g.Key, g => (IReadOnlyList<MethodEntry>)new System.Collections.ObjectModel.ReadOnlyCollection<MethodEntry>(g.Select(e => e.Entry).ToList()), System.StringComparer.Ordinal);
 
 	/// <summary>
 	/// Static initializers run in textual order, so this must stay below TypePackages and
-	/// MethodsByType; moved above them, it would read null fields and fail on first use of the
+	/// MethodPackages; moved above them, it would read null fields and fail on first use of the
 	/// class. DistinctBy keeps the first pair seen for each namespace, with type entries ahead of
 	/// method entries, so a namespace listed under two packages silently maps to the first. Each
 	/// distinct namespace gives one key, so "Newtonsoft.Json" and "Newtonsoft.Json.Linq" are two
 	/// keys, both naming the Newtonsoft.Json package.
 	/// </summary>
-	public static readonly IReadOnlyDictionary<string, string> NamespacePackages	= TypePackages.Values.Select(p => (p.Namespace, p.PackageId)).Concat(MethodsByType.Values.SelectMany(_ => _).Select(_ => (_.Namespace, _.PackageId))).DistinctBy(_ => _.Namespace, System.StringComparer.Ordinal).ToDictionary(_ => _.Namespace, _ => _.PackageId, System.StringComparer.Ordinal);
+	public static readonly IReadOnlyDictionary<string, string> NamespacePackages	= TypePackages.Values.Select(p => (p.Namespace, p.PackageId)).Concat(MethodPackages.Values.SelectMany(methods => methods).Select(m => (m.Namespace, m.PackageId))).DistinctBy(p => p.Namespace, System.StringComparer.Ordinal).ToDictionary(p => p.Namespace, p => p.PackageId, System.StringComparer.Ordinal);
 }
