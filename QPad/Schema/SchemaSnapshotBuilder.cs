@@ -42,8 +42,8 @@ public sealed class SchemaSnapshotBuilder
             .OrderBy(o => o.Schema, StringComparer.Ordinal)
             .ThenBy(o => o.Name, StringComparer.Ordinal)
             .Select(o => (Raw: o, Columns: o.Columns.OrderBy(c => c.Ordinal)
-                .Select(c => (Col: c, SqlType: types.Map(provider, c)))
-                .Where(c => c.SqlType is not null).ToList()))
+                .Select(c => (Col: c, ClrType: types.Map(provider, c)))
+                .Where(c => c.ClrType is not null).ToList()))
             .Where(o => o.Columns.Count > 0).ToList();
         var objectNames = names.ResolveObjects(
             contextClass,
@@ -112,13 +112,13 @@ public sealed class SchemaSnapshotBuilder
         var objects = typed.Select(o =>
         {
             var key = (o.Raw.Schema, o.Raw.Name);
-            var n = objectNames[key];
+            var resolved = objectNames[key];
 
             var columns = o.Columns.Select(c => new DbColumn(
                 c.Col.Name,
                 c.Col.SqlType,
-                c.SqlType!,
-                n.ColumnProperties[c.Col.Name],
+                c.ClrType!,
+                resolved.ColumnProperties[c.Col.Name],
                 c.Col.IsNullable,
                 c.Col.IsPrimaryKey,
                 c.Col.IsIdentity,
@@ -129,7 +129,7 @@ public sealed class SchemaSnapshotBuilder
                 PrimaryKeyOrder = c.Col.PrimaryKeyOrder,
             }).ToList();
 
-            return new DbObject(o.Raw.Schema, o.Raw.Name, o.Raw.Kind, n.ClassName, n.ContextPropertyName,
+            return new DbObject(o.Raw.Schema, o.Raw.Name, o.Raw.Kind, resolved.ClassName, resolved.ContextPropertyName,
                 columns, relations[key]);
         }).ToList();
 
