@@ -132,7 +132,7 @@ public sealed partial class SqliteSchemaReader : ISchemaReader
             : null;
 
         return new RawObject(
-            "main", name, kind,
+            Schema, name, kind,
             [.. columns.Select(x => new RawColumn(x.Name, NormalizeTypeName(x.Type), x.Type, !x.NotNull && x.PrimaryKey == 0, x.PrimaryKey, x.Name == rowIdColumn, x.Generated, x.Ordinal))]);
     }
 
