@@ -8,8 +8,8 @@ namespace QPad.Schema;
 /// </summary>
 public sealed record RawColumn(
     string Name,
-    string DataType,        // .NET type name, e.g. "System.Int32"
-    string SqlType,         // "int", "nvarchar", etc.
+    string DataType,        // type name without size, e.g. "int", "nvarchar"
+    string SqlType,         // declared type, e.g. "int", "nvarchar(50)"
     bool IsNullable,
     int PrimaryKeyOrder,    // 0 if not part of PK
     bool IsIdentity,
