@@ -1,4 +1,4 @@
-namespace PackageRegistry;
+namespace QPad;
 
 /// <summary>
 /// Maps Length characters starting at UserStart in user text to SourceStart in generated source.
