@@ -90,7 +90,7 @@ internal static class ScriptHost
             }
         });
 
-        string? source = Environment.GetEnvironmentVariable("QPAD_SCRIPT_FILE");
+        string? scriptFile = Environment.GetEnvironmentVariable("QPAD_SCRIPT_FILE");
         string? ef = Environment.GetEnvironmentVariable("QPAD_EF_ASSEMBLY");
         EfRunnerSupport.Resolver? project = string.IsNullOrEmpty(ef) ? null : new EfRunnerSupport.Resolver(ef);
         using IDisposable? capture = project == null ? null : EfRunnerSupport.CaptureSql();
@@ -105,7 +105,7 @@ internal static class ScriptHost
             try {
                 // Both paths load into the same collectible context, so the script's dependencies
                 // resolve through ScriptLoadContext.Load.
-                loaded = source is { Length: > 0 } ? loader.LoadFromAssemblyPath(source) : loader.LoadFromStream(stream);
+                loaded = scriptFile is { Length: > 0 } ? loader.LoadFromAssemblyPath(scriptFile) : loader.LoadFromStream(stream);
             } catch (Exception x) when (x.HResult == SignatureBlocked) {
                 WriteMessage("error", null,
                     "Windows Security (Microsoft Defender) blocked the compiled query, taking it for malware. This is a false positive that depends on the exact "
@@ -188,8 +188,8 @@ internal sealed class ScriptLoadContext(IReadOnlyDictionary<string, string> refe
         if (name.Name is { } simple && references.TryGetValue(simple, out string? path))
             return LoadFromAssemblyPath(path);
 
-        if (project?.ResolveAssembly(name) is { } nuget)
-            return LoadFromAssemblyPath(nuget);
+        if (project?.ResolveAssembly(name) is { } file)
+            return LoadFromAssemblyPath(file);
 
         return null;
     }
