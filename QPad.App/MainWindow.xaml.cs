@@ -8,6 +8,7 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
 using QPad.App.SchemaTree;
+using QPad.Diagnostics;
 using QPad.Export;
 using QPad.Schema;
 using QPad.Themes;
@@ -515,7 +516,7 @@ public partial class MainWindow : Window
     private void Fail(QueryTab tab, RunError error, string? exceptionType, string? details)
     {
         var report = errors.Report(
-            origin: "run", exceptionType, error.Message, details,
+            origin: ErrorReporter.UserCodeOrigin, exceptionType, error.Message, details,
             Diagnostics(tab));
         // The new error is appended to the errors already shown, not put in their place.
         tab.ErrorBox.Show([.. tab.ErrorBox.Errors, error with { ReportPath = report }]);
