@@ -85,7 +85,7 @@ internal static class PackageCatalog {
 			"Execute", "ExecuteAsync",
 			"ExecuteScalar", "ExecuteScalarAsync"
 		})
-	}.SelectMany(p => p.MethodNames.Select(name => (Name: name, Entry: new MethodEntry(p.PackageId, p.Namespace, p.ReceiverType)))).GroupBy(e => e.Name, System.StringComparer.Ordinal).ToDictionary(g => g.Key, g => (IReadOnlyList<MethodEntry>)new System.Collections.ObjectModel.ReadOnlyCollection<MethodEntry>(g.Select(e => e.Entry).ToList()), System.StringComparer.Ordinal);
+	}.SelectMany(p => p.MethodNames.Select(name => (Name: name, Entry: new MethodEntry(p.PackageId, p.Namespace, p.ReceiverType)))).GroupBy(e => e.Name, System.StringComparer.Ordinal).ToDictionary(g => g.Key, g => (IReadOnlyList<MethodEntry>)g.Select(e => e.Entry).ToList().AsReadOnly(), System.StringComparer.Ordinal);
 
 	/// <summary>
 	/// Static initializers run in textual order, so this must stay below TypePackages and
